@@ -12,7 +12,7 @@ internal static class Messages
     public const string YamlEmpty = "The file is empty. Add one Monitor document.";
 
     /// <summary>
-    /// Sentence ends the parser's reason with a period unless it already ends in '.' or '?'.
+    /// Sentence ends the parser's reason with a period unless it already ends in '.', '?' or '!'.
     /// </summary>
     public static string YamlSyntax(string reason) =>
         $"The file isn't valid YAML: {Sentence(reason)} Fix the YAML at this line.";
@@ -144,8 +144,8 @@ internal static class Messages
     private static string Sentence(string text)
     {
         var trimmed = text.Trim();
-        // Any ending other than '.' or '?' gets a period, so text ending in '!' becomes "!.". Text
-        // that is empty after trimming is returned empty.
-        return trimmed.Length == 0 || trimmed[^1] is '.' or '?' ? trimmed : trimmed + ".";
+        // Any ending other than '.', '?' or '!' gets a period. Text that is empty after trimming is
+        // returned empty.
+        return trimmed.Length == 0 || trimmed[^1] is '.' or '?' or '!' ? trimmed : trimmed + ".";
     }
 }

@@ -1,0 +1,80 @@
+// Stand-in for the schema evaluator of Corvus.Text.Json, which is not available here. It has only the
+// members that Sellevio.MonitorFiles calls, and hands the evaluation to JsonSchema.Net.
+using System.Text.Json;
+using Corvus.Text.Json;
+using Json.Schema;
+
+namespace Corvus.Text.Json.RuntimeEvaluator;
+
+public sealed class JsonSchemaEvaluatorOptions;
+
+public sealed class JsonSchemaEvaluator
+{
+    private readonly JsonSchema _schema;
+    private readonly JsonElement _document;
+
+    private JsonSchemaEvaluator(JsonSchema schema, JsonElement document) => (_schema, _document) = (schema, document);
+
+    public static JsonSchemaEvaluator Compile(string schemaJson, JsonSchemaEvaluatorOptions options)
+    {
+        JsonElement document = JsonDocument.Parse(schemaJson).RootElement;
+        return new JsonSchemaEvaluator(JsonSchema.Build(document, new BuildOptions()), document);
+    }
+
+    public bool Evaluate(string json, JsonSchemaResultsCollector collector)
+    {
+        JsonElement instance = JsonDocument.Parse(json).RootElement;
+        EvaluationResults results = _schema.Evaluate(instance, new EvaluationOptions { OutputFormat = OutputFormat.List });
+        foreach (EvaluationResults node in results.Details ?? [])
+        {
+            string at = node.InstanceLocation.ToString();
+            string location = SchemaLocation(node.EvaluationPath.ToString());
+            if (node.IsValid)
+            {
+                collector.Add(new(true, at, "#" + location));
+                continue;
+            }
+
+            foreach (string keyword in node.Errors?.Keys ?? Enumerable.Empty<string>())
+            {
+                if (keyword.Length == 0)
+                {
+                    // A false schema fails as a whole: the location is the false schema itself.
+                    collector.Add(new(false, at, "#" + location));
+                }
+                else if (keyword == "required")
+                {
+                    // One result for each missing property, at the place where it should be.
+                    JsonElement? value = Pointer.Find(instance, at);
+                    foreach (JsonElement name in Pointer.Find(_document, location)!.Value.GetProperty("required").EnumerateArray())
+                    {
+                        if (value is not { ValueKind: JsonValueKind.Object } o || !o.TryGetProperty(name.GetString()!, out _))
+                        {
+                            collector.Add(new(false, at + "/" + Pointer.Escape(name.GetString()!), $"#{location}/required"));
+                        }
+                    }
+                }
+                else
+                {
+                    collector.Add(new(false, at, $"#{location}/{keyword}"));
+                }
+            }
+        }
+
+        return results.IsValid;
+    }
+
+    /// <summary>Where an evaluation path stands in the schema document, following each local <c>$ref</c>.</summary>
+    private string SchemaLocation(string evaluationPath)
+    {
+        string location = "";
+        foreach (string segment in evaluationPath.Split('/', StringSplitOptions.RemoveEmptyEntries))
+        {
+            location = segment == "$ref"
+                ? Pointer.Find(_document, location)!.Value.GetProperty("$ref").GetString()!.TrimStart('#')
+                : location + "/" + segment;
+        }
+
+        return location;
+    }
+}
