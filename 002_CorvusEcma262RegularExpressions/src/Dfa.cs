@@ -393,12 +393,12 @@ internal sealed class Dfa
         return id;
     }
 
-    private enum NfaKind : byte { Set, Split, Bol, Eol, WordBoundary, NotWordBoundary, Match }
+    internal enum NfaKind : byte { Set, Split, Bol, Eol, WordBoundary, NotWordBoundary, Match }
 
     // Out is the transition target for Set and the epsilon out-edge for Split,
     // Bol, Eol and WordBoundary; Alt is the second epsilon out-edge of Split.
     // Only Match is accepting. Set membership covers codepoints 0-127.
-    private struct NfaState
+    internal struct NfaState
     {
         public NfaState(NfaKind kind, int output)
         {
@@ -419,7 +419,7 @@ internal sealed class Dfa
         public readonly bool Has(int c) => c < 64 ? (Set0 & (1UL << c)) != 0 : (Set1 & (1UL << (c - 64))) != 0;
     }
 
-    private sealed class NfaBuilder
+    internal sealed class NfaBuilder
     {
         public bool Failed { get; set; }
 

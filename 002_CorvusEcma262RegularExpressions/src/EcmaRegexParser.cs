@@ -360,12 +360,12 @@ internal sealed partial class EcmaRegexParser
         {
                 case '^':
                     this.i++;
-                    atom = new(this.multiline ? EcmaRegexNodeKind.LineStart : EcmaRegexNodeKind.Start);
+                    atom = new(this.multiline ? EcmaRegexNodeKind.LineStart : EcmaRegexNodeKind.Bol);
                     repeatable = false;
                     break;
                 case '$':
                     this.i++;
-                    atom = new(this.multiline ? EcmaRegexNodeKind.LineEnd : EcmaRegexNodeKind.End);
+                    atom = new(this.multiline ? EcmaRegexNodeKind.LineEnd : EcmaRegexNodeKind.Eol);
                     repeatable = false;
                     break;
                 case '(':
@@ -481,6 +481,22 @@ internal sealed partial class EcmaRegexParser
 
         // The clamp keeps result at or below MaxCount, so the cast to int never truncates.
         return (int)result;
+    }
+
+    /// <summary>
+    /// Compares two runs of decimal digits by value, however many digits they have. With leading
+    /// zeros stripped, the longer run is the larger number; runs of one length compare digit by
+    /// digit. The validator shares it for its UTF-16 and UTF-8 patterns.
+    /// </summary>
+    internal static int CompareDigits<T>(ReadOnlySpan<T> a, ReadOnlySpan<T> b)
+        where T : System.Numerics.IBinaryInteger<T>
+    {
+        T zero = T.CreateTruncating('0');
+        int aFirst = a.IndexOfAnyExcept(zero);
+        int bFirst = b.IndexOfAnyExcept(zero);
+        a = aFirst < 0 ? default : a[aFirst..];
+        b = bFirst < 0 ? default : b[bFirst..];
+        return a.Length != b.Length ? a.Length.CompareTo(b.Length) : a.SequenceCompareTo(b);
     }
 
     private EcmaRegexNode? Quantifier()

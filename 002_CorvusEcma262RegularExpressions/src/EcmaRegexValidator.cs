@@ -492,44 +492,12 @@ internal ref struct EcmaRegexValidator
     /// <summary>
     /// Compares two runs of decimal digits by value. A fixed-width integer cannot hold a count a
     /// pattern may write arbitrarily many digits of, so the relative order is decided digit by
-    /// digit instead.
+    /// digit instead. A UTF-8 position is a byte offset doubled, and each ASCII digit takes one byte.
     /// </summary>
     private readonly int CompareDigits(int aStart, int aEnd, int bStart, int bEnd)
-    {
-        while (aStart < aEnd && this.At(aStart, out int aNext) == '0')
-        {
-            aStart = aNext;
-        }
-
-        while (bStart < bEnd && this.At(bStart, out int bNext) == '0')
-        {
-            bStart = bNext;
-        }
-
-        int step = this.utf8 ? 2 : 1;
-        // In UTF-8 each ASCII digit takes one byte, which is two doubled positions; dividing by
-        // the step turns a span of positions into a digit count.
-        int aCount = (aEnd - aStart) / step;
-        int bCount = (bEnd - bStart) / step;
-        // With leading zeros stripped, the longer run of digits is the larger number, so "0010" is
-        // less than "123".
-        if (aCount != bCount)
-        {
-            return aCount.CompareTo(bCount);
-        }
-
-        for (int n = 0; n < aCount; n++)
-        {
-            int a = this.At(aStart + (n * step), out _);
-            int b = this.At(bStart + (n * step), out _);
-            if (a != b)
-            {
-                return a.CompareTo(b);
-            }
-        }
-
-        return 0;
-    }
+        => this.utf8
+            ? EcmaRegexParser.CompareDigits(this.bytes[(aStart >> 1)..(aEnd >> 1)], this.bytes[(bStart >> 1)..(bEnd >> 1)])
+            : EcmaRegexParser.CompareDigits(this.chars[aStart..aEnd], this.chars[bStart..bEnd]);
 
     /// <summary>
     /// A saturating decimal number, or -1 when no digit stands at the position. Only its order

@@ -32,7 +32,7 @@ public abstract class GeneratedRunner
                 return true;
             }
 
-            if (st.Stop != ExecutionError.None)
+            if (st.Stop != MatchStop.None)
             {
                 return false;
             }
@@ -54,7 +54,7 @@ public abstract class GeneratedRunner
                 return true;
             }
 
-            if (st.Stop != ExecutionError.None)
+            if (st.Stop != MatchStop.None)
             {
                 return false;
             }

@@ -652,7 +652,7 @@ public sealed class Program
         }
 
         // A single literal is served by the prefix needle, so it also requires a non-empty prefix.
-        if (insts.Length == 2 && (insts[0].Op == Op.Lit || insts[0].Op == Op.Rune) && this.Utf16Prefix.Length != 0)
+        if (insts.Length == 2 && (insts[0].Op == Op.Lit || insts[0].Op == Op.Char) && this.Utf16Prefix.Length != 0)
         {
             this.Shape = SimpleShape.Literal;
             return;
@@ -701,7 +701,7 @@ public sealed class Program
         // or rune.
         for (int i = 0; i < insts.Length - 1; i++)
         {
-            if (insts[i].Op != Op.Set && insts[i].Op != Op.Rune)
+            if (insts[i].Op != Op.Set && insts[i].Op != Op.Char)
             {
                 return;
             }

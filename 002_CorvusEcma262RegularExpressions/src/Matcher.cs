@@ -45,7 +45,7 @@ public static partial class Matcher
     {
         // A pattern with a simple shape and no runner that owns its search is matched without
         // acquiring pooled state; such a match keeps no captures and never runs out of time.
-        if (p.Shape != SimpleShape.Complex && p.Runner is not { OwnsSearch: true })
+        if (p.Shape != SimpleShape.None && p.Runner is not { OwnsSearch: true })
         {
             stop = MatchStop.None;
             return Simple<TUnit, TEncoding>(p, null, input, start, sticky, out _, out _);
@@ -78,7 +78,7 @@ public static partial class Matcher
     {
         // The simple shapes report only the whole match, written into the first two slots of the
         // captures; group slots are left as the caller passed them.
-        if (p.Shape != SimpleShape.Complex && p.Runner is not { OwnsSearch: true })
+        if (p.Shape != SimpleShape.None && p.Runner is not { OwnsSearch: true })
         {
             stop = MatchStop.None;
             return Simple<TUnit, TEncoding>(
@@ -130,7 +130,7 @@ public static partial class Matcher
             st.LoadCursor(in cursor);
         }
 
-        if (p.Shape != SimpleShape.Complex && p.Runner is not { OwnsSearch: true })
+        if (p.Shape != SimpleShape.None && p.Runner is not { OwnsSearch: true })
         {
             stop = MatchStop.None;
             bool done = Simple<TUnit, TEncoding>(

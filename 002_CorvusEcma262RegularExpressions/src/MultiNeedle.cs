@@ -38,6 +38,155 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
     /// <summary>The estimated cost of searching for any of the candidates.</summary>
     public double Cost { get; }
 
+    /// <summary>Creates the search over <paramref name="needles" />; with <paramref name="leadOnly" /> the only anchor is offset 0.</summary>
+    public MultiNeedle(Needle<T>[] needles, bool leadOnly)
+    {
+        bool exact = true;
+        int minLength = int.MaxValue;
+        foreach (Needle<T> needle in needles)
+        {
+            exact &= needle.Exact;
+            minLength = Math.Min(minLength, needle.Length);
+        }
+
+        // For each offset every needle covers: the distinct units any row has there, their probe
+        // entries, and their share of text, summing 255 less each unit's rarity per thousand.
+        int positions = leadOnly ? 1 : minLength;
+        T[][] units = new T[positions][], values = new T[positions][], masks = new T[positions][];
+        double[] share = new double[positions];
+        for (int j = 0; j < positions; j++)
+        {
+            List<T> found = [];
+            foreach (Needle<T> needle in needles)
+            {
+                Span<T> here = new T[needle.Rows.Length];
+                foreach (T u in here[..needle.UnitsAt(j, here)])
+                {
+                    if (!found.Contains(u))
+                    {
+                        found.Add(u);
+                        share[j] += (255 - UnitRarity.Of(u)) / 1000.0;
+                    }
+                }
+            }
+
+            units[j] = [.. found];
+            share[j] = Math.Min(1, share[j]);
+            // Exact needles probe plain values. Otherwise two units that Needle.TryMask relates share
+            // one entry whose mask covers the bits they differ in.
+            List<T> v = [], m = [];
+            for (int x = 0; x < found.Count; x++)
+            {
+                T mask = default;
+                for (int y = x + 1; !exact && y < found.Count; y++)
+                {
+                    if (Needle<T>.TryMask(found[x], found[y], out mask))
+                    {
+                        found.RemoveAt(y);
+                        break;
+                    }
+                }
+
+                Add(v, m, Or(found[x], mask), mask);
+            }
+
+            values[j] = [.. v];
+            masks[j] = [.. m];
+        }
+
+        // A probe at offsets a and b costs StartCost for each start it lets through, and past
+        // Straight entries at either offset it loops over every entry at every step.
+        double Price(int a, int b, bool both) =>
+            (StartCost * (both ? share[a] * share[b] : share[a]))
+            + ((both || !exact) && (values[a].Length > Straight || values[b].Length > Straight) ? (values[a].Length + values[b].Length) / (double)Straight : 0);
+
+        int first = 0, second;
+        for (int a = 1; a < positions; a++)
+        {
+            if (share[a] < share[first])
+            {
+                first = a;
+            }
+        }
+
+        // A second anchor is taken unless there is one offset, or the rarest one is rare enough
+        // alone for exact needles, whose single anchor is searched for by value.
+        bool two = positions > 1 && !(exact && Alone(units[first]));
+        // Exact byte needles with two offsets of at most two units apiece keep to such a pair.
+        bool narrow = two && typeof(T) == typeof(byte) && exact && HasNarrowPair(units, positions);
+        second = first;
+        if (two)
+        {
+            double best = double.MaxValue;
+            for (int a = 0; a < positions; a++)
+            {
+                for (int b = a + 1; b < positions; b++)
+                {
+                    if ((!narrow || (units[a].Length <= 2 && units[b].Length <= 2)) && Price(a, b, true) < best)
+                    {
+                        best = Price(a, b, true);
+                        (first, second) = (a, b);
+                    }
+                }
+            }
+        }
+
+        this.Cost = Price(first, second, two);
+
+        // Exact byte needles whose units at two adjacent offsets form at most PairSearch.Most
+        // words search for those words instead, when that lets fewer starts through.
+        List<ushort> pairList = [];
+        for (int j = 0; two && !narrow && typeof(T) == typeof(byte) && exact && j + 1 < positions; j++)
+        {
+            List<ushort> words = [];
+            double hit = 0;
+            foreach (Needle<T> needle in needles)
+            {
+                int x = Unit(needle.UnitAt(j)), y = Unit(needle.UnitAt(j + 1));
+                if (!words.Contains((ushort)(x | (y << 8))))
+                {
+                    words.Add((ushort)(x | (y << 8)));
+                    hit += (255 - UnitRarity.Of((byte)x)) * (255 - UnitRarity.Of((byte)y)) / 1e6;
+                }
+            }
+
+            if (words.Count <= PairSearch.Most && StartCost * hit < this.Cost)
+            {
+                this.Cost = StartCost * hit;
+                pairList = words;
+                (first, second) = (j, j + 1);
+            }
+        }
+
+        this.needles = needles;
+        this.exact = exact;
+        this.minLength = minLength;
+        this.two = two;
+        this.o1 = first;
+        this.o2 = second;
+        this.pair = pairList.Count != 0;
+        this.pairs = [.. pairList];
+        this.narrowPair = narrow;
+        this.values1 = values[first];
+        this.masks1 = masks[first];
+        this.values2 = values[second];
+        this.masks2 = masks[second];
+        this.a1 = Array.ConvertAll(needles, n => n.UnitAt(first));
+        this.a2 = Array.ConvertAll(needles, n => n.UnitAt(second));
+        // The single exact anchor finds more than three values through these.
+        this.anyBytes = SearchValues.Create(typeof(T) == typeof(byte) ? MemoryMarshal.Cast<T, byte>(this.values1) : []);
+        this.anyChars = SearchValues.Create(typeof(T) == typeof(byte) ? [] : MemoryMarshal.Cast<T, char>(this.values1));
+        this.literals8 = narrow ? Array.ConvertAll(needles, n => MemoryMarshal.Cast<T, byte>(n.Rows[0]).ToArray()) : [];
+        if (narrow)
+        {
+            byte[] x = MemoryMarshal.Cast<T, byte>(this.values1).ToArray(), y = MemoryMarshal.Cast<T, byte>(this.values2).ToArray();
+            this.pairA0 = Vector256.Create(x[0]);
+            this.pairA1 = Vector256.Create(MultiNeedle<byte>.dk(x, 1));
+            this.pairB0 = Vector256.Create(y[0]);
+            this.pairB1 = Vector256.Create(MultiNeedle<byte>.dk(y, 1));
+        }
+    }
+
     /// <summary>Searches bytes for the first position where one of the literals matches, probing the two anchor offsets against two values apiece and checking the literals only at a hit. Without such a pair it falls back to <see cref="IndexOf(ReadOnlySpan{T}, int, out int)" />.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int IndexOfNarrowPair(ReadOnlySpan<byte> input, int from, out int length)

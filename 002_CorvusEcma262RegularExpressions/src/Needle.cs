@@ -46,6 +46,109 @@ public sealed partial class Needle<T>
 
     private const int SingleShare = 1;
 
+    /// <summary>
+    /// A needle over <paramref name="rows"/> of one length; each segment between two of
+    /// <paramref name="starts"/> matches when any row matches there.
+    /// </summary>
+    public Needle(T[][] rows, int[] starts)
+    {
+        this.rows = rows;
+        this.starts = starts;
+        int n = rows[0].Length;
+        Length = n;
+        exact = rows.Length == 1;
+        if (rows.Length > MaxRows)
+        {
+            // Verify still compares segment by segment, but no head holds that many words.
+            return;
+        }
+
+        if (!exact && Positionwise)
+        {
+            // Positions pair up across the rows, so a per-position test verifies exactly.
+            MakeFold(out foldLower, out foldMask);
+        }
+
+        // A column's share sums 255 less the rarity of each of its words, roughly how many
+        // positions in a thousand it passes; the rarest columns become the heads.
+        int[] shares = new int[n], counts = new int[n];
+        Span<T> values = stackalloc T[MaxRows];
+        int widest = 0;
+        for (int j = 0; j < n; j++)
+        {
+            counts[j] = UnitsAt(j, values);
+            widest = Math.Max(widest, counts[j]);
+            foreach (T u in values.Slice(0, counts[j]))
+            {
+                shares[j] += 255 - UnitRarity.Of(u);
+            }
+        }
+
+        if (!exact && Positionwise && foldLower == null && widest < MaxRows)
+        {
+            unitA = new T[n];
+            unitB = new T[n];
+            unitC = new T[n];
+            for (int j = 0; j < n; j++)
+            {
+                ValuesAt(j, out unitA[j], out unitB[j], out unitC[j]);
+            }
+        }
+
+        // Rows that are whole alternatives (one segment) let the runtime's string set search
+        // exactly, with no verify.
+        if (typeof(T) == typeof(ushort) && !exact && starts.Length == 2)
+        {
+            spanString = SearchValues.Create(
+                Array.ConvertAll(rows, row => new string(MemoryMarshal.Cast<T, char>(row))), StringComparison.Ordinal);
+            prefersString = true;
+        }
+
+        o1 = Rarest(shares, counts, -1, -1);
+        int second = Rarest(shares, counts, o1, -1);
+        int third = Rarest(shares, counts, o1, second);
+        o2 = second < 0 ? o1 : second;
+        o3 = third < 0 ? o2 : third;
+        if (prefersString || (exact && n == 0))
+        {
+            mode = Mode.Span;
+            return;
+        }
+
+        if (o1 < 0)
+        {
+            // Every position holds four words: nothing to scan for.
+            return;
+        }
+
+        // Missing heads repeat the one before, so the unused slots never reject a match.
+        ValuesAt(o1, out a1, out b1, out c1);
+        ValuesAt(o2, out a2, out b2, out c2);
+        ValuesAt(o3, out a3, out b3, out c3);
+        if (second < 0 || shares[o1] <= SingleShare)
+        {
+            // One head: a one-word needle, or a single word as rare as any, which the runtime's
+            // single-word search finds fastest.
+            mode = counts[o1] == 1 ? Mode.One : counts[o1] == 2 ? Mode.OneOfTwo : Mode.OneOfThree;
+        }
+        else if (typeof(T) == typeof(byte) && counts[o1] == 1 && counts[o2] == 1 && Math.Abs(o1 - o2) == 1)
+        {
+            mode = Mode.Pair;
+        }
+        else
+        {
+            bool folded = counts[o1] > 1 || counts[o2] > 1 || counts[o3] > 1;
+            mode = third < 0
+                ? folded ? Mode.TwoFolded : Mode.Two
+                : folded ? Mode.ThreeFolded : Mode.Three;
+            // The masks merge two words a head, so three words or a word pair that no OR-mask
+            // covers leave the heads on separate compares.
+            masked = folded & Mask(a1, b1, c1, out m1) & Mask(a2, b2, c2, out m2) & Mask(a3, b3, c3, out m3);
+            packable = typeof(T) == typeof(ushort) && masked &&
+                (Unit(a1) | Unit(m1) | Unit(a2) | Unit(m2) | Unit(a3) | Unit(m3)) < 256;
+        }
+    }
+
     public Needle(T[] units)
         : this([units], [0, units.Length])
     {

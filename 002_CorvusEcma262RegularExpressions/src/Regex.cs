@@ -309,7 +309,7 @@ public sealed partial class Regex
     private static bool AreValidSettings(RegexFlags flags, RegexEdition edition, RegexUnicodeVersion unicodeVersion)
         => (flags & ~(RegexFlags.HasIndices | RegexFlags.Global | RegexFlags.IgnoreCase | RegexFlags.Multiline | RegexFlags.DotAll | RegexFlags.Unicode | RegexFlags.UnicodeSets | RegexFlags.Sticky)) == 0
             && (flags & (RegexFlags.Unicode | RegexFlags.UnicodeSets)) != (RegexFlags.Unicode | RegexFlags.UnicodeSets)
-            && edition is RegexEdition.Es2020 or RegexEdition.Next
+            && edition is RegexEdition.Es2020 or RegexEdition.Current
             && (edition != RegexEdition.Es2020 || (flags & (RegexFlags.HasIndices | RegexFlags.UnicodeSets)) == 0)
             && unicodeVersion is RegexUnicodeVersion.Default or RegexUnicodeVersion.V13 or RegexUnicodeVersion.V17 or RegexUnicodeVersion.V18 or RegexUnicodeVersion.Latest;
 
@@ -325,7 +325,7 @@ public sealed partial class Regex
     /// parse error.</summary>
     private static void ValidateEdition(RegexFlags flags, RegexEdition edition)
     {
-        if (edition is not (RegexEdition.Es2020 or RegexEdition.Next))
+        if (edition is not (RegexEdition.Es2020 or RegexEdition.Current))
         {
             throw new ArgumentOutOfRangeException(nameof(edition));
         }
@@ -520,7 +520,7 @@ public sealed partial class Regex
         bool ok = Matcher.IsMatch<char, Utf16Encoding>(program, input, startAt, sticky, Limit, out MatchStop stop);
         // Running out of time or memory throws rather than returning false, so false always means
         // no match.
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
         return ok;
     }
 
@@ -557,7 +557,7 @@ public sealed partial class Regex
         }
 
         bool ok = Matcher.IsMatch<byte, Utf8Encoding>(program, utf8, startAt, sticky, Limit, out MatchStop stop);
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
         return ok;
     }
 
@@ -914,7 +914,7 @@ public sealed partial class Regex
         // always created but used only beyond that size.
         Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<char, Utf16Encoding>(CaptureProgram(), input, Normalize(input, startAt), Sticky, Limit, slots, out MatchStop stop);
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
     }
 
@@ -935,7 +935,7 @@ public sealed partial class Regex
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
         Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<byte, Utf8Encoding>(CaptureProgram(), utf8, Normalize(utf8, startAt), Sticky, Limit, slots, out MatchStop stop);
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
     }
 
@@ -1017,11 +1017,18 @@ public sealed partial class Regex
         ReplaceInto<byte, Utf8Encoding, WriterOutput<byte>>(utf8, replacement, ref output);
     }
 
+    /// <summary>Replaces into a buffer writer, the evaluator writing each match's replacement.</summary>
+    public void Replace(ReadOnlySpan<char> input, SpanMatchEvaluator evaluator, IBufferWriter<char> destination)
+        => ReplaceWith<char, Utf16Encoding>(input, evaluator, destination);
+
     public void Replace(ReadOnlySpan<byte> utf8, Utf8MatchEvaluator evaluator, IBufferWriter<byte> destination)
     {
         Utf8Check.Check(utf8, nameof(utf8));
         ReplaceUnchecked(utf8, evaluator, destination);
     }
+
+    public void ReplaceUnchecked(ReadOnlySpan<byte> utf8, Utf8MatchEvaluator evaluator, IBufferWriter<byte> destination)
+        => ReplaceWith<byte, Utf8Encoding>(utf8, evaluator, destination);
 
     /// <summary>
     /// Splits on every match, interleaving each match's group captures into the pieces exactly as
@@ -1064,7 +1071,7 @@ public sealed partial class Regex
         if (length == 0)
         {
             bool matched = Matcher.Match<char, Utf16Encoding>(matcher, input.AsSpan(), 0, sticky: true, Limit, slots, out MatchStop stop);
-            if (stop != MatchStop.Ok) throw Abandoned(stop);
+            if (stop != MatchStop.None) throw Abandoned(stop);
             // This returns the input itself as the sole piece, not a copy.
             return matched ? [] : [input];
         }
@@ -1075,7 +1082,7 @@ public sealed partial class Regex
         for (int q = 0; q < length;)
         {
             bool found = Matcher.Match<char, Utf16Encoding>(matcher, input.AsSpan(), q, sticky: false, Limit, slots, out MatchStop stop2);
-            if (stop2 != MatchStop.Ok) throw Abandoned(stop2);
+            if (stop2 != MatchStop.None) throw Abandoned(stop2);
             // A match beginning at the end of the input does not split, so the loop stops. The
             // tail then becomes the last piece.
             if (!found || slots[0] >= length)
@@ -1222,7 +1229,7 @@ public sealed partial class Regex
         // Match objects get a fresh heap slot array because they keep it. The span paths use stack
         // or pooled slots instead.
         bool result = Matcher.Match<char, Utf16Encoding>(CaptureProgram(), input.AsSpan(), startAt, Sticky, Limit, slots, out MatchStop stop);
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
 
         if (!result)
         {
@@ -1262,6 +1269,62 @@ public sealed partial class Regex
     {
         CandidateScan scan = default;
         return TryMatchBounds(st, ref cursor, ref scan, input, startAt, out from, out to);
+    }
+
+    /// <summary>
+    /// The bounds program's match from <paramref name="startAt"/>, sticky or not as asked rather than
+    /// as the flags say; both bounds are -1 when there is none.
+    /// </summary>
+    internal bool TryMatchBounds(ReadOnlySpan<char> input, int startAt, bool sticky, out int from, out int to)
+    {
+        int slotCount = 2 * (program.Groups + 1);
+        using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
+        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        bool ok = Matcher.Match<char, Utf16Encoding>(program, input, startAt, sticky, Limit, slots, out MatchStop stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
+        from = ok ? slots[0] : -1;
+        to = ok ? slots[1] : -1;
+        return ok;
+    }
+
+    internal bool TryMatchBounds(ReadOnlySpan<byte> input, int startAt, bool sticky, out int from, out int to)
+    {
+        int slotCount = 2 * (program.Groups + 1);
+        using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
+        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        bool ok = Matcher.Match<byte, Utf8Encoding>(program, input, startAt, sticky, Limit, slots, out MatchStop stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
+        from = ok ? slots[0] : -1;
+        to = ok ? slots[1] : -1;
+        return ok;
+    }
+
+    /// <summary>
+    /// The bounds program's match on an iteration's state and cursor, leaving in
+    /// <paramref name="scan"/> where the search stopped so that the next draw can resume there.
+    /// </summary>
+    internal bool TryMatchBounds(MatchState st, ref ScanCursor cursor, ref CandidateScan scan, ReadOnlySpan<char> input, int startAt, out int from, out int to)
+    {
+        int slotCount = 2 * (program.Groups + 1);
+        using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
+        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        bool ok = Matcher.MatchWith<char, Utf16Encoding>(st, ref cursor, ref scan, program, input, startAt, Sticky, Limit, slots, out MatchStop stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
+        from = ok ? slots[0] : -1;
+        to = ok ? slots[1] : -1;
+        return ok;
+    }
+
+    internal bool TryMatchBounds(MatchState st, ref ScanCursor cursor, ref CandidateScan scan, ReadOnlySpan<byte> input, int startAt, out int from, out int to)
+    {
+        int slotCount = 2 * (program.Groups + 1);
+        using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
+        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        bool ok = Matcher.MatchWith<byte, Utf8Encoding>(st, ref cursor, ref scan, program, input, startAt, Sticky, Limit, slots, out MatchStop stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
+        from = ok ? slots[0] : -1;
+        to = ok ? slots[1] : -1;
+        return ok;
     }
 
     /// <summary>Whether a bounds search may resume in the build-emitted runner: the regex is not sticky,
@@ -1320,14 +1383,14 @@ public sealed partial class Regex
         bool found = Matcher.ResumeEmitted<char, Utf16Encoding>(st, ref cursor, ref scan, program, input, startAt, Limit, out from, out to);
         // A stop recorded in the shared state throws here. A false return therefore never hides a
         // timeout or memory cap.
-        if (st.Stop != MatchStop.Ok) throw Abandoned(st.Stop);
+        if (st.Stop != MatchStop.None) throw Abandoned(st.Stop);
         return found;
     }
 
     internal bool TryResumeEmitted(MatchState st, ref ScanCursor cursor, ref CandidateScan scan, ReadOnlySpan<byte> input, int startAt, out int from, out int to)
     {
         bool found = Matcher.ResumeEmitted<byte, Utf8Encoding>(st, ref cursor, ref scan, program, input, startAt, Limit, out from, out to);
-        if (st.Stop != MatchStop.Ok) throw Abandoned(st.Stop);
+        if (st.Stop != MatchStop.None) throw Abandoned(st.Stop);
         return found;
     }
 
@@ -1524,7 +1587,7 @@ public sealed partial class Regex
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
         Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.MatchWith<char, Utf16Encoding>(st, ref cursor, CaptureProgram(), input, startAt, Sticky, Limit, slots, out MatchStop stop);
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
     }
 
@@ -1534,7 +1597,7 @@ public sealed partial class Regex
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
         Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.MatchWith<byte, Utf8Encoding>(st, ref cursor, CaptureProgram(), utf8, startAt, Sticky, Limit, slots, out MatchStop stop);
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
     }
 
@@ -1544,7 +1607,7 @@ public sealed partial class Regex
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
         Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<char, Utf16Encoding>(CaptureProgram(), input, startAt, Sticky, Limit, slots, out MatchStop stop);
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
     }
 
@@ -1554,7 +1617,7 @@ public sealed partial class Regex
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
         Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<byte, Utf8Encoding>(CaptureProgram(), utf8, startAt, Sticky, Limit, slots, out MatchStop stop);
-        if (stop != MatchStop.Ok) throw Abandoned(stop);
+        if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
     }
 
@@ -1751,7 +1814,7 @@ public sealed partial class Regex
         for (int at = 0; at <= input.Length;)
         {
             bool found = Matcher.Match<TUnit, TEncoding>(matcher, input, at, Sticky, Limit, slots, out MatchStop stop);
-            if (stop != MatchStop.Ok) throw Abandoned(stop);
+            if (stop != MatchStop.None) throw Abandoned(stop);
 
             if (!found)
             {
@@ -1788,6 +1851,73 @@ public sealed partial class Regex
 
         // This copies the input after the last match, or the whole input when nothing matched.
         return AppendInput(input, last, input.Length, ref output);
+    }
+
+    /// <summary>
+    /// The loop of <see cref="ReplaceInto"/> with an evaluator in place of the replacement text:
+    /// each match and its captures go to the evaluator, which writes the replacement into the
+    /// destination itself. It is a <see cref="SpanMatchEvaluator"/> for UTF-16 input and a
+    /// <see cref="Utf8MatchEvaluator"/> for UTF-8.
+    /// </summary>
+    private void ReplaceWith<TUnit, TEncoding>(ReadOnlySpan<TUnit> input, Delegate evaluator, IBufferWriter<TUnit> destination)
+        where TUnit : unmanaged, IEquatable<TUnit>
+        where TEncoding : struct, ITextEncoding<TUnit>
+    {
+        if (evaluator is null)
+        {
+            throw new ArgumentNullException(nameof(evaluator));
+        }
+
+        if (destination is null)
+        {
+            throw new ArgumentNullException(nameof(destination));
+        }
+
+        int slotCount = 2 * (GroupCount + 1);
+        using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
+        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        using StackBuffer.Pooled<ValueCapture> captureBuffer = new(GroupCount + 1);
+        Span<ValueCapture> captures = GroupCount + 1 <= 256 ? stackalloc ValueCapture[GroupCount + 1] : captureBuffer.Span;
+        Program matcher = CaptureProgram();
+        bool global = (Flags & RegexFlags.Global) != 0;
+        var output = new WriterOutput<TUnit>(destination);
+        int last = 0;
+
+        for (int at = 0; at <= input.Length;)
+        {
+            bool found = Matcher.Match<TUnit, TEncoding>(matcher, input, at, Sticky, Limit, slots, out MatchStop stop);
+            if (stop != MatchStop.None) throw Abandoned(stop);
+
+            if (!Fill(found, slots, captures, out ValueMatch match))
+            {
+                break;
+            }
+
+            int from = slots[0];
+            int to = slots[1];
+            AppendInput(input, last, from, ref output);
+
+            // Only char and byte reach here, so the unit type says which evaluator it is.
+            if (typeof(TUnit) == typeof(byte))
+            {
+                ((Utf8MatchEvaluator)evaluator)(MemoryMarshal.Cast<TUnit, byte>(input), match, captures, (IBufferWriter<byte>)destination);
+            }
+            else
+            {
+                ((SpanMatchEvaluator)evaluator)(MemoryMarshal.Cast<TUnit, char>(input), match, captures, (IBufferWriter<char>)destination);
+            }
+
+            last = to;
+
+            if (!global)
+            {
+                break;
+            }
+
+            at = to > from ? to : AdvanceAfterEmptyMatchOf<TUnit, TEncoding>(input, to);
+        }
+
+        AppendInput(input, last, input.Length, ref output);
     }
 
     /// <summary>Writes the replacement with its <c>$$</c>, <c>$&amp;</c>, <c>$`</c>, <c>$'</c>,

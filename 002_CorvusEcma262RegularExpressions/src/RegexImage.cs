@@ -54,7 +54,7 @@ internal static class RegexImage
                 ignoreCase: (flags & RegexFlags.IgnoreCase) != 0,
                 multiline: (flags & RegexFlags.Multiline) != 0,
                 dotAll: (flags & RegexFlags.DotAll) != 0,
-                extended: null,
+                work: null,
                 unicodeSets: (flags & RegexFlags.UnicodeSets) != 0,
                 edition: edition, unicodeVersion: unicodeVersion);
             EcmaRegexNode root = parser.Parse();

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Intrinsics;
@@ -89,6 +90,173 @@ public sealed partial class Teddy<T>
 
     /// <summary>The one unit a span is searched in — a byte for <see cref="byte"/>, a UTF-16 code unit for <see cref="char"/>.</summary>
     private static int Unit(T u) => typeof(T) == typeof(byte) ? Unsafe.As<T, byte>(ref u) : Unsafe.As<T, ushort>(ref u);
+
+    /// <summary>
+    /// Builds the screen over <paramref name="needles"/>. With <paramref name="leadOnly"/> the screened positions are
+    /// the needles' leading ones, and UTF-16 input is narrowed to bytes where the host can.
+    /// </summary>
+    public Teddy(Needle<T>[] needles, bool leadOnly)
+    {
+        this.needles = needles;
+        minLength = int.MaxValue;
+        foreach (Needle<T> needle in needles)
+        {
+            minLength = Math.Min(minLength, needle.Length);
+        }
+
+        packed = leadOnly && typeof(T) != typeof(byte) && PackedSupported;
+
+        // The needles in order of their primary rows are dealt out in runs, so a bucket's needles
+        // tend to share units and its nibble sets stay small.
+        int[] order = new int[needles.Length];
+        for (int n = 0; n < order.Length; n++)
+        {
+            order[n] = n;
+        }
+
+        Array.Sort(order, (x, y) =>
+        {
+            T[] a = needles[x].Rows[0], b = needles[y].Rows[0];
+            for (int k = 0; k < a.Length && k < b.Length; k++)
+            {
+                if (Unit(a[k]) != Unit(b[k]))
+                {
+                    return Unit(a[k]) - Unit(b[k]);
+                }
+            }
+
+            return a.Length - b.Length;
+        });
+        buckets = new int[Math.Min(Buckets, needles.Length)][];
+        for (int b = 0; b < buckets.Length; b++)
+        {
+            buckets[b] = order[(b * order.Length / buckets.Length)..((b + 1) * order.Length / buckets.Length)];
+            // Ascending, so Candidates can stop a bucket at its first needle that verifies.
+            Array.Sort(buckets[b]);
+        }
+
+        // Per offset every needle covers, each bucket's bit for every byte a row's unit can show
+        // the lookup: the unit itself for bytes, its low byte when UTF-16 is walked as bytes, and
+        // when packed its saturated narrowing, 255 from 256 up and, by x86's signed pack, 0 from
+        // 0x8000 up.
+        byte[][] loTable = new byte[minLength][], hiTable = new byte[minLength][];
+        void Mark(int j, int b, int x)
+        {
+            loTable[j][x & 15] |= (byte)(1 << b);
+            hiTable[j][x >> 4] |= (byte)(1 << b);
+        }
+
+        // Each bucket's share of text at each offset, from the bytes both its nibble sets admit.
+        double[][] share = new double[minLength][];
+        for (int j = 0; j < minLength; j++)
+        {
+            loTable[j] = new byte[16];
+            hiTable[j] = new byte[16];
+            for (int b = 0; b < buckets.Length; b++)
+            {
+                foreach (int n in buckets[b])
+                {
+                    foreach (T[] row in needles[n].Rows)
+                    {
+                        int u = Unit(row[j]);
+                        Mark(j, b, packed ? Math.Min(u, 0xFF) : u & 0xFF);
+                        if (packed && u >= 0x8000)
+                        {
+                            Mark(j, b, 0);
+                        }
+                    }
+                }
+            }
+
+            share[j] = new double[buckets.Length];
+            for (int x = 0; x < 256; x++)
+            {
+                int admitted = loTable[j][x & 15] & hiTable[j][x >> 4];
+                for (int b = 0; b < buckets.Length; b++)
+                {
+                    if ((admitted & (1 << b)) != 0)
+                    {
+                        share[j][b] += (255 - (typeof(T) == typeof(byte) ? UnitRarity.Of((byte)x) : UnitRarity.Of((ushort)x))) / 1000.0;
+                    }
+                }
+            }
+        }
+
+        // Positions are added, the one that screens out most first, while the verifications they
+        // save at StartCost each outweigh PositionCost each; leadOnly takes them in order from 0.
+        List<int> chosen = [];
+        double[] pass = new double[buckets.Length];
+        Array.Fill(pass, 1.0);
+        double cost = double.MaxValue;
+        while (chosen.Count < Math.Min(MostPositions, minLength))
+        {
+            int best = -1;
+            double bestCost = double.MaxValue;
+            for (int j = leadOnly ? chosen.Count : 0; j < (leadOnly ? chosen.Count + 1 : minLength); j++)
+            {
+                double c = (chosen.Count + 1) * PositionCost;
+                for (int b = 0; b < buckets.Length; b++)
+                {
+                    c += StartCost * pass[b] * share[j][b];
+                }
+
+                if (!chosen.Contains(j) && c < bestCost)
+                {
+                    best = j;
+                    bestCost = c;
+                }
+            }
+
+            if (bestCost >= cost)
+            {
+                break;
+            }
+
+            chosen.Add(best);
+            cost = bestCost;
+            for (int b = 0; b < buckets.Length; b++)
+            {
+                pass[b] *= share[best][b];
+            }
+        }
+
+        positions = [.. chosen];
+        count = positions.Length;
+        reach = positions.Max();
+        lo = new Vector128<byte>[MostPositions];
+        hi = new Vector128<byte>[MostPositions];
+        for (int k = 0; k < count; k++)
+        {
+            lo[k] = Vector128.Create(loTable[positions[k]]);
+            hi[k] = Vector128.Create(hiTable[positions[k]]);
+        }
+
+        // The 256-bit shuffle looks up within each 128-bit half, so both halves hold the table.
+        (lo0, hi0, lo1, hi1, lo2, hi2) = (Vector256.Create(lo[0], lo[0]), Vector256.Create(hi[0], hi[0]), Vector256.Create(lo[1], lo[1]), Vector256.Create(hi[1], hi[1]), Vector256.Create(lo[2], lo[2]), Vector256.Create(hi[2], hi[2]));
+        p0 = positions[0];
+        p1 = count > 1 ? positions[1] : 0;
+        p2 = count > 2 ? positions[2] : 0;
+
+        // The packed scan's image of each needle: per row, its first 32 units as narrowed, and the
+        // lanes they cover.
+        forms = new Vector256<byte>[packed ? needles.Length : 0][];
+        formMask = new uint[forms.Length];
+        for (int n = 0; n < forms.Length; n++)
+        {
+            int lanes = Math.Min(needles[n].Length, Vector256<byte>.Count);
+            formMask[n] = lanes == Vector256<byte>.Count ? uint.MaxValue : (1u << lanes) - 1;
+            forms[n] = Array.ConvertAll(needles[n].Rows, row =>
+            {
+                byte[] image = new byte[Vector256<byte>.Count];
+                for (int k = 0; k < lanes; k++)
+                {
+                    image[k] = (byte)Math.Min(Unit(row[k]), 0xFF);
+                }
+
+                return Vector256.Create(image);
+            });
+        }
+    }
 
     /// <returns><c>-1</c> when no needle begins in <paramref name="input"/> at or after <paramref name="from"/>.</returns>
     public int IndexOf(ReadOnlySpan<T> input, int from) => IndexOf(input, from, out _);
@@ -335,7 +503,7 @@ public sealed partial class Teddy<T>
         Vector256<ushort> b = LoadUnsafe(in s, (uint)(at + Vector256<ushort>.Count));
 
         // PackUnsignedSaturate interleaves per 128-bit lane; the permute puts the two halves in stream order.
-        return Avx2.Permute4x64(Avx2.PackUnsignedSaturate(AsInt16(a), AsInt16(b)).AsInt64(), 0xD8).AsByte();
+        return Avx2.Permute4x64(Avx2.PackUnsignedSaturate(Vector256.AsInt16(a), Vector256.AsInt16(b)).AsInt64(), 0xD8).AsByte();
     }
 
     /// <summary>
@@ -633,6 +801,52 @@ public sealed partial class Teddy<T>
 
         i = p;
         return m;
+    }
+
+    /// <summary>
+    /// Verifies one block's candidate lanes in input order: bit k of <paramref name="bits"/> is the start
+    /// (<paramref name="at"/> + k) / <paramref name="stride"/>, and byte k of <paramref name="m"/> names the buckets to verify there.
+    /// </summary>
+    /// <returns>The leftmost verified start; <c>-1</c> when the block has none; <c>-2</c> at a candidate past <paramref name="last"/>, since no later start fits a needle.</returns>
+    private int Candidates(ReadOnlySpan<T> input, int at, uint bits, Vector256<byte> m, int stride, int last, out int length)
+    {
+        length = -1;
+        for (; bits != 0; bits &= bits - 1)
+        {
+            int k = BitOperations.TrailingZeroCount(bits);
+            int start = (at + k) / stride;
+            if (start > last)
+            {
+                return -2;
+            }
+
+            // The earliest needle in array order that verifies wins, as in VerifyAny.
+            int found = int.MaxValue;
+            for (uint named = m.GetElement(k); named != 0; named &= named - 1)
+            {
+                foreach (int n in buckets[BitOperations.TrailingZeroCount(named)])
+                {
+                    if (n >= found)
+                    {
+                        break;
+                    }
+
+                    if (input.Length - start >= needles[n].Length && needles[n].Verify(input, start))
+                    {
+                        found = n;
+                        break;
+                    }
+                }
+            }
+
+            if (found != int.MaxValue)
+            {
+                length = needles[found].Length;
+                return start;
+            }
+        }
+
+        return -1;
     }
 
     /// <returns>The matching needle's length, or <c>-1</c>.</returns>

@@ -1,3 +1,5 @@
+using Corvus.Ecma262.RegularExpressions.Unicode;
+
 namespace Corvus.Ecma262.RegularExpressions;
 
 internal sealed class UnicodeTables

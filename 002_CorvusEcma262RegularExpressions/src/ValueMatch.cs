@@ -145,7 +145,7 @@ namespace Corvus.Ecma262.RegularExpressions
                     return false;
                 }
             }
-            else if (this.resumes && this.scan.Kind == (int)Matcher.ScanKind.EverythingEmitted)
+            else if (this.resumes && this.scan.Kind == CandidateScan.Emitted)
             {
                 if (!this.regex.TryResumeEmitted(this.state, ref this.cursor, ref this.scan, this.input, this.next, out index, out end))
                 {
@@ -248,7 +248,7 @@ namespace Corvus.Ecma262.RegularExpressions
                     return false;
                 }
             }
-            else if (this.resumes && this.scan.Kind == (int)Matcher.ScanKind.EverythingEmitted)
+            else if (this.resumes && this.scan.Kind == CandidateScan.Emitted)
             {
                 if (!this.regex.TryResumeEmitted(this.state, ref this.cursor, ref this.scan, this.input, this.next, out index, out end))
                 {

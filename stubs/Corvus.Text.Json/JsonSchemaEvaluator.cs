@@ -1,5 +1,6 @@
 // Stand-in for the schema evaluator of Corvus.Text.Json, which is not available here. It has only the
-// members that Sellevio.MonitorFiles calls, and hands the evaluation to JsonSchema.Net.
+// members that Sellevio.MonitorFiles calls, and hands the evaluation to JsonSchema.Net, with `pattern`
+// evaluated by Corvus.Ecma262.RegularExpressions (EcmaPatternKeyword.cs).
 using System.Text.Json;
 using Corvus.Text.Json;
 using Json.Schema;
@@ -18,7 +19,8 @@ public sealed class JsonSchemaEvaluator
     public static JsonSchemaEvaluator Compile(string schemaJson, JsonSchemaEvaluatorOptions options)
     {
         JsonElement document = JsonDocument.Parse(schemaJson).RootElement;
-        return new JsonSchemaEvaluator(JsonSchema.Build(document, new BuildOptions()), document);
+        BuildOptions build = new() { Dialect = Dialect.Draft202012.With([new EcmaPatternKeyword(), new KeepDialectKeyword()]) };
+        return new JsonSchemaEvaluator(JsonSchema.Build(document, build), document);
     }
 
     public bool Evaluate(string json, JsonSchemaResultsCollector collector)
