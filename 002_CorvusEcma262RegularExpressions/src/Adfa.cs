@@ -71,11 +71,11 @@ internal static class Adfa
         for (int h = 0; h < least; h++)
         {
             UInt128 set = 0;
+            long miss = total;
             for (int l = 1; l <= h + 1; l++)
             {
+                for (var added = units[h - l + 1] & ~set; added != 0; added &= added - 1) miss -= weight[(int)UInt128.TrailingZeroCount(added)];
                 set |= units[h - l + 1];
-                long miss = 0;
-                for (int u = 0; u < 128; u++) if ((set >> u & 1) == 0) miss += weight[u];
                 if (l * miss > best) (best, hi, length) = (l * miss, h, l);
             }
         }
@@ -154,7 +154,8 @@ internal static class Adfa
         {
             key[0] = bounds && Utf8Encoding.IsWordUnit(c) ? 'w' : 'n';
             for (int i = 0; i < nfa.Count; i++) key[i + 1] = nfa[i].Kind == NfaKind.Set && nfa[i].Has(c) ? '1' : '0';
-            if (!byKey.TryGetValue(new string(key), out int id)) { byKey[new string(key)] = id = reps.Count; reps.Add(c); }
+            var name = new string(key);
+            if (!byKey.TryGetValue(name, out int id)) { byKey[name] = id = reps.Count; reps.Add(c); }
             classes[c] = (byte)id;
         }
         int shift = 0;

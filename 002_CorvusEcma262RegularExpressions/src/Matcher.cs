@@ -778,6 +778,7 @@ public static partial class Matcher
         if (scan.Next < start)
         {
             scan.Next = start;
+            scan.Last = -1;
         }
 
         from = -1;
