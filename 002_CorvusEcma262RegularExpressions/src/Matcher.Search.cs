@@ -217,8 +217,8 @@ public static partial class Matcher
 
     // The required literal, or the required alternation, lies between lo and
     // hi characters after the start. The reversed automaton marks the starts
-    // that reach each occurrence; where it cannot decide, every start in each
-    // occurrence's window is tried.
+    // that reach each occurrence; where it cannot decide, or the alternation has
+    // extras its needles cannot place, every start in each occurrence's window is tried.
     private static bool SearchWindow<TUnit, TEncoding>(
         Program p, MatchState st, ReadOnlySpan<TUnit> input, int start, int lo, int hi,
         AlternationSearch? alternation, out int from, out int to)
@@ -228,7 +228,7 @@ public static partial class Matcher
         var enc = default(TEncoding);
         int len = input.Length;
         bool units = p.Units;
-        if (hi <= ReverseWindow)
+        if (hi <= ReverseWindow && (alternation == null || !enc.HasAlternativeExtras(alternation)))
         {
             int decided = SearchReverse<TUnit, TEncoding>(p, st, input, start, lo, hi, alternation, out from, out to);
             if (decided >= 0)
