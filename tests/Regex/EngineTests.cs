@@ -130,6 +130,16 @@ public class EngineTests
         Assert.True(regex.IsMatch("abbc"u8, 1));
         Assert.True(runner.Rounds > rounds);
 
+        // A runner that owns the search resumes after the last match, not inside it.
+        var owning = new InterpretingRunner(ownsSearch: true);
+        var found = new List<(int, int)>();
+        foreach (var m in new Regex(@"(\d)(\w)", RegexFlags.None, Infinite, owning, owning).EnumerateMatches("b21bc"))
+        {
+            found.Add((m.Index, m.Length));
+        }
+
+        Assert.Equal([(1, 2)], found);
+
         var refusing = new InterpretingRunner(refuse: true);
         Assert.False(new Regex(@"b+c", RegexFlags.None, Infinite, refusing, refusing).Match("abbc").Success);
         Assert.True(refusing.Rounds > 0);
@@ -140,12 +150,12 @@ public class EngineTests
     {
         var words = string.Join("|", Enumerable.Range(0, 40).Select(i => $"w{(char)('a' + (i % 26))}{i}x"));
         var text = string.Concat(Enumerable.Repeat("Hello hello HELLOworld STRASSE straße\t x = 12 bring sing ab@cd.e ..abce cdabef wz25x wb1x7 "
-            + "9wa0x é1 ñ2 😀ing xyz-7 q9 hellohello1 HELLOHeLLo2 ab-abc-3 12kg 5lb\t123kg \u212AG4 Lb5 ", 4)) + "\nlast\nwk36x";
+            + "9wa0x é1 ñ2 ſ本 😀ing xyz-7 q9 hellohello1 HELLOHeLLo2 ab-abc-3 12kg 5lb\t123kg \u212AG4 Lb5 ", 4)) + "\nlast\nwk36x";
         (string Pattern, string Flags)[] cases =
         [
             (@"hello\w*", ""), ("hello", ""), (@"hello\d", ""), (@"hello\w*", "i"), ("hello", "i"), (@"hello\d", "i"), (@"straße\s", "iu"),
             (@"[a-z]{3}-\d", ""), (@"\w{1,3}@c", ""), (@"\s*=\s*\d+", ""), (@"[a-z]+ing\b", ""), (@"[^\s]+@[^\s]+", "u"),
-            (words, ""), ("(?:" + words + ")", "i"), ("(" + words + @")\d", ""), (@"\d(?:" + words + ")", ""), (@"(?:\d{1,2}kg|\d{1,2}lb)\s", ""), (@"(?:kg|lb)\d", "iu"),
+            (words, ""), ("(?:" + words + ")", "i"), ("(" + words + @")\d", ""), (@"\d(?:" + words + ")", ""), (@"(?:\d{1,2}kg|\d{1,2}lb)\s", ""), (@"(?:kg|lb)\d", "iu"), ("s本|ς😀", "iu"),
             (@"(?:ab|cd)*e[fg]", ""), (@"[ab][cd]\d?", ""), (@"^\w+", ""), (@"^\w+$", "m"), (@"\p{L}\p{N}", "u"), (@"(\w)(\d)", ""), (@"\p{L}+", "u"),
         ];
 
