@@ -236,26 +236,6 @@ public sealed partial class Teddy<T>
         p0 = positions[0];
         p1 = count > 1 ? positions[1] : 0;
         p2 = count > 2 ? positions[2] : 0;
-
-        // The packed scan's image of each needle: per row, its first 32 units as narrowed, and the
-        // lanes they cover.
-        forms = new Vector256<byte>[packed ? needles.Length : 0][];
-        formMask = new uint[forms.Length];
-        for (int n = 0; n < forms.Length; n++)
-        {
-            int lanes = Math.Min(needles[n].Length, Vector256<byte>.Count);
-            formMask[n] = lanes == Vector256<byte>.Count ? uint.MaxValue : (1u << lanes) - 1;
-            forms[n] = Array.ConvertAll(needles[n].Rows, row =>
-            {
-                byte[] image = new byte[Vector256<byte>.Count];
-                for (int k = 0; k < lanes; k++)
-                {
-                    image[k] = (byte)Math.Min(Unit(row[k]), 0xFF);
-                }
-
-                return Vector256.Create(image);
-            });
-        }
     }
 
     /// <returns><c>-1</c> when no needle begins in <paramref name="input"/> at or after <paramref name="from"/>.</returns>
