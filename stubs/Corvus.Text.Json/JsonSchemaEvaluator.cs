@@ -27,13 +27,21 @@ public sealed class JsonSchemaEvaluator
     {
         JsonElement instance = JsonDocument.Parse(json).RootElement;
         EvaluationResults results = _schema.Evaluate(instance, new EvaluationOptions { OutputFormat = OutputFormat.List });
-        foreach (EvaluationResults node in results.Details ?? [])
+        IReadOnlyList<EvaluationResults> nodes = results.Details ?? [];
+        foreach (EvaluationResults node in nodes)
         {
             string at = node.InstanceLocation.ToString();
             string location = SchemaLocation(node.EvaluationPath.ToString());
             if (node.IsValid)
             {
                 collector.Add(new(true, at, "#" + location));
+                continue;
+            }
+
+            // A failure under a subschema that passed (`not`, `if`, a branch of a passing `anyOf`) is no
+            // failure of the document.
+            if (nodes.Any(above => above.IsValid && Under(node, above)))
+            {
                 continue;
             }
 
@@ -65,6 +73,11 @@ public sealed class JsonSchemaEvaluator
 
         return results.IsValid;
     }
+
+    /// <summary>Whether <paramref name="above"/> stands above <paramref name="node"/> on both its paths.</summary>
+    private static bool Under(EvaluationResults node, EvaluationResults above) =>
+        node.EvaluationPath.ToString().StartsWith(above.EvaluationPath + "/", StringComparison.Ordinal)
+        && (node.InstanceLocation + "/").StartsWith(above.InstanceLocation + "/", StringComparison.Ordinal);
 
     /// <summary>Where an evaluation path stands in the schema document, following each local <c>$ref</c>.</summary>
     private string SchemaLocation(string evaluationPath)

@@ -63,6 +63,15 @@ public class MonitorFilesTests
             "m.yaml:10:3: /spec/regions: `regions` is text; it must be a list. The regions the monitor runs from, each listed once. [schema]",
             "m.yaml:11:3: /spec/grpc: `grpc` isn't allowed here. A grpc block configures a grpc probe; use it only with type: grpc. Remove it. [schema]",
         ], messages);
+
+        // A probe type keeps the rules that pass under `not` and `if`; only the real failures are told.
+        var probe = text.Replace("Checkout_API", "web").Replace("  owner: me\n", "").Replace("ftp", "grpc").Replace("grpc: {}", "http: {}");
+        Assert.Equal(
+        [
+            "m.yaml:5:1: /spec/severity: `severity` is missing. How urgent a failure is. Add it. [schema]",
+            "m.yaml:9:3: /spec/regions: `regions` is text; it must be a list. The regions the monitor runs from, each listed once. [schema]",
+            "m.yaml:10:3: /spec/http: `http` isn't allowed here. An http block configures an http probe; use it only with type: http. Remove it. [schema]",
+        ], Lint(("m.yaml", probe)).Select(d => d.ToString()));
     }
 
     [Fact]
