@@ -1708,14 +1708,13 @@ internal sealed partial class EcmaRegexParser
 
         System.Collections.Generic.List<int[]> ordered = [.. value.Strings];
         // Longer strings come first so the alternation tries the longest match before its
-        // prefixes. Single characters go last, as the set.
+        // prefixes. Single characters follow, as the set, and the empty string goes last.
         ordered.Sort((x, y) => y.Length.CompareTo(x.Length));
         System.Collections.Generic.List<EcmaRegexNode> alternatives = new(ordered.Count + 1);
         foreach (int[] string_ in ordered)
         {
             if (string_.Length == 0)
             {
-                alternatives.Add(new EcmaRegexNode(EcmaRegexNodeKind.Empty));
                 continue;
             }
 
@@ -1731,6 +1730,11 @@ internal sealed partial class EcmaRegexParser
         if (value.Set.Length > 0)
         {
             alternatives.Add(SetNode(value.Set));
+        }
+
+        if (ordered[^1].Length == 0)
+        {
+            alternatives.Add(new EcmaRegexNode(EcmaRegexNodeKind.Empty));
         }
 
         this.work.Spend(1 + (alternatives.Count / 8)); // Each alternative is a subtree like a group body.

@@ -270,8 +270,8 @@ internal static class RegexImage
                 switch (tag)
                 {
                     case SectionNames:   ReadNames(ref s, out linear, out groups, out groupNames); break;
-                    case SectionBounds:  bounds = ReadProgram(ref s, ref unknownOpcode); break;
-                    case SectionCaptures: captures = ReadProgram(ref s, ref unknownOpcode); break;
+                    case SectionBounds:  bounds = ReadProgram(ref s, ref unknownOpcode); if (bounds is null) s.Fail(); break;
+                    case SectionCaptures: captures = ReadProgram(ref s, ref unknownOpcode); if (captures is null) s.Fail(); break;
                     default:             dfa = Dfa.ReadFrom(ref s); if (dfa is null) s.Fail(); break;
                 }
                 if (unknownOpcode) { ignored = Ignored.UnknownOpcode; return false; }
@@ -302,7 +302,7 @@ internal static class RegexImage
         byte format = r.Byte();
         int revision = format == 1
             ? Array.IndexOf(Format1Fingerprints, r.String()) >= 0 ? MinimumTrustedRevision : -1
-            : format <= FormatVersion ? r.Int() : -1;
+            : format is > MinimumFormat and <= FormatVersion ? r.Int() : -1;
         return r.Ok ? revision : -1;
     }
 

@@ -144,7 +144,7 @@ public readonly struct Utf16Encoding : ITextEncoding<char>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public int AlignStart(ReadOnlySpan<char> input, int pos, bool units) =>
         // `pos` landing between a high/low pair is only real in unit semantics.
-        !units && pos > 0 && char.IsLowSurrogate(input[pos]) && char.IsHighSurrogate(input[pos - 1])
+        !units && pos > 0 && pos < input.Length && char.IsLowSurrogate(input[pos]) && char.IsHighSurrogate(input[pos - 1])
             ? pos + 1
             : pos;
 

@@ -373,7 +373,7 @@ public readonly struct Utf8Encoding : ITextEncoding<byte>
     /// <inheritdoc/>
     public int AlignStart(ReadOnlySpan<byte> input, int pos, bool units)
     {
-        if (!IsContinuation(input[pos]))
+        if (pos >= input.Length || !IsContinuation(input[pos]))
         {
             return pos;
         }

@@ -75,6 +75,7 @@ public class MatchTests
     [InlineData(@"^[\p{L}--[a-z]]+$", "v", "ÀB", "ÀB")]
     [InlineData(@"^[\p{L}--[a-z]]+$", "v", "Ab", null)]
     [InlineData(@"[\w&&\d]", "v", "ab3", "3")]
+    [InlineData(@"[\q{}a]", "v", "a", "a")]
     [InlineData(@"\p{RGI_Emoji}", "v", "x🇫🇷y", "🇫🇷")]
     [InlineData(@"^[\p{RGI_Emoji_Flag_Sequence}a]$", "v", "🇫🇷", "🇫🇷")]
     public void PatternFeaturesMatchAsJavaScript(string pattern, string flags, string input, string? expected)
