@@ -43,9 +43,9 @@ public static class Duration
         var milliseconds = unit switch
         {
             "ms" => (double)count,
-            "s" => (double)(count * Second),
-            "m" => (double)(count * Minute),
-            "h" => (double)(count * Hour),
+            "s" => (double)count * Second,
+            "m" => (double)count * Minute,
+            "h" => (double)count * Hour,
             _ => (double?)null
         };
 

@@ -58,6 +58,8 @@ public sealed partial class MonitorValidator
             .Where(p => p.SchemaValid && !invalid.Contains(p.File.Source))
             .Select(p => new ValidMonitor(p.File.Source, p.Key, p.Document.RootElement.Clone()))
             .ToList();
+        // Each valid root is a clone, so the parsed documents are done with here.
+        foreach (var p in parsed) p.Document.Dispose();
 
         foreach (var group in all.GroupBy(d => d.Rule))
             Found.Add(group.Count(), new KeyValuePair<string, object?>("sellevio.monitor_files.rule", group.Key));
@@ -96,6 +98,7 @@ public sealed partial class MonitorValidator
             diagnostics.AddRange(CheckFields(root.GetProperty("spec")).Select(d => At(d.Pointer, d.Rule, d.Message)));
         // A file without a readable workspace and name still reports its schema problems, but it
         // takes no part in the name or dependency checks because it has no key.
+        if (key is null) yaml.Document.Dispose();
         return (diagnostics, key is null ? null : new Parsed(file, key, yaml.Document, schemaValid, At));
     }
 

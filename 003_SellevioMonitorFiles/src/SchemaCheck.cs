@@ -195,7 +195,7 @@ internal sealed class SchemaCheck
     /// </summary>
     private string? DescriptionAbove(int length, List<string> segments, string key)
     {
-        for (int size = length; size > 0; size--)
+        for (int size = length; size >= 0; size--)
         {
             if (Resolve(segments.Take(size).ToList()) is { ValueKind: JsonValueKind.Object } owner)
             {

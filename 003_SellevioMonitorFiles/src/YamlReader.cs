@@ -127,8 +127,10 @@ static partial class YamlReader
             return JsonValue.Create(integer);
         }
         // The regex guard stops double.TryParse from turning words like "Infinity" or "NaN" into
-        // numbers, so they stay strings. It accepts ".5", "5." and "1e3".
-        if (IsNumber(value) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double real))
+        // numbers, so they stay strings. It accepts ".5", "5." and "1e3". A number beyond the
+        // double range, such as "1e999", has no JSON form and stays a string too.
+        if (IsNumber(value) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double real)
+            && double.IsFinite(real))
         {
             return JsonValue.Create(real);
         }
