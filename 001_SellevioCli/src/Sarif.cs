@@ -20,15 +20,15 @@ internal static class Sarif
 
     private static readonly Dictionary<string, string> RuleDescriptions = new(StringComparer.Ordinal)
     {
-        ["yaml"] = "The file is readable YAML with one document.",
-        ["schema"] = "The file matches the monitor.v1alpha1 JSON Schema.",
-        ["interval-range"] = "interval is from 30s to 1h.",
-        ["quorum-regions"] = "quorum is at most the number of regions.",
-        ["severity-regions"] = "sev1 and sev2 monitors have at least 2 regions.",
-        ["secret-reference"] = "Secrets are Key Vault references, and every placeholder names a declared secret.",
-        ["duplicate-name"] = "A monitor name is used once per workspace.",
-        ["dependency-missing"] = "Every dependsOn entry is a monitor in the same workspace.",
-        ["dependency-cycle"] = "Dependencies form no cycle.",
+        [MonitorRules.Yaml] = "The file is readable YAML with one document.",
+        [MonitorRules.Schema] = "The file matches the monitor.v1alpha1 JSON Schema.",
+        [MonitorRules.IntervalRange] = "interval is from 30s to 1h.",
+        [MonitorRules.QuorumRegions] = "quorum is at most the number of regions.",
+        [MonitorRules.SeverityRegions] = "sev1 and sev2 monitors have at least 2 regions.",
+        [MonitorRules.SecretReference] = "Secrets are Key Vault references, and every placeholder names a declared secret.",
+        [MonitorRules.DuplicateName] = "A monitor name is used once per workspace.",
+        [MonitorRules.DependencyMissing] = "Every dependsOn entry is a monitor in the same workspace.",
+        [MonitorRules.DependencyCycle] = "Dependencies form no cycle.",
     };
 
     public static string Write(List<LintCommand.Finding> findings, string version)
@@ -63,7 +63,7 @@ internal static class Sarif
                 writer.WriteString("helpUri", HelpUri);
                 writer.WriteStartObject("defaultConfiguration");
                 // dependency-missing is a warning; every other rule gates.
-                writer.WriteString("level", rule == "dependency-missing" ? "warning" : "error");
+                writer.WriteString("level", rule == MonitorRules.DependencyMissing ? "warning" : "error");
                 writer.WriteEndObject();
                 writer.WriteEndObject();
             }

@@ -75,7 +75,7 @@ public sealed partial class MonitorValidator
         if (yaml.Document is null)
         {
             diagnostics.Add(new MonitorDiagnostic(
-                file.Source, "", yaml.ErrorAt.Line, yaml.ErrorAt.Column, "yaml", yaml.Error!));
+                file.Source, "", yaml.ErrorAt.Line, yaml.ErrorAt.Column, MonitorRules.Yaml, yaml.Error!));
             return (diagnostics, null);
         }
 
@@ -87,7 +87,7 @@ public sealed partial class MonitorValidator
         }
 
         foreach (var (pointer, message) in _schema.Check(yaml.Document))
-            diagnostics.Add(At(pointer, "schema", message));
+            diagnostics.Add(At(pointer, MonitorRules.Schema, message));
 
         var key = KeyOf(root);
         // Field checks assume the schema already guaranteed spec, type, interval, regions and
@@ -115,18 +115,18 @@ public sealed partial class MonitorValidator
             // seconds to 1 hour is reported.
             if (Duration.TryParse(spec.GetProperty("interval").GetString(), out var interval)
                 && (interval < MinInterval || interval > MaxInterval))
-                yield return ("/spec/interval", "interval-range", Messages.Interval(interval));
+                yield return ("/spec/interval", MonitorRules.IntervalRange, Messages.Interval(interval));
 
             var regions = spec.GetProperty("regions").GetArrayLength();
             // A quorum above the number of regions could never be met; quorum is optional, so no
             // quorum means no check.
             if (spec.TryGetProperty("quorum", out var quorum) && quorum.GetInt64() > regions)
-                yield return ("/spec/quorum", "quorum-regions", Messages.Quorum(quorum.GetInt64(), regions));
+                yield return ("/spec/quorum", MonitorRules.QuorumRegions, Messages.Quorum(quorum.GetInt64(), regions));
 
             var severity = spec.GetProperty("severity").GetString();
             // sev1 and sev2 monitors need at least two regions.
             if ((severity == "sev1" || severity == "sev2") && regions < 2)
-                yield return ("/spec/regions", "severity-regions", Messages.SeverityRegions(severity!, regions));
+                yield return ("/spec/regions", MonitorRules.SeverityRegions, Messages.SeverityRegions(severity!, regions));
         }
 
         // Secrets: declared values are references; interpolations name declared entries.
@@ -138,7 +138,7 @@ public sealed partial class MonitorValidator
                 if (!property.Value.GetString()!.StartsWith("kv://", StringComparison.Ordinal))
                     yield return (
                         "/spec/secrets/" + property.Name,
-                        "secret-reference",
+                        MonitorRules.SecretReference,
                         Messages.SecretScheme(property.Name));
             }
 
@@ -147,7 +147,7 @@ public sealed partial class MonitorValidator
             {
                 var name = match.Groups["name"].Value;
                 if (!declared.Contains(name))
-                    yield return (pointer, "secret-reference", Messages.SecretUndeclared(name, SchemaCheck.Label(pointer)));
+                    yield return (pointer, MonitorRules.SecretReference, Messages.SecretUndeclared(name, SchemaCheck.Label(pointer)));
             }
     }
 
@@ -179,7 +179,7 @@ public sealed partial class MonitorValidator
             if (!owners.TryAdd(entry.Key, entry))
                 yield return entry.At(
                     "/metadata/name",
-                    "duplicate-name",
+                    MonitorRules.DuplicateName,
                     Messages.DuplicateName(entry.Key, owners[entry.Key].File.Source));
 
         var graph = new Dictionary<MonitorKey, (Parsed Entry, List<(string Name, int Index)> Deps)>();
@@ -210,14 +210,14 @@ public sealed partial class MonitorValidator
                 if (target == key)
                 {
                     yield return entry.At(
-                        $"/spec/dependsOn/{index}", "dependency-cycle", Messages.DependencySelf(name));
+                        $"/spec/dependsOn/{index}", MonitorRules.DependencyCycle, Messages.DependencySelf(name));
                     continue;
                 }
 
                 if (!owners.ContainsKey(target) && !existing.Contains(target))
                     yield return entry.At(
                         $"/spec/dependsOn/{index}",
-                        "dependency-missing",
+                        MonitorRules.DependencyMissing,
                         Messages.DependencyMissing(name, key.Workspace));
             }
 
@@ -235,7 +235,7 @@ public sealed partial class MonitorValidator
             // dependsOn entry for the next node; with A -> B -> A it is A's entry naming B.
             var index = deps.First(d => d.Name == cycle[1].Name).Index;
             yield return entry.At(
-                $"/spec/dependsOn/{index}", "dependency-cycle", Messages.DependencyCycle(cycle.Select(k => k.Name)));
+                $"/spec/dependsOn/{index}", MonitorRules.DependencyCycle, Messages.DependencyCycle(cycle.Select(k => k.Name)));
         }
     }
 

@@ -31,7 +31,7 @@ static partial class YamlReader
         }
         if (stream.Documents.Count == 0)
         {
-            return new Result(null, marks, "The file is empty. Add one Monitor document.", new Mark(1, 1));
+            return new Result(null, marks, Messages.YamlEmpty, new Mark(1, 1));
         }
         if (stream.Documents.Count > 1)
         {
