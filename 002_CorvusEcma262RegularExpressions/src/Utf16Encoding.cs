@@ -91,11 +91,11 @@ public readonly struct Utf16Encoding : ITextEncoding<char>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public bool LiteralAt(ReadOnlySpan<char> input, int pos, Program program, int lit, out int width)
     {
-        string Literal = program.Utf16Literals[lit];
-        width = Literal.Length;
+        string literal = program.Utf16Literals[lit];
+        width = literal.Length;
         // The length check comes before Slice, which would otherwise throw near the end of the
         // input.
-        return input.Length - pos >= Literal.Length && input.Slice(pos, Literal.Length).SequenceEqual(Literal);
+        return input.Length - pos >= literal.Length && input.Slice(pos, literal.Length).SequenceEqual(literal);
     }
 
     /// <inheritdoc/>

@@ -246,11 +246,11 @@ public readonly struct Utf8Encoding : ITextEncoding<byte>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public bool LiteralAt(ReadOnlySpan<byte> input, int pos, Program program, int lit, out int width)
     {
-        byte[] LitBytes = program.Utf8Literals[lit];
-        width = LitBytes.Length;
+        byte[] literal = program.Utf8Literals[lit];
+        width = literal.Length;
         // The length check comes first because Slice would throw when the literal runs past the
         // end of the input.
-        return input.Length - pos >= LitBytes.Length && input.Slice(pos, LitBytes.Length).SequenceEqual(LitBytes);
+        return input.Length - pos >= literal.Length && input.Slice(pos, literal.Length).SequenceEqual(literal);
     }
 
     /// <inheritdoc/>
