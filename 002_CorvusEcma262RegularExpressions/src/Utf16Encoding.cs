@@ -235,7 +235,7 @@ public readonly struct Utf16Encoding : ITextEncoding<char>
             return Matcher.FormsAt<char, Utf16Encoding>(forms, input, pos, units);
         }
 
-        if (alternation.Forms is { } needles)
+        if (alternation.Forms is not null)
         {
             ReadOnlySpan<ushort> units16 = MemoryMarshal.Cast<char, ushort>(input);
             foreach (var needle in alternation.NeedlesUtf16)
