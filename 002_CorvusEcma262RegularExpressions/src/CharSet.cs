@@ -125,7 +125,7 @@ public sealed class CharSet
     public SearchValues<char> NonMemberChars => nonMemberChars ??= SearchValues.Create(AsciiUnits<char>(members: false));
 
     /// <summary>Whether a UTF-8 scan may align to the last byte of a member: the class holds neither U+FFFD nor any surrogate.</summary>
-    public bool ScansByTrailByte => !Contains(0xFFFD) && !IntersectsSurrogates();
+    public bool ScansByTrailByte => !Contains(Utf8Encoding.RuneError) && !IntersectsSurrogates();
 
     /// <summary>The bytes that may end a member's UTF-8 encoding: ASCII members themselves, and the continuation byte carrying the low six bits of the others.</summary>
     public SearchValues<byte> TrailBytes
@@ -170,7 +170,7 @@ public sealed class CharSet
                     }
 
                 // U+FFFD stands for malformed bytes, which can begin at any byte from 0x80 up.
-                if (Contains(0xFFFD)) for (int b = 0x80; b < 0x100; b++) set[b] = true;
+                if (Contains(Utf8Encoding.RuneError)) for (int b = 0x80; b < 0x100; b++) set[b] = true;
                 var bytes = new List<byte>();
                 for (int b = 0; b < 256; b++) if (set[b]) bytes.Add((byte)b);
                 leadBytes = SearchValues.Create(bytes.ToArray());
