@@ -149,7 +149,7 @@ internal sealed class UnicodeTables
                 // RGI_Emoji returns.
                 stringProperties=new (int[],int[][])[n+1];
 
-                int[] all_=Array.Empty<int>();
+                int[] union=Array.Empty<int>();
                 List<int[]>sequences=new();
 
                 for(int i=0;i<n;i++)
@@ -159,11 +159,11 @@ internal sealed class UnicodeTables
 
                     stringProperties[i]=(s,q);
 
-                    all_=EcmaRegexUnicode.Union(all_,s);
+                    union=EcmaRegexUnicode.Union(union,s);
                     sequences.AddRange(q);
                 }
 
-                stringProperties[n]=(all_,sequences.ToArray());
+                stringProperties[n]=(union,sequences.ToArray());
             }
 
             var result=stringProperties[all?stringNames.Length:index];
@@ -623,27 +623,27 @@ internal sealed class UnicodeTables
     private static int[]Mapping(string text)
     {
         int[]runs=new int[text.Length];
-        int at=0,point=0,afterEnd=0;
+        int count=0,at=0,afterEnd=0;
 
-        while(point<text.Length)
+        while(at<text.Length)
         {
             // Like the sets, each run starts a gap after the end of the previous one, and length
             // and step are stored less one, so neither is ever zero.
-            int start=afterEnd+Number(text,ref point);
-            int length=Number(text,ref point)+1;
-            int delta=Number(text,ref point);
-            int step=Number(text,ref point)+1;
+            int start=afterEnd+Number(text,ref at);
+            int length=Number(text,ref at)+1;
+            int delta=Number(text,ref at);
+            int step=Number(text,ref at)+1;
             afterEnd=start+length;
 
-            runs[at++]=start;
-            runs[at++]=length;
+            runs[count++]=start;
+            runs[count++]=length;
             // The delta is stored with its sign in the lowest bit: 4 reads as +2 and 5 reads as
             // -2.
-            runs[at++]=(delta&1)!=0?-(delta>>1):delta>>1;
-            runs[at++]=step;
+            runs[count++]=(delta&1)!=0?-(delta>>1):delta>>1;
+            runs[count++]=step;
         }
 
-        Array.Resize(ref runs,at);
+        Array.Resize(ref runs,count);
         return runs;
     }
 
