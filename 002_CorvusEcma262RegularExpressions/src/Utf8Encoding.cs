@@ -102,11 +102,11 @@ public readonly struct Utf8Encoding : ITextEncoding<byte>
             return RuneError;
         }
 
-        int b0 = p[n - 1];
-        if (b0 < 0x80)
+        int last = p[n - 1];
+        if (last < 0x80)
         {
             width = 1;
-            return b0;
+            return last;
         }
 
         // Back up over at most three trailing continuation bytes to the lead.
@@ -231,15 +231,15 @@ public readonly struct Utf8Encoding : ITextEncoding<byte>
     /// <inheritdoc/>
     public bool IsLineTerminatorBefore(ReadOnlySpan<byte> input, int pos)
     {
-        int b0 = input[pos - 1];
-        if (b0 is 0x0A or 0x0D)
+        int last = input[pos - 1];
+        if (last is 0x0A or 0x0D)
         {
             return true;
         }
 
         // pos must be past the first byte (pos >= 1). A bare trailing A8 or A9 byte counts only
         // when E2 80 comes before it.
-        return b0 is 0xA8 or 0xA9 && pos >= 3 && input[pos - 3] == 0xE2 && input[pos - 2] == 0x80;
+        return last is 0xA8 or 0xA9 && pos >= 3 && input[pos - 3] == 0xE2 && input[pos - 2] == 0x80;
     }
 
     /// <inheritdoc/>
