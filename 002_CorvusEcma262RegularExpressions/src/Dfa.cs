@@ -126,7 +126,7 @@ internal sealed class Dfa
         // Byte classes: bytes with the same word-ness and the same membership in
         // every Set state are interchangeable. Class ids come from a scan over all
         // 128 ascii bytes.
-        var ddd = new Dfa();
+        var dfa = new Dfa();
         // Class 0 is reserved for units with no ASCII byte, so ASCII classes are numbered from 1.
         int classCount = 1;
         var classOf = new Dictionary<string, byte>();
@@ -163,14 +163,14 @@ internal sealed class Dfa
                 classOf[keyText] = id;
             }
 
-            ddd.classes[c] = id;
+            dfa.classes[c] = id;
         }
 
         // This takes the smallest power of two that holds every class id. For 5 classes, shift is
         // 3 and each row is 8 bytes.
-        while (1 << ddd.shift < classCount)
+        while (1 << dfa.shift < classCount)
         {
-            ddd.shift++;
+            dfa.shift++;
         }
 
         // There are at most 128 ASCII classes plus class 0, hence 129 slots. The reverse scan
@@ -178,7 +178,7 @@ internal sealed class Dfa
         var firstOfClass = new int[129];
         for (int c = 127; c >= 0; c--)
         {
-            firstOfClass[ddd.classes[c]] = c;
+            firstOfClass[dfa.classes[c]] = c;
         }
 
         // The closure of the NFA entry away from the start of the input, added to
@@ -193,11 +193,11 @@ internal sealed class Dfa
         var emptyClosure = new List<int>();
         d.Closure(emptyClosure, new[] { entry }, atStart: true, atEnd: true,
             wordBefore: false, wordAfter: false);
-        ddd.empty = d.HasMatch(emptyClosure);
+        dfa.empty = d.HasMatch(emptyClosure);
 
         var ids = new Dictionary<string, byte>();
         var sets = new List<int[]> { System.Array.Empty<int>(), System.Array.Empty<int>(), System.Array.Empty<int>() };
-        int stride = 1 << ddd.shift;
+        int stride = 1 << dfa.shift;
         var trans = new List<byte>(3 * stride);
         var atEnd = new List<bool>();
         var wordBefore = new List<bool>();
@@ -206,10 +206,10 @@ internal sealed class Dfa
         // Rows 0-2 are the sink rows. The Dead row stays all zero, so it loops to itself.
         trans.AddRange(new byte[3 * stride]);
 
-        for (int d2 = 0; d2 < stride; d2++)
+        for (int cls = 0; cls < stride; cls++)
         {
-            trans[DfaAccept * stride + d2] = DfaAccept;
-            trans[DfaBail * stride + d2] = DfaBail;
+            trans[DfaAccept * stride + cls] = DfaAccept;
+            trans[DfaBail * stride + cls] = DfaBail;
         }
 
         atEnd.Add(false);
@@ -234,7 +234,7 @@ internal sealed class Dfa
             return null;
         }
 
-        ddd.start = startId.Value;
+        dfa.start = startId.Value;
         var landing = new List<int>();
         // sets grows while Intern adds states, so this loop is also the worklist. It ends when no
         // new subset appears.
@@ -287,9 +287,9 @@ internal sealed class Dfa
             }
         }
 
-        ddd.trans = trans.ToArray();
-        ddd.atEnd = atEnd.ToArray();
-        return ddd;
+        dfa.trans = trans.ToArray();
+        dfa.atEnd = atEnd.ToArray();
+        return dfa;
     }
 
     // Runs the table over the input; Bail when a unit falls outside the class table
