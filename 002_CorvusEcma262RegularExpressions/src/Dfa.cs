@@ -77,7 +77,7 @@ internal sealed class Dfa
 
         // Framing: every class id must fit in a row and every transition target
         // must index a stored state.
-        if (!r.Ok || classes.Length != MaxDfaStates || shift < 0 || shift > 8
+        if (!r.Ok || classes.Length != 256 || shift < 0 || shift > 8
             || n == 0 || trans.Length != n << shift || start >= n)
         {
             r.Fail();
@@ -132,7 +132,7 @@ internal sealed class Dfa
         var classOf = new Dictionary<string, byte>();
         // The key packs one bit per Set state, eight bits to a char, with the word-ness bit first.
         // With a word bit and 7 Set states, the first char fills and a second, empty one is added
-        // at line 134.
+        // after the loop.
         var key = new char[nfa.Count / 8 + 1];
         for (int c = 0; c < 128; c++)
         {
