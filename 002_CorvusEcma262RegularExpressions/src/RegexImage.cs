@@ -197,7 +197,7 @@ internal static class RegexImage
         // Format 2 stamps a compiler revision; a format-1 image has none and
         // counts as revision 1 only when its fingerprint is a pinned one.
         int revision = format == 1
-            ? Array.IndexOf(Format1Fingerprints, r.String()) >= 0 ? 1 : -1
+            ? Array.IndexOf(Format1Fingerprints, r.String()) >= 0 ? MinimumTrustedRevision : -1
             : r.Int();
         if (!r.Ok)
         {
@@ -205,7 +205,7 @@ internal static class RegexImage
             return false;
         }
 
-        if (revision < 1)
+        if (revision < MinimumTrustedRevision)
         {
             ignored = Ignored.Revision;
             return false;
