@@ -109,7 +109,7 @@ internal sealed class AnchoredAutomaton
 
         var codec = default(TEncoding);
         var fast = this.fast;
-        var enc = classes;
+        var classes = this.classes;
         int match = -1, i = start;
         uint row = (uint)(at << shift);
         int stale = 0;
@@ -117,7 +117,7 @@ internal sealed class AnchoredAutomaton
         {
             int r = codec.Unit(input, i);
             if (r >= 128) return -2;
-            uint e = fast[(int)row + enc[r]];
+            uint e = fast[(int)row + classes[r]];
             // The high bit marks a match ending at the character just read, so match is set to i
             // before i moves past it.
             if ((e & 0x80000000u) != 0) match = i;
@@ -162,7 +162,7 @@ internal sealed class AnchoredAutomaton
     {
         var codec = default(TEncoding);
         var fast = this.fast;
-        var enc = classes;
+        var classes = this.classes;
         var likes = startLike;
         int shift = this.shift;
         uint row = (uint)(Start<TUnit, TEncoding>(input, from) << shift);
@@ -172,7 +172,7 @@ internal sealed class AnchoredAutomaton
         {
             int r = codec.Unit(input, i);
             if (r >= 128) { at = i; return 2; }
-            uint e = fast[(int)row + enc[r]];
+            uint e = fast[(int)row + classes[r]];
             // Stops at the first match rather than the longest, so at points at the unit whose
             // transition matched.
             if ((e & 0x80000000u) != 0) { at = i; return 0; }
@@ -194,13 +194,13 @@ internal sealed class AnchoredAutomaton
 
         var codec = default(TEncoding);
         var fast = this.fast;
-        var enc = classes;
+        var classes = this.classes;
         uint row = (uint)(at << shift);
         for (int i = start; i < input.Length; i++)
         {
             int r = codec.Unit(input, i);
             if (r >= 128) return -2;
-            uint e = fast[(int)row + enc[r]];
+            uint e = fast[(int)row + classes[r]];
             if ((e & 0x80000000u) != 0) return 1;
             row = e;
             // Row 0 is the dead state: no match can follow.

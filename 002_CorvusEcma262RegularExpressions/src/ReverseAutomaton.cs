@@ -44,7 +44,7 @@ internal sealed class ReverseAutomaton
     {
         var codec = default(TEncoding);
         var fast = this.fast;
-        var enc = classes;
+        var classes = this.classes;
         // Bit 0 means an empty stretch may begin a match, that is, at q itself.
         mask = acceptFirst ? 1UL : 0;
         // The reverse run always begins in state 1.
@@ -56,7 +56,7 @@ internal sealed class ReverseAutomaton
         {
             int r = codec.Unit(input, q - i);
             if (r >= 128) return false;
-            uint e = fast[(int)row + enc[r]];
+            uint e = fast[(int)row + classes[r]];
             // An entry of 0 is the dead state: no start lies further back.
             if (e == 0) break;
             if ((e & 0x80000000u) != 0) mask |= 1UL << i;
