@@ -11,7 +11,7 @@ internal static class Adfa
 {
     const int MaxStates = 512;
     const long MaxSteps = 400_000;
-    const uint Hit = 0x80000000u;
+    internal const uint Hit = 0x80000000u;
 
     enum Mode { Anchored, Forward, Reverse }
 

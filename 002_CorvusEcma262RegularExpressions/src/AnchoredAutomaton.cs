@@ -81,9 +81,9 @@ internal sealed class AnchoredAutomaton
             for (int m = 0; m < 128; m++)
             {
                 uint e = fast[(int)row + classes[m]];
-                if ((e & 0x7FFFFFFFu) != row) continue;
-                if (members.Count == 0) first = e & 0x80000000u;
-                else if ((e & 0x80000000u) != first) { narrow = true; break; }
+                if ((e & ~Adfa.Hit) != row) continue;
+                if (members.Count == 0) first = e & Adfa.Hit;
+                else if ((e & Adfa.Hit) != first) { narrow = true; break; }
                 members.Add((byte)m);
             }
 
@@ -120,8 +120,8 @@ internal sealed class AnchoredAutomaton
             uint e = fast[(int)row + classes[r]];
             // The high bit marks a match ending at the character just read, so match is set to i
             // before i moves past it.
-            if ((e & 0x80000000u) != 0) match = i;
-            uint next = e & 0x7FFFFFFFu;
+            if ((e & Adfa.Hit) != 0) match = i;
+            uint next = e & ~Adfa.Hit;
             if (next == 0) return match;                                 // the pattern has run out, and says where
             i++;
             // The skip is only tried after AccelAfter consecutive self-loops, so states that loop
@@ -175,7 +175,7 @@ internal sealed class AnchoredAutomaton
             uint e = fast[(int)row + classes[r]];
             // Stops at the first match rather than the longest, so at points at the unit whose
             // transition matched.
-            if ((e & 0x80000000u) != 0) { at = i; return 0; }
+            if ((e & Adfa.Hit) != 0) { at = i; return 0; }
             // The high bit is clear here, so e is already the next row; a dead row 0 is reported
             // as start-like only if the table marks it.
             row = e;
@@ -201,7 +201,7 @@ internal sealed class AnchoredAutomaton
             int r = codec.Unit(input, i);
             if (r >= 128) return -2;
             uint e = fast[(int)row + classes[r]];
-            if ((e & 0x80000000u) != 0) return 1;
+            if ((e & Adfa.Hit) != 0) return 1;
             row = e;
             // Row 0 is the dead state: no match can follow.
             if (row == 0) return 0;

@@ -59,8 +59,8 @@ internal sealed class ReverseAutomaton
             uint e = fast[(int)row + classes[r]];
             // An entry of 0 is the dead state: no start lies further back.
             if (e == 0) break;
-            if ((e & 0x80000000u) != 0) mask |= 1UL << i;
-            row = e & 0x7FFFFFFFu;
+            if ((e & Adfa.Hit) != 0) mask |= 1UL << i;
+            row = e & ~Adfa.Hit;
         }
         return true;
     }
