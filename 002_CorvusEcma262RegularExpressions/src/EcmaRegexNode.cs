@@ -33,9 +33,9 @@ internal sealed class EcmaRegexWork
         // The lookups counted since the last Spend are added too, so a Unicode-heavy pattern
         // reaches the limit as well.
         this.steps += count + EcmaRegexUnicode.TakeSteps();
-        if (this.steps > 2_000_000)
+        if (this.steps > EcmaRegexLimits.MaxSteps)
         {
-            string limit = "It takes more than " + 2_000_000L.ToString("N0", CultureInfo.InvariantCulture) + " steps to read.";
+            string limit = "It takes more than " + EcmaRegexLimits.MaxSteps.ToString("N0", CultureInfo.InvariantCulture) + " steps to read.";
             // The limit text is used as both the message and Limit, and Read shows whether the
             // pattern was being read at the time.
             throw new RegexPatternTooLargeException(limit, limit, this.Read);
