@@ -507,13 +507,13 @@ internal sealed partial class EcmaRegexParser
         {
             this.i++;
             // Max of -1 means unbounded; Min stays at its default.
-            quant.Max = -1;
+            quant.Max = EcmaRegexNode.Unbounded;
         }
         else if (c == '+')
         {
             this.i++;
             quant.Min = 1;
-            quant.Max = -1;
+            quant.Max = EcmaRegexNode.Unbounded;
         }
         else if (c == '?')
         {
@@ -532,7 +532,7 @@ internal sealed partial class EcmaRegexParser
             {
                 if (this.Peek() == '}')
                 {
-                    quant.Max = -1;
+                    quant.Max = EcmaRegexNode.Unbounded;
                 }
                 else
                 {
