@@ -974,10 +974,9 @@ internal sealed partial class EcmaRegexParser
                     throw this.Error("Invalid property name");
                 }
 
-                int alias;
                 // In the 2020 edition only names in its own list are accepted, even if the current
                 // tables know more.
-                int[]? property = this.es2020 && !Es2020Properties.Has(propertyName) ? null : this.tables.Property(propertyName, out alias);
+                int[]? property = this.es2020 && !Es2020Properties.Has(propertyName) ? null : this.tables.Property(propertyName, out _);
                 this.work.Spend(8);
                 if (property is null && this.unicodeSets && this.tables.StringProperty(propertyName, out int[]? single, out int[][]? strings))
                 {
