@@ -1055,20 +1055,20 @@ internal sealed partial class EcmaRegexParser
                 return '\v';
             case 'c':
             {
-                int c2 = this.Peek();
-                if (c2 is >= 'a' and <= 'z' or >= 'A' and <= 'Z')
+                int control = this.Peek();
+                if (control is >= 'a' and <= 'z' or >= 'A' and <= 'Z')
                 {
                     this.i++;
                     // Control letters map to their position mod 32: 'J' is 74, and 74 % 32 = 10.
-                    return c2 % 32;
+                    return control % 32;
                 }
 
                 // Annex B \c without a control letter is a literal backslash (LegacyControlEscapeSequence);
                 // inside a character class a digit or underscore is also consumed, taken modulo 32.
-                if (!this.Unicode && inClass && (IsDigit(c2) || c2 == '_'))
+                if (!this.Unicode && inClass && (IsDigit(control) || control == '_'))
                 {
                     this.i++;
-                    return c2 % 32;
+                    return control % 32;
                 }
 
                 if (this.Unicode)
@@ -1145,9 +1145,9 @@ internal sealed partial class EcmaRegexParser
                 // be identity-escaped; any other letter or non-ASCII character after a backslash
                 // is an error. Without unicode the character stands for itself, except \k once the
                 // pattern has a named group.
-                bool fold = this.Unicode && (c >= 0x80 || "^$\\.*+?()[]{}|/".IndexOf((char)c) < 0) &&
+                bool invalid = this.Unicode && (c >= 0x80 || "^$\\.*+?()[]{}|/".IndexOf((char)c) < 0) &&
                     (!inClass || c != '-');
-                if (fold || (c == 'k' && this.hasNames))
+                if (invalid || (c == 'k' && this.hasNames))
                 {
                     this.i--;
                     throw this.Error("Invalid escape");
@@ -1474,7 +1474,7 @@ internal sealed partial class EcmaRegexParser
             this.i--;
         }
 
-        int start2 = this.ClassSetCharacter();
+        int code = this.ClassSetCharacter();
         if (this.Peek() == '-' && this.SetOperator() == 0)
         {
             int mark = this.i;
@@ -1488,17 +1488,17 @@ internal sealed partial class EcmaRegexParser
             }
 
             int end = this.ClassSetCharacter();
-            if (end < start2)
+            if (end < code)
             {
                 this.i = mark;
                 throw this.Error("Range out of order in character class");
             }
 
             range = true;
-            return new ClassSetValue(this.Folded([start2, end]), [], false);
+            return new ClassSetValue(this.Folded([code, end]), [], false);
         }
 
-        return new ClassSetValue(this.Folded([start2, start2]), [], false);
+        return new ClassSetValue(this.Folded([code, code]), [], false);
     }
 
     private int ClassSetCharacter()
