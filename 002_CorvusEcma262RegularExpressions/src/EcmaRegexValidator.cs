@@ -1284,7 +1284,7 @@ internal ref struct EcmaRegexValidator
                 return true;
             }
 
-            int classAtom = this.ClassAtom(out bool set1);
+            int classAtom = this.ClassAtom(out bool startIsEscape);
             if (classAtom == Invalid)
             {
                 return false;
@@ -1294,7 +1294,7 @@ internal ref struct EcmaRegexValidator
             if (this.Peek() == '-' && this.PeekSecond() >= 0 && this.PeekSecond() != ']')
             {
                 this.Next();
-                int rangeEnd = this.ClassAtom(out bool set2);
+                int rangeEnd = this.ClassAtom(out bool endIsEscape);
                 if (rangeEnd == Invalid)
                 {
                     return false;
@@ -1302,7 +1302,7 @@ internal ref struct EcmaRegexValidator
 
                 // Annex B lets a class escape stand at either end of a range, where it makes the
                 // '-' a literal. The unicode flag rejects that.
-                if (set1 || set2)
+                if (startIsEscape || endIsEscape)
                 {
                     if (this.unicode)
                     {
@@ -1322,12 +1322,12 @@ internal ref struct EcmaRegexValidator
 
     /// <summary>
     /// One atom of a character class: a character or a <c>\b</c> backspace when
-    /// <paramref name="containsStringSet"/> is false, otherwise a class or property escape, read
+    /// <paramref name="isClassEscape"/> is false, otherwise a class or property escape, read
     /// as 0. Invalid when neither.
     /// </summary>
-    private int ClassAtom(out bool containsStringSet)
+    private int ClassAtom(out bool isClassEscape)
     {
-        containsStringSet = false;
+        isClassEscape = false;
         int c = this.Next();
         if (c != '\\')
         {
@@ -1351,7 +1351,7 @@ internal ref struct EcmaRegexValidator
         int probe = this.ClassEscape(follows, out bool strings);
         if (probe != 0)
         {
-            containsStringSet = true;
+            isClassEscape = true;
             // A class escape is reported through the flag and read as 0, so callers must check the
             // flag before comparing range bounds.
             return probe > 0 ? 0 : Invalid;
