@@ -1172,10 +1172,10 @@ internal ref struct EcmaRegexValidator
 
             case 'x':
             {
-                int high = this.Hex(2);
-                if (high >= 0)
+                int hex = this.Hex(2);
+                if (hex >= 0)
                 {
-                    return high;
+                    return hex;
                 }
 
                 // Outside the unicode flags, an incomplete \x stands for the letter x, and the
