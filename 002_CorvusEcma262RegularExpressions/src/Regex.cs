@@ -912,7 +912,7 @@ public sealed partial class Regex
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
         // Up to 256 ints (1 KiB) go on the stack. Larger counts use the pooled buffer, which is
         // always created but used only beyond that size.
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<char, Utf16Encoding>(CaptureProgram(), input, Normalize(input, startAt), Sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
@@ -933,7 +933,7 @@ public sealed partial class Regex
 
         int slotCount = 2 * (GroupCount + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<byte, Utf8Encoding>(CaptureProgram(), utf8, Normalize(utf8, startAt), Sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
@@ -1062,7 +1062,7 @@ public sealed partial class Regex
         int length = input.Length;
         int slotCount = 2 * (GroupCount + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         Program matcher = CaptureProgram();
 
         // For an empty input, a sticky match at 0 decides everything. If even an empty match
@@ -1279,7 +1279,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (program.Groups + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<char, Utf16Encoding>(program, input, startAt, sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         from = ok ? slots[0] : -1;
@@ -1291,7 +1291,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (program.Groups + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<byte, Utf8Encoding>(program, input, startAt, sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         from = ok ? slots[0] : -1;
@@ -1307,7 +1307,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (program.Groups + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.MatchWith<char, Utf16Encoding>(st, ref cursor, ref scan, program, input, startAt, Sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         from = ok ? slots[0] : -1;
@@ -1319,7 +1319,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (program.Groups + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.MatchWith<byte, Utf8Encoding>(st, ref cursor, ref scan, program, input, startAt, Sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         from = ok ? slots[0] : -1;
@@ -1585,7 +1585,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (GroupCount + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.MatchWith<char, Utf16Encoding>(st, ref cursor, CaptureProgram(), input, startAt, Sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
@@ -1595,7 +1595,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (GroupCount + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.MatchWith<byte, Utf8Encoding>(st, ref cursor, CaptureProgram(), utf8, startAt, Sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
@@ -1605,7 +1605,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (GroupCount + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<char, Utf16Encoding>(CaptureProgram(), input, startAt, Sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
@@ -1615,7 +1615,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (GroupCount + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         bool ok = Matcher.Match<byte, Utf8Encoding>(CaptureProgram(), utf8, startAt, Sticky, Limit, slots, out MatchStop stop);
         if (stop != MatchStop.None) throw Abandoned(stop);
         return Fill(ok, slots, captures, out match);
@@ -1801,7 +1801,7 @@ public sealed partial class Regex
     {
         int slotCount = 2 * (GroupCount + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         Program matcher = CaptureProgram();
         bool global = (Flags & RegexFlags.Global) != 0;
         // A replacement without a '$' cannot contain a substitution, so it is appended as is and
@@ -1875,9 +1875,9 @@ public sealed partial class Regex
 
         int slotCount = 2 * (GroupCount + 1);
         using StackBuffer.Pooled<int> slotBuffer = new(slotCount);
-        Span<int> slots = slotCount <= 256 ? stackalloc int[slotCount] : slotBuffer.Span;
+        Span<int> slots = slotCount <= StackBuffer.MaxLength ? stackalloc int[slotCount] : slotBuffer.Span;
         using StackBuffer.Pooled<ValueCapture> captureBuffer = new(GroupCount + 1);
-        Span<ValueCapture> captures = GroupCount + 1 <= 256 ? stackalloc ValueCapture[GroupCount + 1] : captureBuffer.Span;
+        Span<ValueCapture> captures = GroupCount + 1 <= StackBuffer.MaxLength ? stackalloc ValueCapture[GroupCount + 1] : captureBuffer.Span;
         Program matcher = CaptureProgram();
         bool global = (Flags & RegexFlags.Global) != 0;
         var output = new WriterOutput<TUnit>(destination);
