@@ -1076,13 +1076,13 @@ public sealed partial class Regex
             return matched ? [] : [input];
         }
 
-        int protect = 0;
-        // This follows String.prototype.split. q is where the search resumes, and protect is where
+        int pieceStart = 0;
+        // This follows String.prototype.split. q is where the search resumes, and pieceStart is where
         // the current piece starts.
         for (int q = 0; q < length;)
         {
-            bool found = Matcher.Match<char, Utf16Encoding>(matcher, input.AsSpan(), q, sticky: false, Limit, slots, out MatchStop stop2);
-            if (stop2 != MatchStop.None) throw Abandoned(stop2);
+            bool found = Matcher.Match<char, Utf16Encoding>(matcher, input.AsSpan(), q, sticky: false, Limit, slots, out MatchStop stop);
+            if (stop != MatchStop.None) throw Abandoned(stop);
             // A match beginning at the end of the input does not split, so the loop stops. The
             // tail then becomes the last piece.
             if (!found || slots[0] >= length)
@@ -1097,7 +1097,7 @@ public sealed partial class Regex
 
             // An empty match exactly where the current piece starts would produce an empty piece.
             // The search moves one position on and tries again instead.
-            if (matchEnd == protect)
+            if (matchEnd == pieceStart)
             {
                 q = AdvanceAfterEmptyMatch(input.AsSpan(), q);
                 continue;
@@ -1105,7 +1105,7 @@ public sealed partial class Regex
 
             // Each piece is cut at the match start. When count is reached, the pieces collected so
             // far are returned and the rest is dropped, as JavaScript's limit does.
-            pieces.Add(input.Substring(protect, q - protect));
+            pieces.Add(input.Substring(pieceStart, q - pieceStart));
 
             if (pieces.Count == count)
             {
@@ -1127,13 +1127,13 @@ public sealed partial class Regex
                 }
             }
 
-            protect = matchEnd;
-            q = protect;
+            pieceStart = matchEnd;
+            q = pieceStart;
         }
 
         // This adds the tail after the last split. When nothing matched, the tail is the whole
         // input.
-        pieces.Add(input.Substring(protect));
+        pieces.Add(input.Substring(pieceStart));
 
         return pieces.ToArray();
     }
