@@ -148,14 +148,14 @@ public sealed partial class Regex
         }
         else
         {
-            (EcmaRegexParser parser, EcmaRegexNode tree, Program bounds2) = RegexImage.Compile(pattern, flags, edition, unicodeVersion);
+            (EcmaRegexParser parser, EcmaRegexNode tree, Program boundsProgram) = RegexImage.Compile(pattern, flags, edition, unicodeVersion);
             root = tree;
             // Only a pattern without backreferences is linear. Only a linear one gets a DFA in
             // Automaton.
             linear = !parser.HasBackreferences;
             GroupCount = parser.GroupCount;
             GroupNames = parser.GroupNames;
-            program = bounds2;
+            program = boundsProgram;
         }
 
         // The bounds runner is attached on both paths, after program has been assigned.
