@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
-using Corvus.Ecma262.RegularExpressions;
 
 namespace Corvus.Ecma262.RegularExpressions;
 
