@@ -49,7 +49,7 @@ namespace Corvus.Ecma262.RegularExpressions
                 // and one empty piece when it does not.
                 this.done = true;
                 // Only a match that begins at 0 counts. The match's length does not matter here.
-                bool matchesAtStart = this.regex.TryMatchBounds(this.input, 0, true, out int e0, out int l0) && e0 == 0;
+                bool matchesAtStart = this.regex.TryMatchBounds(this.input, 0, true, out int from, out _) && from == 0;
                 this.Current = new ValueMatch(0, 0);
                 return !matchesAtStart;
             }
@@ -126,7 +126,7 @@ namespace Corvus.Ecma262.RegularExpressions
                 this.done = true;
                 // Empty input gives one empty piece unless the pattern matches at 0, as for
                 // UTF-16.
-                bool matchesAtStart = this.regex.TryMatchBounds(this.input, 0, true, out int e0, out int l0) && e0 == 0;
+                bool matchesAtStart = this.regex.TryMatchBounds(this.input, 0, true, out int from, out _) && from == 0;
                 this.Current = new ValueMatch(0, 0);
                 return !matchesAtStart;
             }
