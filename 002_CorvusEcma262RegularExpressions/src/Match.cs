@@ -335,7 +335,7 @@ public sealed class Match : Group
                     if (d >= '0' && d <= '9')
                     {
                         int atIndex = i;
-                        int max = 1;
+                        int digits = 1;
                         int n = d - '0';
 
                         // Two-slot lookahead, taken when that group exists.
@@ -349,7 +349,7 @@ public sealed class Match : Group
                             // twelve groups it is group 12.
                             if (two >= 1 && two <= groupCount)
                             {
-                                max = 2;
+                                digits = 2;
                                 n = two;
                             }
                         }
@@ -365,7 +365,7 @@ public sealed class Match : Group
 
                             // Resumes after the '$' and the one or two digits taken, so "$1x"
                             // continues at 'x'.
-                            i = atIndex + 1 + max;
+                            i = atIndex + 1 + digits;
                             continue;
                         }
                     }
