@@ -181,9 +181,9 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
         {
             byte[] x = MemoryMarshal.Cast<T, byte>(this.values1).ToArray(), y = MemoryMarshal.Cast<T, byte>(this.values2).ToArray();
             this.pairA0 = Vector256.Create(x[0]);
-            this.pairA1 = Vector256.Create(MultiNeedle<byte>.dk(x, 1));
+            this.pairA1 = Vector256.Create(MultiNeedle<byte>.Slot(x, 1));
             this.pairB0 = Vector256.Create(y[0]);
-            this.pairB1 = Vector256.Create(MultiNeedle<byte>.dk(y, 1));
+            this.pairB1 = Vector256.Create(MultiNeedle<byte>.Slot(y, 1));
         }
     }
 
@@ -474,8 +474,8 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
         if (!masked && v1.Length <= 2 && v2.Length <= 2 && Vector256.IsHardwareAccelerated)
         {
             // With at most two exact values at each anchor, the two-value probe suffices.
-            Vector256<T> v10 = Vector256.Create(v1[0]), v11 = Vector256.Create(dk(v1, 1));
-            Vector256<T> v20 = Vector256.Create(v2[0]), v21 = Vector256.Create(dk(v2, 1));
+            Vector256<T> v10 = Vector256.Create(v1[0]), v11 = Vector256.Create(Slot(v1, 1));
+            Vector256<T> v20 = Vector256.Create(v2[0]), v21 = Vector256.Create(Slot(v2, 1));
             int lastFour = last - Vector256<T>.Count + 1;
             // Whatever this loop leaves unscanned falls through to the six-value probes and then
             // to the scalar loop, starting from the current i.
@@ -514,15 +514,15 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
                 i = masked
                     ? FindAnyMasked256(
                         ref start, i, lastVector, this.o1, this.o2,
-                        Vector256.Create(v1[0]), Vector256.Create(dk(v1, 1)), Vector256.Create(dk(v1, 2)), Vector256.Create(dk(v1, 3)), Vector256.Create(dk(v1, 4)), Vector256.Create(dk(v1, 5)),
-                        Vector256.Create(m1[0]), Vector256.Create(dk(m1, 1)), Vector256.Create(dk(m1, 2)), Vector256.Create(dk(m1, 3)), Vector256.Create(dk(m1, 4)), Vector256.Create(dk(m1, 5)),
-                        Vector256.Create(v2[0]), Vector256.Create(dk(v2, 1)), Vector256.Create(dk(v2, 2)), Vector256.Create(dk(v2, 3)), Vector256.Create(dk(v2, 4)), Vector256.Create(dk(v2, 5)),
-                        Vector256.Create(m2[0]), Vector256.Create(dk(m2, 1)), Vector256.Create(dk(m2, 2)), Vector256.Create(dk(m2, 3)), Vector256.Create(dk(m2, 4)), Vector256.Create(dk(m2, 5)),
+                        Vector256.Create(v1[0]), Vector256.Create(Slot(v1, 1)), Vector256.Create(Slot(v1, 2)), Vector256.Create(Slot(v1, 3)), Vector256.Create(Slot(v1, 4)), Vector256.Create(Slot(v1, 5)),
+                        Vector256.Create(m1[0]), Vector256.Create(Slot(m1, 1)), Vector256.Create(Slot(m1, 2)), Vector256.Create(Slot(m1, 3)), Vector256.Create(Slot(m1, 4)), Vector256.Create(Slot(m1, 5)),
+                        Vector256.Create(v2[0]), Vector256.Create(Slot(v2, 1)), Vector256.Create(Slot(v2, 2)), Vector256.Create(Slot(v2, 3)), Vector256.Create(Slot(v2, 4)), Vector256.Create(Slot(v2, 5)),
+                        Vector256.Create(m2[0]), Vector256.Create(Slot(m2, 1)), Vector256.Create(Slot(m2, 2)), Vector256.Create(Slot(m2, 3)), Vector256.Create(Slot(m2, 4)), Vector256.Create(Slot(m2, 5)),
                         out uint mask)
                     : FindAny256(
                         ref start, i, lastVector, this.o1, this.o2,
-                        Vector256.Create(v1[0]), Vector256.Create(dk(v1, 1)), Vector256.Create(dk(v1, 2)), Vector256.Create(dk(v1, 3)), Vector256.Create(dk(v1, 4)), Vector256.Create(dk(v1, 5)),
-                        Vector256.Create(v2[0]), Vector256.Create(dk(v2, 1)), Vector256.Create(dk(v2, 2)), Vector256.Create(dk(v2, 3)), Vector256.Create(dk(v2, 4)), Vector256.Create(dk(v2, 5)),
+                        Vector256.Create(v1[0]), Vector256.Create(Slot(v1, 1)), Vector256.Create(Slot(v1, 2)), Vector256.Create(Slot(v1, 3)), Vector256.Create(Slot(v1, 4)), Vector256.Create(Slot(v1, 5)),
+                        Vector256.Create(v2[0]), Vector256.Create(Slot(v2, 1)), Vector256.Create(Slot(v2, 2)), Vector256.Create(Slot(v2, 3)), Vector256.Create(Slot(v2, 4)), Vector256.Create(Slot(v2, 5)),
                         out mask);
                 if (mask == 0)
                 {
@@ -556,15 +556,15 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
                 i = masked
                     ? FindAnyMasked128(
                         ref start, i, lastVector, this.o1, this.o2,
-                        Vector128.Create(v1[0]), Vector128.Create(dk(v1, 1)), Vector128.Create(dk(v1, 2)), Vector128.Create(dk(v1, 3)), Vector128.Create(dk(v1, 4)), Vector128.Create(dk(v1, 5)),
-                        Vector128.Create(m1[0]), Vector128.Create(dk(m1, 1)), Vector128.Create(dk(m1, 2)), Vector128.Create(dk(m1, 3)), Vector128.Create(dk(m1, 4)), Vector128.Create(dk(m1, 5)),
-                        Vector128.Create(v2[0]), Vector128.Create(dk(v2, 1)), Vector128.Create(dk(v2, 2)), Vector128.Create(dk(v2, 3)), Vector128.Create(dk(v2, 4)), Vector128.Create(dk(v2, 5)),
-                        Vector128.Create(m2[0]), Vector128.Create(dk(m2, 1)), Vector128.Create(dk(m2, 2)), Vector128.Create(dk(m2, 3)), Vector128.Create(dk(m2, 4)), Vector128.Create(dk(m2, 5)),
+                        Vector128.Create(v1[0]), Vector128.Create(Slot(v1, 1)), Vector128.Create(Slot(v1, 2)), Vector128.Create(Slot(v1, 3)), Vector128.Create(Slot(v1, 4)), Vector128.Create(Slot(v1, 5)),
+                        Vector128.Create(m1[0]), Vector128.Create(Slot(m1, 1)), Vector128.Create(Slot(m1, 2)), Vector128.Create(Slot(m1, 3)), Vector128.Create(Slot(m1, 4)), Vector128.Create(Slot(m1, 5)),
+                        Vector128.Create(v2[0]), Vector128.Create(Slot(v2, 1)), Vector128.Create(Slot(v2, 2)), Vector128.Create(Slot(v2, 3)), Vector128.Create(Slot(v2, 4)), Vector128.Create(Slot(v2, 5)),
+                        Vector128.Create(m2[0]), Vector128.Create(Slot(m2, 1)), Vector128.Create(Slot(m2, 2)), Vector128.Create(Slot(m2, 3)), Vector128.Create(Slot(m2, 4)), Vector128.Create(Slot(m2, 5)),
                         out uint mask)
                     : FindAny128(
                         ref start, i, lastVector, this.o1, this.o2,
-                        Vector128.Create(v1[0]), Vector128.Create(dk(v1, 1)), Vector128.Create(dk(v1, 2)), Vector128.Create(dk(v1, 3)), Vector128.Create(dk(v1, 4)), Vector128.Create(dk(v1, 5)),
-                        Vector128.Create(v2[0]), Vector128.Create(dk(v2, 1)), Vector128.Create(dk(v2, 2)), Vector128.Create(dk(v2, 3)), Vector128.Create(dk(v2, 4)), Vector128.Create(dk(v2, 5)),
+                        Vector128.Create(v1[0]), Vector128.Create(Slot(v1, 1)), Vector128.Create(Slot(v1, 2)), Vector128.Create(Slot(v1, 3)), Vector128.Create(Slot(v1, 4)), Vector128.Create(Slot(v1, 5)),
+                        Vector128.Create(v2[0]), Vector128.Create(Slot(v2, 1)), Vector128.Create(Slot(v2, 2)), Vector128.Create(Slot(v2, 3)), Vector128.Create(Slot(v2, 4)), Vector128.Create(Slot(v2, 5)),
                         out mask);
                 if (mask == 0)
                 {
@@ -762,10 +762,10 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
             int lastVector = last - 32 + 1;
             while (cursor <= lastVector)
             {
-                // There are six pair slots. Missing entries repeat entry 0 through dl.
+                // There are six pair slots. Missing entries repeat entry 0 through PairSlot.
                 cursor = PairSearch.Find256(
                     ref b, cursor, lastVector, o,
-                    Vector256.Create(pairsLocal[0]), Vector256.Create(dl(pairsLocal, 1)), Vector256.Create(dl(pairsLocal, 2)), Vector256.Create(dl(pairsLocal, 3)), Vector256.Create(dl(pairsLocal, 4)), Vector256.Create(dl(pairsLocal, 5)),
+                    Vector256.Create(pairsLocal[0]), Vector256.Create(PairSlot(pairsLocal, 1)), Vector256.Create(PairSlot(pairsLocal, 2)), Vector256.Create(PairSlot(pairsLocal, 3)), Vector256.Create(PairSlot(pairsLocal, 4)), Vector256.Create(PairSlot(pairsLocal, 5)),
                     out uint mask);
                 if (mask == 0)
                 {
@@ -796,7 +796,7 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
             {
                 cursor = PairSearch.Find128(
                     ref b, cursor, lastVector, o,
-                    Vector128.Create(pairsLocal[0]), Vector128.Create(dl(pairsLocal, 1)), Vector128.Create(dl(pairsLocal, 2)), Vector128.Create(dl(pairsLocal, 3)), Vector128.Create(dl(pairsLocal, 4)), Vector128.Create(dl(pairsLocal, 5)),
+                    Vector128.Create(pairsLocal[0]), Vector128.Create(PairSlot(pairsLocal, 1)), Vector128.Create(PairSlot(pairsLocal, 2)), Vector128.Create(PairSlot(pairsLocal, 3)), Vector128.Create(PairSlot(pairsLocal, 4)), Vector128.Create(PairSlot(pairsLocal, 5)),
                     out uint mask);
                 if (mask == 0)
                 {
@@ -930,10 +930,10 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
     }
 
     /// <summary>The value at <paramref name="k" />, or the first value when the table is shorter, so that every probe slot has a value to compare against.</summary>
-    internal static T dk(T[] values, int k) => k < values.Length ? values[k] : values[0];
+    internal static T Slot(T[] values, int k) => k < values.Length ? values[k] : values[0];
 
     /// <summary>
-    /// This is the same padding rule as dk, applied to the pair table.
+    /// This is the same padding rule as Slot, applied to the pair table.
     /// </summary>
-    internal static ushort dl(ushort[] values, int k) => k < values.Length ? values[k] : values[0];
+    internal static ushort PairSlot(ushort[] values, int k) => k < values.Length ? values[k] : values[0];
 }
