@@ -481,24 +481,24 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
             // to the scalar loop, starting from the current i.
             while (i <= lastFour)
             {
-                i = FindTwo256(ref start, i, lastFour, this.o1, this.o2, v10, v11, v20, v21, out uint transposed);
-                if (transposed == 0)
+                i = FindTwo256(ref start, i, lastFour, this.o1, this.o2, v10, v11, v20, v21, out uint mask);
+                if (mask == 0)
                 {
                     break;
                 }
 
                 do
                 {
-                    int position = i + BitOperations.TrailingZeroCount(transposed);
+                    int position = i + BitOperations.TrailingZeroCount(mask);
                     length = this.VerifyAny(input, position);
                     if (length >= 0)
                     {
                         return position;
                     }
 
-                    transposed &= transposed - 1;
+                    mask &= mask - 1;
                 }
-                while (transposed != 0);
+                while (mask != 0);
 
                 i += Vector256<T>.Count;
             }
@@ -895,10 +895,10 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
 
     private int VerifyAny(ReadOnlySpan<T> input, int start)
     {
-        Needle<T>[] me = this.needles;
+        Needle<T>[] needles = this.needles;
         if (!this.exact)
         {
-            foreach (Needle<T> needle in me)
+            foreach (Needle<T> needle in needles)
             {
                 // The length check keeps Verify from reading past the end of the input. Needles
                 // are tried in array order, and the first that verifies gives the length.
@@ -914,11 +914,11 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
         // Only the needles whose anchor values are the ones found at the two offsets are verified.
         T u1 = input[start + this.o1], u2 = input[start + this.o2];
         T[] m1 = this.a1, m2 = this.a2;
-        for (int i = 0; i < me.Length; i++)
+        for (int i = 0; i < needles.Length; i++)
         {
             if (u1.Equals(m1[i]) && u2.Equals(m2[i]))
             {
-                Needle<T> needle = me[i];
+                Needle<T> needle = needles[i];
                 if (input.Length - start >= needle.Length && needle.Verify(input, start))
                 {
                     return needle.Length;
