@@ -45,9 +45,9 @@ public sealed class AlternationSearch
         foreach (Needle<byte> needle in needles8) { minLengthUtf8 = Math.Min(minLengthUtf8, needle.Length); }
         foreach (Needle<ushort> needle in needles16) { minLengthUtf16 = Math.Min(minLengthUtf16, needle.Length); }
         // Teddy over the UTF16 needles: at most 32 needles of at least two units each
-        bool teddyUtf16 = Teddy<ushort>.Supported && needles16.Length <= 32 && minLengthUtf16 >= 2 && MultiUtf16.Two;
+        bool teddyUtf16 = Teddy<ushort>.Supported && needles16.Length <= Teddy<ushort>.MostLiterals && minLengthUtf16 >= 2 && MultiUtf16.Two;
         // the packed Teddy scan: ASCII literals from form sets, with no UTF16 extras
-        bool packedEligible = asciiUtf16 && forms != null && Teddy<ushort>.PackedSupported && needles16.Length <= 32 && minLengthUtf16 >= 2 && MultiUtf16.Cost >= NeedleOverStrings && extras16.Length == 0;
+        bool packedEligible = asciiUtf16 && forms != null && Teddy<ushort>.PackedSupported && needles16.Length <= Teddy<ushort>.MostLiterals && minLengthUtf16 >= 2 && MultiUtf16.Cost >= NeedleOverStrings && extras16.Length == 0;
         // taken only when the string search would have forms to verify
         bool packedExtras = packedEligible && stringsExtras16.Length != 0;
         // the string search over ASCII literals, unless the packed scan is taken; case-insensitive for form sets
@@ -56,7 +56,7 @@ public sealed class AlternationSearch
         TeddyUtf16 = packedExtras ? new(needles16, leadOnly: true) : Strings == null && teddyUtf16 ? new(needles16, leadOnly: false) : null;
         // Unlike UTF16, UTF8 Teddy does not depend on the string search or on any MultiUtf8.Two
         // condition.
-        TeddyUtf8 = Teddy<byte>.Supported && needles8.Length <= 32 && minLengthUtf8 >= 2 && MultiUtf8.Cost >= NeedleOverStrings ? new(needles8, leadOnly: false) : null;
+        TeddyUtf8 = Teddy<byte>.Supported && needles8.Length <= Teddy<byte>.MostLiterals && minLengthUtf8 >= 2 && MultiUtf8.Cost >= NeedleOverStrings ? new(needles8, leadOnly: false) : null;
         // With a string search the extras also hold the forms that differ from their first form by
         // more than case, since OrdinalIgnoreCase matching covers only case forms.
         int[] extrasForm = Strings != null ? stringsExtras16 : extras16;

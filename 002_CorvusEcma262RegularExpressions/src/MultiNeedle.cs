@@ -383,7 +383,7 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
         }
 
         // Up to six values at each anchor fit the fixed-width probes.
-        if (this.values1.Length <= 6 && this.values2.Length <= 6)
+        if (this.values1.Length <= Straight && this.values2.Length <= Straight)
         {
             return this.ScanTwo(input, from, last, out length);
         }
@@ -758,8 +758,7 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
 
         if (Vector256.IsHardwareAccelerated)
         {
-            // The vector widths of 32 and 16 are byte counts for 256-bit and 128-bit vectors.
-            int lastVector = last - 32 + 1;
+            int lastVector = last - Vector256<byte>.Count + 1;
             while (cursor <= lastVector)
             {
                 // There are six pair slots. Missing entries repeat entry 0 through PairSlot.
@@ -785,13 +784,13 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
                 }
                 while (mask != 0);
 
-                cursor += 32;
+                cursor += Vector256<byte>.Count;
             }
         }
 
         if (Vector128.IsHardwareAccelerated)
         {
-            int lastVector = last - 16 + 1;
+            int lastVector = last - Vector128<byte>.Count + 1;
             while (cursor <= lastVector)
             {
                 cursor = PairSearch.Find128(
@@ -816,7 +815,7 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
                 }
                 while (mask != 0);
 
-                cursor += 16;
+                cursor += Vector128<byte>.Count;
             }
         }
 

@@ -592,7 +592,7 @@ public sealed partial class Needle<T>
                 // FindPacked returns the start of the block whose mask was drained, so the scan
                 // resumes one whole 32-unit block later. Every candidate in that block has already
                 // failed Verify.
-                at += 32;
+                at += Vector256<byte>.Count;
             }
         }
 
@@ -815,8 +815,7 @@ public sealed partial class Needle<T>
 
         if (Vector128.IsHardwareAccelerated)
         {
-            // 15 is Vector128<byte>.Count - 1, the same bound as lastVector in the 256-bit pass.
-            int limit = last - 15;
+            int limit = last - Vector128<byte>.Count + 1;
             var word = Vector128.Create(pair);
             while (at <= limit)
             {
