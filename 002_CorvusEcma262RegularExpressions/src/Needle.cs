@@ -472,9 +472,9 @@ public sealed partial class Needle<T>
 
             int l = a;
             int passBits = 0;
-            foreach (T[] context in rows)
+            foreach (T[] row in rows)
             {
-                int u = Unit(context[j]);
+                int u = Unit(row[j]);
                 if (u != a)
                 {
                     // Only 'a'-'z' paired with 'A'-'Z' (a difference of exactly 32) counts as a
@@ -532,15 +532,15 @@ public sealed partial class Needle<T>
         // word the rows lack.
         second = first;
         third = first;
-        int runtimeSlots = 1;
-        for (int context = 1; context < rows.Length; context++)
+        int distinct = 1;
+        for (int row = 1; row < rows.Length; row++)
         {
-            T u = rows[context][j];
+            T u = rows[row][j];
             if (!u.Equals(first) && !u.Equals(second) && !u.Equals(third))
             {
                 // A row with a fourth distinct word overwrites the third slot. A caller has to
                 // limit a head to three words, as Rarest does, for the slots to be complete.
-                if (runtimeSlots == 1)
+                if (distinct == 1)
                 {
                     second = u;
                     third = u;
@@ -550,7 +550,7 @@ public sealed partial class Needle<T>
                     third = u;
                 }
 
-                runtimeSlots++;
+                distinct++;
             }
         }
     }
@@ -778,12 +778,12 @@ public sealed partial class Needle<T>
     private int ScanPair(ReadOnlySpan<T> input, int from, int last)
     {
         ref byte origin = ref Unsafe.As<T, byte>(ref MemoryMarshal.GetReference(input));
-        // The pair starts at the lower of the two head offsets, and the word at an + 1 must lie
+        // The pair starts at the lower of the two head offsets, and the word at offset + 1 must lie
         // inside the row.
-        int an = Math.Min(o1, o2);
+        int offset = Math.Min(o1, o2);
         // The two head words are packed low word first, which matches a little-endian 16-bit load
         // of the input bytes at that offset.
-        ushort pair = (ushort)(Unit(rows[0][an]) | (Unit(rows[0][an + 1]) << 8));
+        ushort pair = (ushort)(Unit(rows[0][offset]) | (Unit(rows[0][offset + 1]) << 8));
         int at = from;
 
         if (Vector256.IsHardwareAccelerated)
@@ -792,7 +792,7 @@ public sealed partial class Needle<T>
             var word = Vector256.Create(pair);
             while (at <= lastVector)
             {
-                at = PairSearch.Find256(ref origin, at, lastVector, an, word, word, word, word, word, word, out uint mask);
+                at = PairSearch.Find256(ref origin, at, lastVector, offset, word, word, word, word, word, word, out uint mask);
                 if (mask == 0)
                 {
                     break;
@@ -819,7 +819,7 @@ public sealed partial class Needle<T>
             var word = Vector128.Create(pair);
             while (at <= limit)
             {
-                at = PairSearch.Find128(ref origin, at, limit, an, word, word, word, word, word, word, out uint mask);
+                at = PairSearch.Find128(ref origin, at, limit, offset, word, word, word, word, word, word, out uint mask);
                 if (mask == 0)
                 {
                     break;
