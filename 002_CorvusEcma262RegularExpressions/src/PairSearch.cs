@@ -30,28 +30,28 @@ internal static class PairSearch
         for (; i <= lastVector; i += Vector256<byte>.Count)
         {
             ref byte src = ref Unsafe.Add(ref s, i + o);
-            Vector256<ushort> hc = Vector256.AsUInt16(Vector256.LoadUnsafe(in src));
+            Vector256<ushort> even = Vector256.AsUInt16(Vector256.LoadUnsafe(in src));
             // Offsetting the load by one byte makes each 16-bit lane hold the pair starting at an
             // odd position, so each step reads Count + 1 bytes. lastVector must leave byte i + o +
             // Count in range.
-            Vector256<ushort> hn = Vector256.AsUInt16(Vector256.LoadUnsafe(in src, 1));
+            Vector256<ushort> odd = Vector256.AsUInt16(Vector256.LoadUnsafe(in src, 1));
             // Equals sets a matching lane to all ones, so the OR keeps the top bit for
             // ExtractMostSignificantBits. Duplicate targets change nothing.
-            Vector256<ushort> lc = Vector256.Equals(hc, p0) | Vector256.Equals(hc, p1) | Vector256.Equals(hc, p2)
-                                 | Vector256.Equals(hc, p3) | Vector256.Equals(hc, p4) | Vector256.Equals(hc, p5);
-            Vector256<ushort> hn2 = Vector256.Equals(hn, p0) | Vector256.Equals(hn, p1) | Vector256.Equals(hn, p2)
-                                 | Vector256.Equals(hn, p3) | Vector256.Equals(hn, p4) | Vector256.Equals(hn, p5);
-            Vector256<ushort> any = lc | hn2;
+            Vector256<ushort> evenHits = Vector256.Equals(even, p0) | Vector256.Equals(even, p1) | Vector256.Equals(even, p2)
+                                 | Vector256.Equals(even, p3) | Vector256.Equals(even, p4) | Vector256.Equals(even, p5);
+            Vector256<ushort> oddHits = Vector256.Equals(odd, p0) | Vector256.Equals(odd, p1) | Vector256.Equals(odd, p2)
+                                 | Vector256.Equals(odd, p3) | Vector256.Equals(odd, p4) | Vector256.Equals(odd, p5);
+            Vector256<ushort> any = evenHits | oddHits;
 
             // Testing the combined vector costs one branch per step. The hit bits are built only
             // on the rare hit.
             if (any != Vector256<ushort>.Zero)
             {
                 // Bit 2k marks a hit for the pair starting at even offset 2k and bit 2k + 1 for
-                // the one at 2k + 1. For example, lc lane 1 and hn2 lane 0 give 0b0100 | 0b0010 =
-                // 0b0110.
-                mask = Spread(Vector256.ExtractMostSignificantBits(lc))
-                     | (Spread(Vector256.ExtractMostSignificantBits(hn2)) << 1);
+                // the one at 2k + 1. For example, evenHits lane 1 and oddHits lane 0 give 0b0100 |
+                // 0b0010 = 0b0110.
+                mask = Spread(Vector256.ExtractMostSignificantBits(evenHits))
+                     | (Spread(Vector256.ExtractMostSignificantBits(oddHits)) << 1);
                 return i;
             }
         }
@@ -71,19 +71,19 @@ internal static class PairSearch
         for (; i <= lastVector; i += Vector128<byte>.Count)
         {
             ref byte src = ref Unsafe.Add(ref s, i + o);
-            Vector128<ushort> hc = Vector128.AsUInt16(Vector128.LoadUnsafe(in src));
-            Vector128<ushort> hn = Vector128.AsUInt16(Vector128.LoadUnsafe(in src, 1));
-            Vector128<ushort> lc = Vector128.Equals(hc, p0) | Vector128.Equals(hc, p1) | Vector128.Equals(hc, p2)
-                                 | Vector128.Equals(hc, p3) | Vector128.Equals(hc, p4) | Vector128.Equals(hc, p5);
-            Vector128<ushort> hn2 = Vector128.Equals(hn, p0) | Vector128.Equals(hn, p1) | Vector128.Equals(hn, p2)
-                                 | Vector128.Equals(hn, p3) | Vector128.Equals(hn, p4) | Vector128.Equals(hn, p5);
-            Vector128<ushort> any = lc | hn2;
+            Vector128<ushort> even = Vector128.AsUInt16(Vector128.LoadUnsafe(in src));
+            Vector128<ushort> odd = Vector128.AsUInt16(Vector128.LoadUnsafe(in src, 1));
+            Vector128<ushort> evenHits = Vector128.Equals(even, p0) | Vector128.Equals(even, p1) | Vector128.Equals(even, p2)
+                                 | Vector128.Equals(even, p3) | Vector128.Equals(even, p4) | Vector128.Equals(even, p5);
+            Vector128<ushort> oddHits = Vector128.Equals(odd, p0) | Vector128.Equals(odd, p1) | Vector128.Equals(odd, p2)
+                                 | Vector128.Equals(odd, p3) | Vector128.Equals(odd, p4) | Vector128.Equals(odd, p5);
+            Vector128<ushort> any = evenHits | oddHits;
 
             if (any != Vector128<ushort>.Zero)
             {
                 // Here only 8 lanes exist, so only the low 16 bits of mask can be set.
-                mask = Spread(Vector128.ExtractMostSignificantBits(lc))
-                     | (Spread(Vector128.ExtractMostSignificantBits(hn2)) << 1);
+                mask = Spread(Vector128.ExtractMostSignificantBits(evenHits))
+                     | (Spread(Vector128.ExtractMostSignificantBits(oddHits)) << 1);
                 return i;
             }
         }
