@@ -912,10 +912,10 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
 
         // Only the needles whose anchor values are the ones found at the two offsets are verified.
         T u1 = input[start + this.o1], u2 = input[start + this.o2];
-        T[] m1 = this.a1, m2 = this.a2;
+        T[] anchors1 = this.a1, anchors2 = this.a2;
         for (int i = 0; i < needles.Length; i++)
         {
-            if (u1.Equals(m1[i]) && u2.Equals(m2[i]))
+            if (u1.Equals(anchors1[i]) && u2.Equals(anchors2[i]))
             {
                 Needle<T> needle = needles[i];
                 if (input.Length - start >= needle.Length && needle.Verify(input, start))
