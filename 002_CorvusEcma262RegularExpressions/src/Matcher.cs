@@ -598,17 +598,17 @@ public static partial class Matcher
 
         for (int form = 0; form < alternatives.Length; form++)
         {
-            int[][] first = alternatives[form];
+            int[][] places = alternatives[form];
             // Forms are tried in order and the first whose places all match wins, so an earlier
             // form takes precedence over a longer later one.
-            if (!Holds<TUnit, TEncoding>(first[0], c))
+            if (!Holds(places[0], c))
             {
                 continue;
             }
 
             int q = pos + width;
             bool ok = true;
-            for (int f = 1; f < first.Length; f++)
+            for (int f = 1; f < places.Length; f++)
             {
                 if (q >= len)
                 {
@@ -623,7 +623,7 @@ public static partial class Matcher
                     b = units ? enc.UnitAt(input, q, out bw) : enc.Decode(input, q, out bw);
                 }
 
-                if (!Holds<TUnit, TEncoding>(first[f], b))
+                if (!Holds(places[f], b))
                 {
                     ok = false;
                     break;
