@@ -2155,7 +2155,7 @@ public static partial class Matcher
                         // A failure mark, recorded when everything above it fails.
                         if (sp < MaxMarkDepth)
                         {
-                            Push(ref stack, ref sp, 5, 0, key, 0);
+                            Push(ref stack, ref sp, Entry.Mark, 0, key, 0);
                         }
                     }
 
@@ -2178,7 +2178,7 @@ public static partial class Matcher
                         continue;
                     }
 
-                    Push(ref stack, ref sp, 0, i.Y, pos, 0);
+                    Push(ref stack, ref sp, Entry.Choice, i.Y, pos, 0);
                     pc = i.X;
                     continue;
 
@@ -2186,7 +2186,7 @@ public static partial class Matcher
                 {
                     int saveIndex = i.A;
                     // The old value is saved so backtracking restores it.
-                    Push(ref stack, ref sp, 6, saveIndex, saves[saveIndex], 0);
+                    Push(ref stack, ref sp, Entry.Tmp, saveIndex, saves[saveIndex], 0);
                     saves[saveIndex] = pos;
                     pc++;
                     continue;
@@ -2195,7 +2195,7 @@ public static partial class Matcher
                 case Op.Capture:
                 {
                     int group = i.A;
-                    Push(ref stack, ref sp, 7, group, caps[2 * group], caps[2 * group + 1]);
+                    Push(ref stack, ref sp, Entry.Cap, group, caps[2 * group], caps[2 * group + 1]);
                     // The flag marks a capture made while reading backwards, where the position is
                     // the group's start and the saved one its end.
                     if (i.Flag)
@@ -2222,7 +2222,7 @@ public static partial class Matcher
                         // what actually changed.
                         if (caps[2 * g] != -1)
                         {
-                            Push(ref stack, ref sp, 7, g, caps[2 * g], caps[2 * g + 1]);
+                            Push(ref stack, ref sp, Entry.Cap, g, caps[2 * g], caps[2 * g + 1]);
                             caps[2 * g] = -1;
                             caps[2 * g + 1] = -1;
                         }
@@ -2382,7 +2382,7 @@ public static partial class Matcher
                         break;
                     }
 
-                    Push(ref stack, ref sp, i.Flag ? (byte)4 : (byte)3, i.X, pos, 0);
+                    Push(ref stack, ref sp, i.Flag ? Entry.LookNeg : Entry.Look, i.X, pos, 0);
                     pc++;
                     continue;
 
@@ -2394,7 +2394,7 @@ public static partial class Matcher
                     int j = sp - 1;
                     // The body of a positive look leaves its frame of kind 3 below everything it
                     // pushed, so the scan down always finds it.
-                    while (stack[j].Kind != 3)
+                    while (stack[j].Kind != Entry.Look)
                     {
                         j--;
                     }
@@ -2406,7 +2406,7 @@ public static partial class Matcher
                         // Kinds 6 and up are undo entries for saves, captures and counts; keeping
                         // them lets outer backtracking undo the look's effects, while its choice
                         // points are dropped so the look does not re-enter.
-                        if (stack[q].Kind >= 6)
+                        if (stack[q].Kind >= Entry.Tmp)
                         {
                             stack[keep++] = stack[q];
                         }
@@ -2426,7 +2426,7 @@ public static partial class Matcher
                         // Everything the body did is undone down to the negative look's frame,
                         // which is popped too; the break then fails the path.
                         Entry entry = stack[--sp];
-                        if (entry.Kind == 4)
+                        if (entry.Kind == Entry.LookNeg)
                         {
                             break;
                         }
@@ -2582,7 +2582,7 @@ public static partial class Matcher
                             {
                                 // The entry gives back elements down to matchEnd; the key for the
                                 // longest end is already known failed.
-                                Push(ref stack, ref sp, 1, pc + 1, pos, matchEnd);
+                                Push(ref stack, ref sp, Entry.Rep, pc + 1, pos, matchEnd);
                             }
 
                             break;
@@ -2592,13 +2592,13 @@ public static partial class Matcher
                         // that entry marks each end it retries itself.
                         if (pos == matchEnd && sp < MaxMarkDepth)
                         {
-                            Push(ref stack, ref sp, 5, 0, key, 0);
+                            Push(ref stack, ref sp, Entry.Mark, 0, key, 0);
                         }
                     }
 
                     if (pos > matchEnd)
                     {
-                        Push(ref stack, ref sp, 1, pc + 1, pos, matchEnd);
+                        Push(ref stack, ref sp, Entry.Rep, pc + 1, pos, matchEnd);
                     }
 
                     pc++;
@@ -2642,7 +2642,7 @@ public static partial class Matcher
 
                             // The present count already failed, but one more copy may still lead
                             // to a match.
-                            Push(ref stack, ref sp, 2, pc, pos, count);
+                            Push(ref stack, ref sp, Entry.RepLazy, pc, pos, count);
                             break;
                         }
 
@@ -2650,13 +2650,13 @@ public static partial class Matcher
                         // failure instead.
                         if (count == i.Max && sp < MaxMarkDepth)
                         {
-                            Push(ref stack, ref sp, 5, 0, key, 0);
+                            Push(ref stack, ref sp, Entry.Mark, 0, key, 0);
                         }
                     }
 
                     if (count != i.Max)
                     {
-                        Push(ref stack, ref sp, 2, pc, pos, count);
+                        Push(ref stack, ref sp, Entry.RepLazy, pc, pos, count);
                     }
 
                     pc++;
@@ -2666,7 +2666,7 @@ public static partial class Matcher
                 case Op.LoopInit:
                 {
                     int g = i.A;
-                    Push(ref stack, ref sp, 8, g, counts[2 * g], counts[2 * g + 1]);
+                    Push(ref stack, ref sp, Entry.Counter, g, counts[2 * g], counts[2 * g + 1]);
                     counts[2 * g] = 0;
                     // -1 as the last copy's position means no copy has been made yet.
                     counts[2 * g + 1] = -1;
@@ -2714,7 +2714,7 @@ public static partial class Matcher
 
                         if (sp < MaxMarkDepth)
                         {
-                            Push(ref stack, ref sp, 5, 0, key, 0);
+                            Push(ref stack, ref sp, Entry.Mark, 0, key, 0);
                         }
                     }
 
@@ -2734,13 +2734,13 @@ public static partial class Matcher
                     // to take another copy.
                     if (i.Flag)
                     {
-                        Push(ref stack, ref sp, 0, pc + 1, pos, 0);
+                        Push(ref stack, ref sp, Entry.Choice, pc + 1, pos, 0);
                         pc = i.X;
                         continue;
                     }
 
                     // A greedy loop tries another copy first and keeps the exit as its choice.
-                    Push(ref stack, ref sp, 0, i.X, pos, 0);
+                    Push(ref stack, ref sp, Entry.Choice, i.X, pos, 0);
                     pc++;
                     continue;
                 }
@@ -2751,7 +2751,7 @@ public static partial class Matcher
 
                     // The count and the position of the last copy, restored on
                     // backtracking.
-                    Push(ref stack, ref sp, 8, g, counts[2 * g], counts[2 * g + 1]);
+                    Push(ref stack, ref sp, Entry.Counter, g, counts[2 * g], counts[2 * g + 1]);
                     counts[2 * g]++;
                     counts[2 * g + 1] = pos;
                     pc++;
@@ -2816,7 +2816,7 @@ public static partial class Matcher
 
             switch (e.Kind)
             {
-                case 0:
+                case Entry.Choice:
                     // A choice point: resume at the other branch.
                     pc = e.Pc;
                     pos = e.Pos;
@@ -2824,7 +2824,7 @@ public static partial class Matcher
                     resume = true;
                     break;
 
-                case 1:
+                case Entry.Rep:
                 {
                     // A greedy repetition gives back one element, or jumps to
                     // the last place its continuation can start at.
@@ -2876,7 +2876,7 @@ public static partial class Matcher
                         {
                             // At the final give-back the entry becomes a failure mark, so its
                             // failure is recorded when everything above it fails.
-                            stack[top] = new Entry(5, 0, key, 0);
+                            stack[top] = new Entry(Entry.Mark, 0, key, 0);
                             resume = true;
                             break;
                         }
@@ -2899,7 +2899,7 @@ public static partial class Matcher
                     break;
                 }
 
-                case 2:
+                case Entry.RepLazy:
                 {
                     // A lazy repetition takes one more element.
                     ref Inst inst = ref code[e.Pc];
@@ -2947,7 +2947,7 @@ public static partial class Matcher
                             {
                                 // At the maximum the entry turns into a failure mark for this
                                 // position.
-                                stack[top] = new Entry(5, 0, key, 0);
+                                stack[top] = new Entry(Entry.Mark, 0, key, 0);
                                 resume = true;
                                 break;
                             }
@@ -2964,20 +2964,20 @@ public static partial class Matcher
                     break;
                 }
 
-                case 5:
+                case Entry.Mark:
                     // A failure mark: everything above it failed.
                     SetMemoBit(memoBits, e.Pos);
                     sp--;
                     break;
 
-                case 3:
+                case Entry.Look:
                     // A positive look whose body failed.
                     sp--;
                     // A positive look whose body failed fails the path, so backtracking goes on
                     // below it.
                     break;
 
-                case 4:
+                case Entry.LookNeg:
                     // A negative look whose body failed: go on after it.
                     pc = e.Pc;
                     pos = e.Pos;
