@@ -1101,7 +1101,7 @@ public static partial class Matcher
 
         switch (scan.Kind)
         {
-            case 1:
+            case CandidateScan.Alternation:
                 // An alternation-scan resume starts no earlier than the shortest distance from a
                 // match start to the alternation.
                 if (scan.Next < start + p.RequiredAlternationLo)
@@ -1110,7 +1110,7 @@ public static partial class Matcher
                 }
 
                 break;
-            case 2:
+            case CandidateScan.Fixed:
                 int offset = enc.RequiredOffset(p);
                 // For the required literal the floor is its fixed offset from the start, or when
                 // the offset varies, at least the required count.
@@ -1126,7 +1126,7 @@ public static partial class Matcher
                 }
 
                 break;
-            case 4:
+            case CandidateScan.Emitted:
                 if (scan.Next < start)
                 {
                     scan.Next = start;
@@ -1268,7 +1268,7 @@ public static partial class Matcher
 
         switch (scan.Kind)
         {
-            case 1:
+            case CandidateScan.Alternation:
             {
                 // An alternative the needle cannot place is tested from every
                 // start up to the window, so a gated start ahead of the hit is
@@ -1318,7 +1318,7 @@ public static partial class Matcher
                 return true;
             }
 
-            case 2:
+            case CandidateScan.Fixed:
             {
                 int offset = enc.RequiredOffset(p);
                 int need = p.RequiredCount;
