@@ -120,7 +120,7 @@ public sealed class MatchState
         long n = (Points * (long)Width * 4 + 63) / 64;  // 64-bit words to remember
         // Past 2^20 words (8 MiB) memoization is switched off for the rest of the match instead of
         // allocating.
-        if (n > (1 << 20))                             // too much memory: give up memoizing
+        if (n > Matcher.MaxMemoWords)                  // too much memory: give up memoizing
         {
             MemoOff = true;
             return;
@@ -128,7 +128,7 @@ public sealed class MatchState
         // Memoization waits until about 4096 checks have been spent per word it would need to
         // clear, plus a margin proportional to Width. Cheap matches therefore never pay for the
         // table.
-        if (Checks * 4096L < n + 64L * Width && !MemoFromTheStart)
+        if (Checks * Matcher.CheckEvery < n + Matcher.MemoStepsPerPosition * (long)Width && !MemoFromTheStart)
             return;
         if (Memo.Length < n)
             Memo = new ulong[n];
@@ -153,7 +153,7 @@ public sealed class MatchState
             return true;
         // Depth is checked only when the match is timed. An untimed match has no limit on
         // backtrack stack depth here.
-        if (depth > (1 << 20))
+        if (depth > Matcher.MaxStack)
         {
             Stop = MatchStop.Memory;
             return false;
