@@ -868,7 +868,7 @@ public static partial class Matcher
                 int drop = minEnd - memoBase;
                 // The pending-start mask slides forward with the window; a shift of 64 or more
                 // would be undefined for ulong, so such a drop clears it instead.
-                masks = drop >= MemoStepsPerPosition ? 0 : masks >> drop;
+                masks = drop >= 64 ? 0 : masks >> drop;
                 memoBase = minEnd;
             }
 
