@@ -147,7 +147,7 @@ public static partial class Matcher
         // deadline and sizes the failure cache for this input length.
         Prepare(st, p, input.Length, limit);
         bool found = Search<TUnit, TEncoding>(
-            p, st, input, start, sticky, ref scan, out int from_, out int to_);
+            p, st, input, start, sticky, ref scan, out int from, out int to);
         if (resume)
         {
             st.SaveCursor(ref cursor);
@@ -160,8 +160,8 @@ public static partial class Matcher
             return false;
         }
 
-        captures[0] = from_;
-        captures[1] = to_;
+        captures[0] = from;
+        captures[1] = to;
         int[] caps = st.Caps;
         // Group slots follow the whole-match pair: group g starts at 2 + 2g, so with 3 groups the
         // span must hold at least 8 entries.
@@ -422,15 +422,15 @@ public static partial class Matcher
 
                     // When the needle already measured the alternative at this start its length is
                     // reused instead of matching again.
-                    int end_ = firstAt >= 0 && p.Shape == SimpleShape.LiteralAlternation
+                    int matchEnd = firstAt >= 0 && p.Shape == SimpleShape.LiteralAlternation
                         ? start + firstAt
                         : p.Shape == SimpleShape.Sequence
                             ? SequenceAt<TUnit, TEncoding>(p, input, start, units)
                             : AlternativeEnd<TUnit, TEncoding>(p, input, start);
-                    if (end_ >= 0)
+                    if (matchEnd >= 0)
                     {
                         from = start;
-                        to = end_;
+                        to = matchEnd;
                         return true;
                     }
 
@@ -462,7 +462,7 @@ public static partial class Matcher
                 while (true)
                 {
                     at = enc.IndexOfCasePrefix(input, pos, p);
-                    int gated_ = -1;
+                    int gated = -1;
                     if (extras)
                     {
                         // Extras are searched only as far as the window past the case-literal hit,
@@ -472,28 +472,28 @@ public static partial class Matcher
                         {
                             int pfrom = ExtrasFrom(st, pos);
                             int pto = ExtrasTo(st, pos, limit, len);
-                            gated_ = ExtrasSeen(st, pos, pto,
+                            gated = ExtrasSeen(st, pos, pto,
                                 enc.IndexOfCaseExtra(input, pfrom, pto, p), limit);
                         }
                     }
 
-                    if (at < 0 && gated_ < 0)
+                    if (at < 0 && gated < 0)
                     {
                         return false;
                     }
 
                     // The plain hit wins when no extra was seen or the extra's window cannot reach
                     // back before the hit.
-                    if (gated_ < 0 || (at >= 0 && gated_ - window >= at))
+                    if (gated < 0 || (at >= 0 && gated - window >= at))
                     {
                         break;
                     }
 
-                    int scan = Math.Max(pos, gated_ - window + 1);
-                    while (scan <= gated_)
+                    int scan = Math.Max(pos, gated - window + 1);
+                    while (scan <= gated)
                     {
                         scan = enc.AlignStart(input, scan, units);
-                        if (scan > gated_)
+                        if (scan > gated)
                         {
                             break;
                         }
@@ -516,7 +516,7 @@ public static partial class Matcher
                         scan = NextPosition<TUnit, TEncoding>(input, scan, units);
                     }
 
-                    pos = enc.NextStart(input, gated_);
+                    pos = enc.NextStart(input, gated);
                 }
 
                 // The break above leaves at pointing at the needle's hit, and a sticky search
@@ -912,10 +912,10 @@ public static partial class Matcher
                     int probe = Math.Min(len, pos + hi + w);
                     // The probe is bounded to the region where such an occurrence could still fit,
                     // keeping this look-ahead short.
-                    int n2 = IndexOf(input.Slice(0, probe), nextEnd);
-                    if (n2 >= 0 && n2 <= pos + hi)
+                    int nextFound = IndexOf(input.Slice(0, probe), nextEnd);
+                    if (nextFound >= 0 && nextFound <= pos + hi)
                     {
-                        found = n2;
+                        found = nextFound;
                         advanced = true;
                         break;
                     }
@@ -1334,23 +1334,23 @@ public static partial class Matcher
                     // With a varying offset the start is found by walking back over the required
                     // count, not below the floor; -1 means no start fits and the next hit is
                     // taken.
-                    int start_ = offset >= 0 ? at - offset : enc.WalkBack(input, at, need, scan.Floor, units);
-                    if (start_ < 0)
+                    int begin = offset >= 0 ? at - offset : enc.WalkBack(input, at, need, scan.Floor, units);
+                    if (begin < 0)
                     {
                         continue;
                     }
 
                     // Later hits lie further right, so once one start has too little input left,
                     // none after it can fit.
-                    if (len - start_ < p.Need)
+                    if (len - begin < p.Need)
                     {
                         return false;
                     }
 
                     // The floor moves past this start, so a later walk back never returns it
                     // again.
-                    scan.Floor = enc.NextStart(input, start_);
-                    start = start_;
+                    scan.Floor = enc.NextStart(input, begin);
+                    start = begin;
                     return true;
                 }
             }
@@ -1400,7 +1400,7 @@ public static partial class Matcher
                     }
 
                     int c;
-                    int width_;
+                    int width;
                     if (first != null)
                     {
                         int at = enc.IndexOfCandidate(input, e, first, p.FirstIsSmall);
@@ -1432,22 +1432,22 @@ public static partial class Matcher
                     }
 
                     c = enc.Unit(input, e);
-                    width_ = 1;
+                    width = 1;
                     if (c >= 0x80)
                     {
-                        c = units ? enc.UnitAt(input, e, out width_) : enc.Decode(input, e, out width_);
+                        c = units ? enc.UnitAt(input, e, out width) : enc.Decode(input, e, out width);
                     }
 
                     if (first == null || first.Contains(c))
                     {
                         scan.Last = e;
                         scan.LastChar = c;
-                        scan.LastWidth = width_;
+                        scan.LastWidth = width;
                         start = e;
                         return true;
                     }
 
-                    e += width_;
+                    e += width;
                 }
 
                 return false;
@@ -2054,21 +2054,21 @@ public static partial class Matcher
                         break;
                     }
 
-                    int ch_ = enc.Unit(input, pos - 1);
-                    int w_ = 1;
-                    if (ch_ >= 0x80)
+                    int prior = enc.Unit(input, pos - 1);
+                    int priorWidth = 1;
+                    if (prior >= 0x80)
                     {
                         // Reading backwards, a non-ASCII character ending at the position is
                         // decoded from its last unit back to its start.
-                        ch_ = units ? enc.UnitBefore(input, pos, out w_) : enc.DecodeBefore(input, pos, out w_);
+                        prior = units ? enc.UnitBefore(input, pos, out priorWidth) : enc.DecodeBefore(input, pos, out priorWidth);
                     }
 
-                    if (i.Op == Op.CharBack ? ch_ != i.R : !i.Set!.Contains(ch_))
+                    if (i.Op == Op.CharBack ? prior != i.R : !i.Set!.Contains(prior))
                     {
                         break;
                     }
 
-                    pos -= w_;
+                    pos -= priorWidth;
                     pc++;
                     continue;
 
@@ -2128,8 +2128,8 @@ public static partial class Matcher
                     // The folded form decodes whole characters, since two of its word characters
                     // lie outside ASCII.
                     bool pre = pos > 0 && IsFoldWordRune(enc.DecodeBefore(input, pos, out _));
-                    bool post_ = pos < len && IsFoldWordRune(enc.Decode(input, pos, out _));
-                    if ((pre != post_) != (i.Op == Op.WordBoundaryFold))
+                    bool post = pos < len && IsFoldWordRune(enc.Decode(input, pos, out _));
+                    if ((pre != post) != (i.Op == Op.WordBoundaryFold))
                     {
                         break;
                     }
@@ -2442,7 +2442,7 @@ public static partial class Matcher
                     // Greedy single-character repetition, consumed without a
                     // stack frame per character: one entry records the longest
                     // and the shortest end, and gives back one element at a time.
-                    int start_ = pos;
+                    int runStart = pos;
                     int count = 0;
                     int matchEnd = pos;
                     CharSet? rset = i.Set;
@@ -2491,12 +2491,12 @@ public static partial class Matcher
                         if (cap >= 12)
                         {
                             pos = AsciiRun<TUnit, TEncoding>(rset, input, pos, cap, units);
-                            count = pos - start_;
+                            count = pos - runStart;
                             if (count >= need)
                             {
                                 // matchEnd is the shortest acceptable end, the position after
                                 // exactly the minimum number of elements.
-                                matchEnd = start_ + need;
+                                matchEnd = runStart + need;
                             }
                         }
 
@@ -2557,7 +2557,7 @@ public static partial class Matcher
                     }
 
                     // The run is charged in work by its length in units.
-                    steps -= pos - start_ >> 3;
+                    steps -= pos - runStart >> 3;
                     if (count < need)
                     {
                         break;
@@ -2607,7 +2607,6 @@ public static partial class Matcher
 
                 case Op.RepLazy:
                 {
-                    int start_ = pos;
                     int count = 0;
                     while (count < i.Min)
                     {
@@ -2842,15 +2841,15 @@ public static partial class Matcher
                     // the continuation's quick check allows, instead of one element at a time.
                     if (!marked && e.Pos - e.A >= 16 && quick[e.Pc].AsciiOnly)
                     {
-                        int top2 = enc.LastAllowed(input, e.A, e.Pos, ref quick[e.Pc]);
+                        int lastAllowed = enc.LastAllowed(input, e.A, e.Pos, ref quick[e.Pc]);
                         // No allowed position remains in the run, so the entry is spent.
-                        if (top2 < 0)
+                        if (lastAllowed < 0)
                         {
                             sp--;
                             break;
                         }
 
-                        from = top2;
+                        from = lastAllowed;
                     }
                     else
                     {
