@@ -2683,8 +2683,8 @@ public static partial class Matcher
                     // copies still owed need at least their share of what is
                     // left, and a copy past the minimum must consume something.
                     long need = i.Need;
-                    if ((long)(len - pos) < need
-                        || done < min && i.Iter != 0 && (long)(len - pos - need) < (min - done) * i.Iter
+                    if (len - pos < need
+                        || done < min && i.Iter != 0 && len - pos - need < (min - done) * i.Iter
                         || done > min && pos == counts[2 * g + 1])
                     {
                         break;
