@@ -1,10 +1,5 @@
 using System.Buffers;
 using System.ComponentModel;
-using System.Numerics;
-using System.Runtime.Intrinsics;
-using System.Runtime.Intrinsics.Arm;
-using System.Runtime.Intrinsics.X86;
-using CharSet = Corvus.Ecma262.RegularExpressions.CharSet;
 
 namespace Corvus.Ecma262.RegularExpressions;
 
