@@ -141,8 +141,8 @@ internal sealed class Compiler
         AlternationSearch? afterLoopAlternation = null;
         CharSet[] afterLoopSets = [];
         int[] afterLoopMins = [];
-        AlternationSearch? requiredAlternation2 = null;
-        int requiredDepth = 0, followingNeed = 0;
+        AlternationSearch? requiredAlternation = null;
+        int requiredAlternationLo = 0, requiredAlternationHi = 0;
         // Anchored patterns get no literal or class hints. All of these locals then keep their
         // empty or -1 defaults.
         if (!startsAtBol)
@@ -215,8 +215,8 @@ internal sealed class Compiler
                     afterLoopAlternation is null && Compiler.LiteralAlternatives(root).Length == 0 &&
                     Compiler.CaseAlternatives(root).Length == 0)
                 {
-                    requiredAlternation2 = Compiler.RequiredAlternation(
-                        root, unicode, out requiredDepth, out followingNeed);
+                    requiredAlternation = Compiler.RequiredAlternation(
+                        root, unicode, out requiredAlternationLo, out requiredAlternationHi);
                 }
             }
         }
@@ -272,9 +272,9 @@ internal sealed class Compiler
             requiredLengthMax,
             afterLoopSets,
             afterLoopMins,
-            requiredAlternation2,
-            requiredDepth,
-            followingNeed);
+            requiredAlternation,
+            requiredAlternationLo,
+            requiredAlternationHi);
 
         // The shape is derived from the root alternation, as either plain literals or per-position
         // case forms; either array may be empty.
@@ -340,7 +340,7 @@ internal sealed class Compiler
                 required.Length == 0 &&
                 afterLoop.Length == 0 &&
                 afterLoopAlternation is null &&
-                requiredAlternation2 is null &&
+                requiredAlternation is null &&
                 program.Shape == SimpleShape.None;
 
             List<(EcmaRegexNode[], EcmaRegexNode[], int)>? windows = null;
@@ -351,7 +351,7 @@ internal sealed class Compiler
             {
                 windows = WindowParts(root, unicode, false);
             }
-            else if (requiredAlternation2 is not null && followingNeed > 0)
+            else if (requiredAlternation is not null && requiredAlternationHi > 0)
             {
                 windows = WindowParts(root, unicode, true);
             }
