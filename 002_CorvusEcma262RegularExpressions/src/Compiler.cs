@@ -223,9 +223,9 @@ internal sealed class Compiler
 
         // A program that starts with an unbounded single-character
         // repeat (after capture saves) names that repeat's class.
-        bool surrogateRepeat = false;
+        bool skipRun = false;
         // With no after-loop hint, a leading unbounded single-character repeat reuses
-        // afterLoopClass/afterLoopMin, flagged by surrogateRepeat. The loop skips the SaveTmp
+        // afterLoopClass/afterLoopMin, flagged by skipRun. The loop skips the SaveTmp
         // instructions that open captures ahead of it.
         if (backrefs.Count == 0 && afterLoop.Length == 0 && afterLoopAlternation is null)
         {
@@ -239,7 +239,7 @@ internal sealed class Compiler
             // single-character Rep has a null Set.
             if (first < insts.Length && insts[first].Op == Op.Rep && insts[first].Max < 0 && insts[first].Set is not null)
             {
-                surrogateRepeat = true;
+                skipRun = true;
                 afterLoopClass = insts[first].Set!;
                 afterLoopMin = insts[first].Min;
             }
@@ -265,7 +265,7 @@ internal sealed class Compiler
             afterLoopClass,
             afterLoopMin,
             afterLoop,
-            surrogateRepeat,
+            skipRun,
             requiredCount,
             afterLoopMax,
             afterLoopAlternation,
