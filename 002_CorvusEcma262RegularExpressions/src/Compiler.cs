@@ -302,14 +302,14 @@ internal sealed class Compiler
 
         // Any instruction class flagged IsLineRest, or any search hint with extra forms, makes the
         // program use the cursor path.
-        bool astralSet = false;
-        foreach (Inst op in insts)
+        bool lineRestSet = false;
+        foreach (Inst inst in insts)
         {
-            astralSet |= op.Set is { IsLineRest: true };
+            lineRestSet |= inst.Set is { IsLineRest: true };
         }
 
-        bool needsLineRestSet =
-            astralSet ||
+        program.UsesCursor =
+            lineRestSet ||
             program.ShapeSet is { IsLineRest: true } ||
             program.CaseExtrasUtf16 is not null ||
             program.CaseExtrasUtf8 is not null ||
@@ -319,7 +319,6 @@ internal sealed class Compiler
             program.RequiredAlternation?.ExtrasUtf8 is not null ||
             program.AfterLoopAlternation?.ExtrasUtf16 is not null ||
             program.AfterLoopAlternation?.ExtrasUtf8 is not null;
-        program.UsesCursor = needsLineRestSet;
 
         program.TrackedGroups = compiler.tracked;
         program.PointOf = compiler.pointOf;
