@@ -1129,18 +1129,18 @@ internal sealed class Compiler
 
         int consumed = 0;
         int optional = 0;
-        bool unitsFixed = true;
-        bool codePointsFixed = true;
+        bool utf8Fixed = true;
+        bool utf16Fixed = true;
         for (int i = 0; i < n.Subs.Length; ++i)
         {
             EcmaRegexNode term = n.Subs[i];
             if (term.Kind == EcmaRegexNodeKind.Char && Compiler.IsLiteralRune(term.CodePoint))
             {
                 int end = i;
-                StringBuilder prefix = new();
+                StringBuilder literal = new();
                 while (end < n.Subs.Length && n.Subs[end].Kind == EcmaRegexNodeKind.Char && Compiler.IsLiteralRune(n.Subs[end].CodePoint))
                 {
-                    Compiler.AppendRune(prefix, n.Subs[end].CodePoint);
+                    Compiler.AppendRune(literal, n.Subs[end].CodePoint);
                     end++;
                 }
 
@@ -1155,14 +1155,14 @@ internal sealed class Compiler
                     if (optional > 0)
                     {
                         countMax = consumed + optional;
-                        return prefix.ToString();
+                        return literal.ToString();
                     }
 
                     // Offsets are kept only while every term ahead had a fixed width under the
                     // matching flag. For example, \d\d"ab" gives 2 and 2.
-                    offset = codePointsFixed ? consumed : -1;
-                    offsetUtf8 = unitsFixed ? consumed : -1;
-                    return prefix.ToString();
+                    offset = utf16Fixed ? consumed : -1;
+                    offsetUtf8 = utf8Fixed ? consumed : -1;
+                    return literal.ToString();
                 }
             }
 
@@ -1183,15 +1183,15 @@ internal sealed class Compiler
             }
 
             // Any term without a fixed character count ends the search with no literal.
-            int count2 = Compiler.FixedCharacterCount(term, unicode, out bool ascii, out bool fixedUnits);
-            if (count2 < 0)
+            int termCount = Compiler.FixedCharacterCount(term, unicode, out bool ascii, out bool fixedUnits);
+            if (termCount < 0)
             {
                 return string.Empty;
             }
 
-            unitsFixed &= ascii;
-            codePointsFixed &= fixedUnits;
-            consumed += count2;
+            utf8Fixed &= ascii;
+            utf16Fixed &= fixedUnits;
+            consumed += termCount;
         }
 
         return string.Empty;
