@@ -1017,10 +1017,10 @@ internal sealed class Compiler
 
         // Holds the terms after the leading alternation. They are appended to every arm's text so
         // each window covers the full remainder.
-        EcmaRegexNode[] prefix = [];
+        EcmaRegexNode[] rest = [];
         if (n.Kind == EcmaRegexNodeKind.Cat && n.Subs.Length >= 2)
         {
-            prefix = n.Subs.AsSpan(1).ToArray();
+            rest = n.Subs.AsSpan(1).ToArray();
             n = n.Subs[0];
             while (n.Kind == EcmaRegexNodeKind.Group)
             {
@@ -1053,7 +1053,7 @@ internal sealed class Compiler
                         [],
                         [
                             ..terms,
-                            ..prefix,
+                            ..rest,
                         ],
                         lead));
                 continue;
@@ -1070,7 +1070,7 @@ internal sealed class Compiler
             }
 
             (EcmaRegexNode[] prefixTail, EcmaRegexNode[] text, int run) = parts[before];
-            parts[before] = (prefixTail, [.. text, .. prefix], run);
+            parts[before] = (prefixTail, [.. text, .. rest], run);
         }
 
         return parts;
