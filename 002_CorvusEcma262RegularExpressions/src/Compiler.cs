@@ -1531,36 +1531,36 @@ internal sealed class Compiler
         if (unbounded)
         {
             List<CharSet> runs = [];
-            List<int> mins2 = [];
+            List<int> runMins = [];
             int at = body;
             while (at < n.Subs.Length)
             {
-                EcmaRegexNode this2 = n.Subs[at];
-                while (this2.Kind == EcmaRegexNodeKind.Group)
+                EcmaRegexNode runLoop = n.Subs[at];
+                while (runLoop.Kind == EcmaRegexNodeKind.Group)
                 {
-                    this2 = this2.Subs[0];
+                    runLoop = runLoop.Subs[0];
                 }
 
                 // Each collected run must be greedy, unbounded and have a minimum of 0 or 1.
-                if (this2.Kind != EcmaRegexNodeKind.Repeat || this2.Lazy || this2.Max != -1 || this2.Min > 1)
+                if (runLoop.Kind != EcmaRegexNodeKind.Repeat || runLoop.Lazy || runLoop.Max != -1 || runLoop.Min > 1)
                 {
                     break;
                 }
 
-                EcmaRegexNode body2 = this2.Subs[0];
+                EcmaRegexNode runElement = runLoop.Subs[0];
                 CharSet runSet;
-                if (body2.Kind == EcmaRegexNodeKind.Set && body2.Set!.Length != 0)
+                if (runElement.Kind == EcmaRegexNodeKind.Set && runElement.Set!.Length != 0)
                 {
-                    runSet = c.Class(body2);
+                    runSet = c.Class(runElement);
                 }
                 else
                 {
-                    if (body2.Kind != EcmaRegexNodeKind.Char)
+                    if (runElement.Kind != EcmaRegexNodeKind.Char)
                     {
                         break;
                     }
 
-                    runSet = new(new[] { body2.CodePoint, body2.CodePoint });
+                    runSet = new(new[] { runElement.CodePoint, runElement.CodePoint });
                 }
 
                 // Pairwise disjoint classes let the search tell where each run ends. Any overlap
@@ -1574,7 +1574,7 @@ internal sealed class Compiler
                 }
 
                 runs.Add(runSet);
-                mins2.Add(this2.Min);
+                runMins.Add(runLoop.Min);
                 at++;
             }
 
@@ -1583,26 +1583,26 @@ internal sealed class Compiler
                 return string.Empty;
             }
 
-            StringBuilder sb2 = new();
+            StringBuilder literal = new();
             int litAt = at;
             while (litAt < n.Subs.Length &&
                    n.Subs[litAt].Kind == EcmaRegexNodeKind.Char &&
                    Compiler.IsLiteralRune(n.Subs[litAt].CodePoint))
             {
-                Compiler.AppendRune(sb2, n.Subs[litAt].CodePoint);
+                Compiler.AppendRune(literal, n.Subs[litAt].CodePoint);
                 litAt++;
             }
 
-            if (sb2.Length == 0)
+            if (literal.Length == 0)
             {
                 return string.Empty;
             }
 
             set = runs[0];
-            min = mins2[0];
+            min = runMins[0];
             sets = [.. runs];
-            mins = [.. mins2];
-            return sb2.ToString();
+            mins = [.. runMins];
+            return literal.ToString();
         }
 
         // Largest fixed bound accepted for a bounded repetition.
@@ -1615,21 +1615,21 @@ internal sealed class Compiler
         }
 
         EcmaRegexNode element = loop.Subs[0];
-        CharSet set2;
+        CharSet loopSet;
         // A class must lie wholly in ASCII (last range end < 0x80), unless the loop is bounded.
         if (element.Kind == EcmaRegexNodeKind.Set &&
             element.Set!.Length != 0 &&
             element.Set[element.Set.Length - 1] < 0x80)
         {
-            set2 = c.Class(element);
+            loopSet = c.Class(element);
         }
         else if (element.Kind == EcmaRegexNodeKind.Char && element.CodePoint < 0x80)
         {
-            set2 = new(new[] { element.CodePoint, element.CodePoint });
+            loopSet = new(new[] { element.CodePoint, element.CodePoint });
         }
         else if (!unbounded && element.Kind == EcmaRegexNodeKind.Set && element.Set!.Length != 0)
         {
-            set2 = c.Class(element);
+            loopSet = c.Class(element);
         }
         else
         {
@@ -1662,7 +1662,7 @@ internal sealed class Compiler
 
                 // For the alternation form, the loop data is set but the returned literal is
                 // empty; callers test the alternation separately.
-                set = set2;
+                set = loopSet;
                 min = loop.Min;
                 max = loop.Max;
                 return string.Empty;
@@ -1682,7 +1682,7 @@ internal sealed class Compiler
             return string.Empty;
         }
 
-        set = set2;
+        set = loopSet;
         min = loop.Min;
         max = unbounded ? -1 : loop.Max;
         return sb.ToString();
