@@ -2647,11 +2647,11 @@ internal sealed class Compiler
 
         // Unbounded loops with a minimum of at most one get a memo
         // point and count as simple for the memo points inside them.
-        bool unbounded = hi == -1 && lo <= 1;
-        int point = unbounded
+        bool simple = hi == -1 && lo <= 1;
+        int point = simple
             ? Point()
             : 0;
-        int setLoop = Add(
+        int loopPc = Add(
             new(Op.Loop)
             {
                 A = loop,
@@ -2667,14 +2667,14 @@ internal sealed class Compiler
         });
         // The loop is pushed for the body only, so memo points inside it record this loop's
         // counter.
-        open.Add(new(loop, lo, unbounded));
+        open.Add(new(loop, lo, simple));
         EmitBody(body, back, clear, clo, chi);
         open.RemoveAt(open.Count - 1);
         Add(new(Op.Jmp)
         {
-            X = setLoop
+            X = loopPc
         });
-        SetX(setLoop, Pc());
+        SetX(loopPc, Pc());
     }
 
     private sealed class ReferenceComparer : IEqualityComparer<int[]>
