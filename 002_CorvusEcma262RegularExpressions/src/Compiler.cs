@@ -158,9 +158,8 @@ internal sealed class Compiler
                 // start class.
                 if (Compiler.FirstChars(compiler, root, first) == false)
                 {
-                    int[] set = [.. first];
                     startClass =
-                        new(EcmaRegexUnicode.SetOf(set, first.Count));
+                        new(EcmaRegexUnicode.SetOf([.. first], first.Count));
                 }
 
                 // A required literal means matching positions before
@@ -1649,12 +1648,11 @@ internal sealed class Compiler
             if (alt.Kind == EcmaRegexNodeKind.Alt)
             {
                 string[] alternatives = Compiler.LiteralAlternativesOf(alt);
-                AlternationSearch? search = alternatives.Length >= 2
+                alternation = alternatives.Length >= 2
                     ? AlternationSearch.Create(alternatives)
                     : Compiler.CaseAlternativesOf(alt) is { Length: >= 2 } forms
                         ? AlternationSearch.CreateForms(forms)
                         : null;
-                alternation = search;
                 if (alternation is null)
                 {
                     return string.Empty;
@@ -2525,10 +2523,9 @@ internal sealed class Compiler
 
     private int Split()
     {
-        int at = Point();
         return Add(new(Op.Split)
         {
-            M = at
+            M = Point()
         });
     }
 
