@@ -1468,7 +1468,7 @@ internal sealed class Compiler
     /// </summary>
     public static string LiteralAfterLoop(
         EcmaRegexNode root,
-        Compiler c,
+        Compiler compiler,
         out CharSet set,
         out int min,
         out int max,
@@ -1550,7 +1550,7 @@ internal sealed class Compiler
                 CharSet runSet;
                 if (runElement.Kind == EcmaRegexNodeKind.Set && runElement.Set!.Length != 0)
                 {
-                    runSet = c.Class(runElement);
+                    runSet = compiler.Class(runElement);
                 }
                 else
                 {
@@ -1620,7 +1620,7 @@ internal sealed class Compiler
             element.Set!.Length != 0 &&
             element.Set[element.Set.Length - 1] < 0x80)
         {
-            loopSet = c.Class(element);
+            loopSet = compiler.Class(element);
         }
         else if (element.Kind == EcmaRegexNodeKind.Char && element.CodePoint < 0x80)
         {
@@ -1628,7 +1628,7 @@ internal sealed class Compiler
         }
         else if (!unbounded && element.Kind == EcmaRegexNodeKind.Set && element.Set!.Length != 0)
         {
-            loopSet = c.Class(element);
+            loopSet = compiler.Class(element);
         }
         else
         {
@@ -2077,7 +2077,7 @@ internal sealed class Compiler
     // Collects the ranges of characters a match may start with.
     // Returns false when the node always consumes, true when it may
     // match empty, and null when the first characters are unknown.
-    private static bool? FirstChars(Compiler c, EcmaRegexNode n, List<int> pairs)
+    private static bool? FirstChars(Compiler compiler, EcmaRegexNode n, List<int> pairs)
     {
         switch (n.Kind)
         {
@@ -2092,7 +2092,7 @@ internal sealed class Compiler
             case EcmaRegexNodeKind.Cat:
                 foreach (EcmaRegexNode child in n.Subs)
                 {
-                    bool? nullable = Compiler.FirstChars(c, child, pairs);
+                    bool? nullable = Compiler.FirstChars(compiler, child, pairs);
                     if (!nullable.HasValue)
                     {
                         return null;
@@ -2109,7 +2109,7 @@ internal sealed class Compiler
                 bool any = false;
                 foreach (EcmaRegexNode child in n.Subs)
                 {
-                    bool? nullable = Compiler.FirstChars(c, child, pairs);
+                    bool? nullable = Compiler.FirstChars(compiler, child, pairs);
                     if (!nullable.HasValue)
                     {
                         return null;
@@ -2120,7 +2120,7 @@ internal sealed class Compiler
 
                 return any;
             case EcmaRegexNodeKind.Group:
-                return Compiler.FirstChars(c, n.Subs[0], pairs);
+                return Compiler.FirstChars(compiler, n.Subs[0], pairs);
             case EcmaRegexNodeKind.Repeat:
                 // max 0 consumes nothing and may match empty.
                 if (n.Max == 0)
@@ -2128,7 +2128,7 @@ internal sealed class Compiler
                     return true;
                 }
 
-                bool? inner = Compiler.FirstChars(c, n.Subs[0], pairs);
+                bool? inner = Compiler.FirstChars(compiler, n.Subs[0], pairs);
                 if (!inner.HasValue)
                 {
                     return null;
