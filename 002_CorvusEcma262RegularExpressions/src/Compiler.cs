@@ -1,5 +1,4 @@
 using System.Buffers;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -49,7 +48,7 @@ internal sealed class Compiler
     /// CharSet. Equal arrays held by different nodes get separate sets.
     /// </summary>
     private readonly Dictionary<int[], CharSet> sets =
-        new(ReferenceComparer.Instance);
+        new(ReferenceEqualityComparer.Instance);
     private readonly bool unicode;
 
     private int loops;
@@ -2672,19 +2671,5 @@ internal sealed class Compiler
             X = loopPc
         });
         SetX(loopPc, Pc());
-    }
-
-    private sealed class ReferenceComparer : IEqualityComparer<int[]>
-    {
-        public static readonly ReferenceComparer Instance = new();
-        public bool Equals(int[]? x, int[]? y)
-        {
-            return x == y;
-        }
-
-        public int GetHashCode(int[] obj)
-        {
-            return RuntimeHelpers.GetHashCode(obj);
-        }
     }
 }

@@ -577,7 +577,7 @@ public sealed partial class Needle<T>
                 }
 
                 // Each set bit k marks a candidate start at + k. The lowest bit is taken first so
-                // the earliest match wins, and m &= m - 1 clears that bit.
+                // the earliest match wins, and packed &= packed - 1 clears that bit.
                 do
                 {
                     int hit = at + BitOperations.TrailingZeroCount(packed);
