@@ -1348,7 +1348,7 @@ internal ref struct EcmaRegexValidator
             return '\b';
         }
 
-        int probe = this.ClassEscape(follows, out bool strings);
+        int probe = this.ClassEscape(follows, out _);
         if (probe != 0)
         {
             isClassEscape = true;
