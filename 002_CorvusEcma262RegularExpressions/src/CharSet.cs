@@ -109,7 +109,7 @@ public sealed class CharSet
 
     /// <summary>Whether the class holds every code point from 128 up to the coding's largest value: 0xFFFF for units, 0x10FFFF otherwise.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public bool HoldsAllNonAscii(bool units) => coversAbove128To >= (units ? 0xFFFF : 0x10FFFF);
+    public bool HoldsAllNonAscii(bool units) => coversAbove128To >= (units ? 0xFFFF : EcmaRegexUnicode.Max);
 
     /// <summary>Whether this class is exactly everything but the line terminators: \n, \r, LINE SEPARATOR and PARAGRAPH SEPARATOR.</summary>
     public bool IsLineRest => ranges.Length == 8
@@ -117,7 +117,7 @@ public sealed class CharSet
         && ranges[2] == 0xB && ranges[3] == 0xC
         && ranges[4] == 0xE && ranges[5] == 0x2027
         && ranges[6] == 0x202A
-        && (ranges[7] == 0xFFFF || ranges[7] == 0x10FFFF);
+        && (ranges[7] == 0xFFFF || ranges[7] == EcmaRegexUnicode.Max);
 
     public SearchValues<byte> MemberBytes => memberBytes ??= SearchValues.Create(AsciiUnits<byte>(members: true));
     public SearchValues<byte> NonMemberBytes => nonMemberBytes ??= SearchValues.Create(AsciiUnits<byte>(members: false));

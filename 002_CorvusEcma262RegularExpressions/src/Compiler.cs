@@ -1857,7 +1857,7 @@ internal sealed class Compiler
     {
         // U+FFFD is excluded along with surrogates and out-of-range values, so it never becomes
         // part of a literal hint or Lit instruction.
-        return r is >= 0 and <= 0x10FFFF &&
+        return r is >= 0 and <= EcmaRegexUnicode.Max &&
             r is < 0xD800 or > 0xDFFF &&
             r != 0xFFFD;
     }

@@ -23,7 +23,7 @@ internal sealed partial class EcmaRegexParser
 
     private static readonly int[] LineTerminators = [0x0a, 0x0a, 0x0d, 0x0d, 0x2028, 0x2029];
 
-    private static readonly Complements CodePointComplements = new(0x10ffff);
+    private static readonly Complements CodePointComplements = new(EcmaRegexUnicode.Max);
     private static readonly Complements CodeUnitComplements = new(0xffff);
 
     private readonly int[] p;
@@ -69,7 +69,7 @@ internal sealed partial class EcmaRegexParser
         this.ignoreCase = ignoreCase;
         this.multiline = multiline;
         this.dotAll = dotAll;
-        this.max = this.Unicode ? 0x10ffff : 0xffff;
+        this.max = this.Unicode ? EcmaRegexUnicode.Max : 0xffff;
         this.complements = this.Unicode ? CodePointComplements : CodeUnitComplements;
 
         int[] list = new int[pattern.Length];
@@ -1173,7 +1173,7 @@ internal sealed partial class EcmaRegexParser
             {
                 // Once the value passes 0x10ffff it stops growing but digits are still consumed,
                 // so a long overflowing escape is rejected without int overflow.
-                if (v <= 0x10ffff)
+                if (v <= EcmaRegexUnicode.Max)
                 {
                     v = (v * 16) + HexValue(this.Peek());
                 }
@@ -1184,7 +1184,7 @@ internal sealed partial class EcmaRegexParser
 
             // Any failure restores the cursor to just after 'u', so the non-unicode fallback can
             // read the text again.
-            if (digits == 0 || !this.Eat('}') || v > 0x10ffff)
+            if (digits == 0 || !this.Eat('}') || v > EcmaRegexUnicode.Max)
             {
                 this.i = save;
                 return -1;

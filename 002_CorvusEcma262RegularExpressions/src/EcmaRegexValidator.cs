@@ -1224,7 +1224,7 @@ internal ref struct EcmaRegexValidator
             int value = 0;
             while (this.More() && HexValue(this.Peek()) >= 0)
             {
-                if (value <= 0x10FFFF)
+                if (value <= EcmaRegexUnicode.Max)
                 {
                     value = (value * 16) + HexValue(this.Peek());
                 }
@@ -1232,7 +1232,7 @@ internal ref struct EcmaRegexValidator
                 this.Next();
             }
 
-            if (this.i == mark || !this.Eat('}') || value > 0x10FFFF)
+            if (this.i == mark || !this.Eat('}') || value > EcmaRegexUnicode.Max)
             {
                 this.i = position;
                 return -1;

@@ -1084,7 +1084,7 @@ internal static class RegexImage
         for (int i = 0; i < ranges.Length; i += 2)
         {
             int from = ranges[i], to = ranges[i + 1];
-            if (from <= previousTo + 1 || to < from || to > 0x10FFFF)
+            if (from <= previousTo + 1 || to < from || to > EcmaRegexUnicode.Max)
             {
                 return false;
             }
