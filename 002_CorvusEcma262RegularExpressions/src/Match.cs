@@ -245,7 +245,7 @@ public sealed class Match : Group
         return sb.ToString();
     }
 
-    internal int[] Captures0 => captures;
+    internal int[] Slots => captures;
 
     internal void AppendResult(StringBuilder sb, string replacement)
     {
