@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace Corvus.Ecma262.RegularExpressions;
 
 /// <summary>
@@ -450,15 +448,6 @@ internal static class RegexImage
         return registry.Sets[at - 1];
     }
 
-    private sealed class SameSet : IEqualityComparer<CharSet>
-    {
-        public static readonly SameSet Instance = new();
-
-        public bool Equals(CharSet? x, CharSet? y) => ReferenceEquals(x, y);
-
-        public int GetHashCode(CharSet obj) => RuntimeHelpers.GetHashCode(obj);
-    }
-
     private struct ProgramWriter
     {
         public Dictionary<CharSet, int> Index;
@@ -801,7 +790,7 @@ internal static class RegexImage
 
     private static void WriteProgram(Writer w, Program p, SearchAutomata automata)
     {
-        var registry = new ProgramWriter { Index = new Dictionary<CharSet, int>(SameSet.Instance), Sets = [] };
+        var registry = new ProgramWriter { Index = new Dictionary<CharSet, int>(ReferenceEqualityComparer.Instance), Sets = [] };
         foreach (var inst in p.Insts)
         {
             SetIndex(inst.Set, ref registry);
