@@ -198,13 +198,13 @@ internal sealed class Dfa
         var ids = new Dictionary<string, byte>();
         var sets = new List<int[]> { System.Array.Empty<int>(), System.Array.Empty<int>(), System.Array.Empty<int>() };
         int stride = 1 << dfa.shift;
-        var trans = new List<byte>(3 * stride);
+        var trans = new List<byte>(DfaFirst * stride);
         var atEnd = new List<bool>();
         var wordBefore = new List<bool>();
         var atStart = new List<bool>();
 
         // Rows 0-2 are the sink rows. The Dead row stays all zero, so it loops to itself.
-        trans.AddRange(new byte[3 * stride]);
+        trans.AddRange(new byte[DfaFirst * stride]);
 
         for (int cls = 0; cls < stride; cls++)
         {
