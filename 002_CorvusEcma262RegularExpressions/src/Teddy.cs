@@ -66,8 +66,6 @@ public sealed partial class Teddy<T>
     /// bytes.
     /// </summary>
     private readonly bool packed;
-    private readonly Vector256<byte>[][] forms;
-    private readonly uint[] formMask;
 
     /// <summary>One byte in a <see cref="byte"/> span, two in a <see cref="char"/> span.</summary>
     private static int Stride => typeof(T) == typeof(byte) ? 1 : 2;
