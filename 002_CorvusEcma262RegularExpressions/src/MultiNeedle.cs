@@ -476,12 +476,12 @@ public sealed class MultiNeedle<T> where T : unmanaged, IEquatable<T>
             // With at most two exact values at each anchor, the two-value probe suffices.
             Vector256<T> v10 = Vector256.Create(v1[0]), v11 = Vector256.Create(Slot(v1, 1));
             Vector256<T> v20 = Vector256.Create(v2[0]), v21 = Vector256.Create(Slot(v2, 1));
-            int lastFour = last - Vector256<T>.Count + 1;
+            int lastVector = last - Vector256<T>.Count + 1;
             // Whatever this loop leaves unscanned falls through to the six-value probes and then
             // to the scalar loop, starting from the current i.
-            while (i <= lastFour)
+            while (i <= lastVector)
             {
-                i = FindTwo256(ref start, i, lastFour, this.o1, this.o2, v10, v11, v20, v21, out uint mask);
+                i = FindTwo256(ref start, i, lastVector, this.o1, this.o2, v10, v11, v20, v21, out uint mask);
                 if (mask == 0)
                 {
                     break;
