@@ -966,8 +966,7 @@ internal ref struct EcmaRegexValidator
             return classEscape > 0;
         }
 
-        int escape = this.CharacterEscape(false);
-        return escape != Invalid;
+        return this.CharacterEscape(false) != Invalid;
     }
 
     /// <summary>
