@@ -1452,10 +1452,10 @@ internal ref struct EcmaRegexValidator
                     break;
 
                 case PhaseOperands:
-                    int sequence = this.SetOperator();
+                    int op = this.SetOperator();
                     // An operator is matched as a code point, so "&&" matches '&', and after '&&'
                     // only '&&' may continue the chain. The same holds for "--".
-                    if (sequence == this.classes[top + 2])
+                    if (op == this.classes[top + 2])
                     {
                         this.Next();
                         this.Next();
