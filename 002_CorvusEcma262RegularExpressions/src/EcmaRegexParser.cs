@@ -1118,8 +1118,8 @@ internal sealed partial class EcmaRegexParser
             case 'u':
             {
                 // Braces and surrogate pairing are allowed only in unicode mode.
-                int cu = this.UnicodeEscape(this.Unicode, this.Unicode);
-                if (cu < 0)
+                int code = this.UnicodeEscape(this.Unicode, this.Unicode);
+                if (code < 0)
                 {
                     if (this.Unicode)
                     {
@@ -1129,7 +1129,7 @@ internal sealed partial class EcmaRegexParser
                     return 'u';
                 }
 
-                return cu;
+                return code;
             }
 
             default:
