@@ -1605,9 +1605,9 @@ internal sealed partial class EcmaRegexParser
     private ClassSetValue StringsValue(int[] set, int[][] strings)
     {
         System.Collections.Generic.List<int[]> canonical = new(strings.Length);
-        foreach (int[] string_ in strings)
+        foreach (int[] str in strings)
         {
-            canonical.Add(this.CanonicalString(string_));
+            canonical.Add(this.CanonicalString(str));
         }
 
         this.work.Spend(1 + (strings.Length / 32)); // Each property of strings contributes a whole table.
@@ -1630,11 +1630,11 @@ internal sealed partial class EcmaRegexParser
     private static ClassSetValue Union(ClassSetValue left, ClassSetValue right)
     {
         System.Collections.Generic.List<int[]> strings = [.. left.Strings];
-        foreach (int[] string_ in right.Strings)
+        foreach (int[] str in right.Strings)
         {
-            if (!HasString(strings, string_))
+            if (!HasString(strings, str))
             {
-                strings.Add(string_);
+                strings.Add(str);
             }
         }
 
@@ -1647,11 +1647,11 @@ internal sealed partial class EcmaRegexParser
     private static ClassSetValue Intersect(ClassSetValue left, ClassSetValue right)
     {
         System.Collections.Generic.List<int[]> strings = [];
-        foreach (int[] string_ in left.Strings)
+        foreach (int[] str in left.Strings)
         {
-            if (HasString(right.Strings, string_))
+            if (HasString(right.Strings, str))
             {
-                strings.Add(string_);
+                strings.Add(str);
             }
         }
 
@@ -1664,11 +1664,11 @@ internal sealed partial class EcmaRegexParser
     private ClassSetValue Subtract(ClassSetValue left, ClassSetValue right)
     {
         System.Collections.Generic.List<int[]> strings = [];
-        foreach (int[] string_ in left.Strings)
+        foreach (int[] str in left.Strings)
         {
-            if (!HasString(right.Strings, string_))
+            if (!HasString(right.Strings, str))
             {
-                strings.Add(string_);
+                strings.Add(str);
             }
         }
 
@@ -1710,17 +1710,17 @@ internal sealed partial class EcmaRegexParser
         // prefixes. Single characters follow, as the set, and the empty string goes last.
         ordered.Sort((x, y) => y.Length.CompareTo(x.Length));
         System.Collections.Generic.List<EcmaRegexNode> alternatives = new(ordered.Count + 1);
-        foreach (int[] string_ in ordered)
+        foreach (int[] str in ordered)
         {
-            if (string_.Length == 0)
+            if (str.Length == 0)
             {
                 continue;
             }
 
-            EcmaRegexNode[] chars = new EcmaRegexNode[string_.Length];
-            for (int k = 0; k < string_.Length; k++)
+            EcmaRegexNode[] chars = new EcmaRegexNode[str.Length];
+            for (int k = 0; k < str.Length; k++)
             {
-                chars[k] = this.CharNode(string_[k]);
+                chars[k] = this.CharNode(str[k]);
             }
 
             alternatives.Add(new EcmaRegexNode(EcmaRegexNodeKind.Cat) { Subs = chars });
