@@ -862,14 +862,14 @@ public static partial class Matcher
         {
             // Starts are at most hi units before the literal's end, and never before the search
             // start.
-            int minEnd = Math.Max(found - hi, start);
-            if (minEnd > memoBase)
+            int minStart = Math.Max(found - hi, start);
+            if (minStart > memoBase)
             {
-                int drop = minEnd - memoBase;
+                int drop = minStart - memoBase;
                 // The pending-start mask slides forward with the window; a shift of 64 or more
                 // would be undefined for ulong, so such a drop clears it instead.
                 masks = drop >= 64 ? 0 : masks >> drop;
-                memoBase = minEnd;
+                memoBase = minStart;
             }
 
             ulong starts = 0;
@@ -1274,14 +1274,14 @@ public static partial class Matcher
                 // start up to the window, so a gated start ahead of the hit is
                 // taken instead.
                 AlternationSearch alternation = p.RequiredAlternation!;
-                bool memo = enc.HasAlternativeExtras(alternation);
-                int window = memo ? enc.AlternativeWindow(alternation) : 0;
+                bool extras = enc.HasAlternativeExtras(alternation);
+                int window = extras ? enc.AlternativeWindow(alternation) : 0;
                 int at;
                 for (; ; )
                 {
                     int candidate = scan.Next;
                     at = enc.IndexOfAlternation(input, candidate, alternation);
-                    if (memo)
+                    if (extras)
                     {
                         int limit = at < 0 ? len : Math.Min(len, at + window);
                         int gated = -1;
