@@ -334,7 +334,7 @@ public static partial class Matcher
                 bool units = p.Units;
                 while (start < len)
                 {
-                    int firstAt = -1;
+                    int hitLength = -1;
                     if (!sticky)
                     {
                         AlternationSearch? alternation = p.Alternation;
@@ -342,7 +342,7 @@ public static partial class Matcher
                         // finds the candidate instead.
                         int at = alternation == null
                             ? enc.IndexOfAnyNeedle(input, start, p)
-                            : enc.IndexOfAlternation(input, start, alternation, out firstAt);
+                            : enc.IndexOfAlternation(input, start, alternation, out hitLength);
 
                         if (at == -2)
                         {
@@ -371,7 +371,7 @@ public static partial class Matcher
                             // tried first, since it could give an earlier start.
                             if (gated >= 0 && (at < 0 || gated - window < at))
                             {
-                                firstAt = -1;
+                                hitLength = -1;
                                 // Starts are tried from the first that could reach the extra up to
                                 // the extra itself, each at a character boundary.
                                 int scan = Math.Max(start, gated - window + 1);
@@ -416,14 +416,14 @@ public static partial class Matcher
                         // hit is not an offset into anything at this start.
                         if (start != at)
                         {
-                            firstAt = -1;
+                            hitLength = -1;
                         }
                     }
 
                     // When the needle already measured the alternative at this start its length is
                     // reused instead of matching again.
-                    int matchEnd = firstAt >= 0 && p.Shape == SimpleShape.LiteralAlternation
-                        ? start + firstAt
+                    int matchEnd = hitLength >= 0 && p.Shape == SimpleShape.LiteralAlternation
+                        ? start + hitLength
                         : p.Shape == SimpleShape.Sequence
                             ? SequenceAt<TUnit, TEncoding>(p, input, start, units)
                             : AlternativeEnd<TUnit, TEncoding>(p, input, start);
@@ -498,13 +498,13 @@ public static partial class Matcher
                             break;
                         }
 
-                        int max = SequenceAt<TUnit, TEncoding>(p, input, scan, units);
+                        int end = SequenceAt<TUnit, TEncoding>(p, input, scan, units);
                         // In sticky mode only the original start may hold the match; any later
                         // start fails the whole search.
-                        if (max >= 0 && (!sticky || scan == start))
+                        if (end >= 0 && (!sticky || scan == start))
                         {
                             from = scan;
-                            to = max;
+                            to = end;
                             return true;
                         }
 
