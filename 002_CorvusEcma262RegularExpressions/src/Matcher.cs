@@ -2610,13 +2610,13 @@ public static partial class Matcher
                     int count = 0;
                     while (count < i.Min)
                     {
-                        int c = One<TUnit, TEncoding>(in i, input, pos, units);
-                        if (c == 0)
+                        int width = One<TUnit, TEncoding>(in i, input, pos, units);
+                        if (width == 0)
                         {
                             break;
                         }
 
-                        pos += c;
+                        pos += width;
                         count++;
                     }
 
