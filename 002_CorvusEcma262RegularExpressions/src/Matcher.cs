@@ -2861,7 +2861,7 @@ public static partial class Matcher
                     pos = from;
                     // Once the give-back reaches the shortest end the entry has nothing left after
                     // this try.
-                    bool sameStop = from <= e.A;
+                    bool lastTry = from <= e.A;
 
                     bool rejected = !quick[pc].Allows<TUnit, TEncoding>(input, pos);
                     if (marked && !rejected)
@@ -2871,7 +2871,7 @@ public static partial class Matcher
                         {
                             rejected = true;
                         }
-                        else if (sameStop)
+                        else if (lastTry)
                         {
                             // At the final give-back the entry becomes a failure mark, so its
                             // failure is recorded when everything above it fails.
@@ -2881,7 +2881,7 @@ public static partial class Matcher
                         }
                     }
 
-                    if (sameStop)
+                    if (lastTry)
                     {
                         sp--;
                     }
@@ -2919,12 +2919,12 @@ public static partial class Matcher
                     }
                     else
                     {
-                        int halted = e.Pos + width;
+                        int end = e.Pos + width;
                         int taken = e.A + 1;
-                        stack[top].Pos = halted;
+                        stack[top].Pos = end;
                         stack[top].A = taken;
                         pc = e.Pc + 1;
-                        pos = halted;
+                        pos = end;
                         bool stopped = taken == inst.Max;
                         if (marked)
                         {
