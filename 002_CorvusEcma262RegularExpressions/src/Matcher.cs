@@ -2392,7 +2392,7 @@ public static partial class Matcher
                     // to where the look began, and of the entries above its frame
                     // only the undo entries are kept.
                     int j = sp - 1;
-                    // The body of a positive look leaves its frame of kind 3 below everything it
+                    // The body of a positive look leaves its Look frame below everything it
                     // pushed, so the scan down always finds it.
                     while (stack[j].Kind != Entry.Look)
                     {
@@ -2403,7 +2403,7 @@ public static partial class Matcher
                     int keep = j;
                     for (int q = j + 1; q < sp; q++)
                     {
-                        // Kinds 6 and up are undo entries for saves, captures and counts; keeping
+                        // Kinds from Tmp up are undo entries for saves, captures and counts; keeping
                         // them lets outer backtracking undo the look's effects, while its choice
                         // points are dropped so the look does not re-enter.
                         if (stack[q].Kind >= Entry.Tmp)
@@ -2985,7 +2985,7 @@ public static partial class Matcher
                     break;
 
                 default:
-                    // Kinds 6, 7 and 8 restore saved positions, captures and loop counts.
+                    // Tmp, Cap and Counter frames restore saved positions, captures and loop counts.
                     st.Undo(in e);
                     sp--;
                     break;
