@@ -410,17 +410,17 @@ internal sealed class Compiler
         // yet closed, and is replaced by Empty. If any named group is closed, the node is kept.
         if (n.Kind == EcmaRegexNodeKind.Backref)
         {
-            bool closed = true;
+            bool allOpen = true;
             foreach (int group in n.Groups)
             {
                 if (!open.Contains(group))
                 {
-                    closed = false;
+                    allOpen = false;
                     break;
                 }
             }
 
-            return closed
+            return allOpen
                 ? new(EcmaRegexNodeKind.Empty)
                 : n;
         }
