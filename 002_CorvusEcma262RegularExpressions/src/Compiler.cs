@@ -1707,7 +1707,7 @@ internal sealed class Compiler
             ? n.Subs
             : [n];
         List<int[]> forms = [];
-        bool fluid = false;
+        bool anySet = false;
         foreach (EcmaRegexNode t in terms)
         {
             if (t.Kind == EcmaRegexNodeKind.Char && !IsSurrogate(t.CodePoint))
@@ -1732,7 +1732,7 @@ internal sealed class Compiler
                 }
 
                 forms.Add(units);
-                fluid = true;
+                anySet = true;
             }
             else
             {
@@ -1742,7 +1742,7 @@ internal sealed class Compiler
 
         // At least two positions and at least one set are required. A purely literal run is left
         // to the other literal hints.
-        return forms.Count >= 2 && fluid ? forms.ToArray() : [];
+        return forms.Count >= 2 && anySet ? forms.ToArray() : [];
     }
 
     /// <summary>
