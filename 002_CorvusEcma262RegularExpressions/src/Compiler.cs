@@ -1170,7 +1170,7 @@ internal sealed class Compiler
             // the rest to the optional span.
             if (term.Kind == EcmaRegexNodeKind.Repeat &&
                 term.Min != term.Max &&
-                term.Max != -1 &&
+                term.Max != EcmaRegexNode.Unbounded &&
                 !term.Lazy &&
                 term.Max - term.Min + optional <= Compiler.MaxMemoLoops * 32 &&
                 Compiler.FixedCharacterCount(term.Subs[0], unicode, out _, out _) == 1)
@@ -1521,7 +1521,7 @@ internal sealed class Compiler
             return string.Empty;
         }
 
-        bool unbounded = loop.Max == -1;
+        bool unbounded = loop.Max == EcmaRegexNode.Unbounded;
 
         // Several unbounded single-character runs ahead of the
         // literal (`\w+@\w+\.com`): each run's class must be disjoint
@@ -1540,7 +1540,7 @@ internal sealed class Compiler
                 }
 
                 // Each collected run must be greedy, unbounded and have a minimum of 0 or 1.
-                if (runLoop.Kind != EcmaRegexNodeKind.Repeat || runLoop.Lazy || runLoop.Max != -1 || runLoop.Min > 1)
+                if (runLoop.Kind != EcmaRegexNodeKind.Repeat || runLoop.Lazy || runLoop.Max != EcmaRegexNode.Unbounded || runLoop.Min > 1)
                 {
                     break;
                 }
@@ -2589,7 +2589,7 @@ internal sealed class Compiler
         {
             // A body that always consumes needs no loop counter for
             // `*`, `+` and `?`.
-            if (lo == 0 && hi == -1)
+            if (lo == 0 && hi == EcmaRegexNode.Unbounded)
             {
                 int split = Split();
                 int start = Pc();
@@ -2603,7 +2603,7 @@ internal sealed class Compiler
                 return;
             }
 
-            if (lo == 1 && hi == -1)
+            if (lo == 1 && hi == EcmaRegexNode.Unbounded)
             {
                 // For x+, the body runs once, then the Split chooses between looping back to start
                 // and exiting.
@@ -2643,7 +2643,7 @@ internal sealed class Compiler
 
         // Unbounded loops with a minimum of at most one get a memo
         // point and count as simple for the memo points inside them.
-        bool simple = hi == -1 && lo <= 1;
+        bool simple = hi == EcmaRegexNode.Unbounded && lo <= 1;
         int point = simple
             ? Point()
             : 0;
