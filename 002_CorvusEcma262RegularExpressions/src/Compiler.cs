@@ -132,7 +132,7 @@ internal sealed class Compiler
         string prefix = string.Empty;
         CharSet? startClass = null;
         string required = string.Empty;
-        int requiredOffset = -1, requiredOffsetUtf8 = -1, requiredCount = -1, requiredLengthMax = -1;
+        int requiredOffset = -1, requiredOffsetUtf8 = -1, requiredCount = -1, requiredCountMax = -1;
         int[][] caseForms = [];
         string afterLoop = string.Empty;
         CharSet afterLoopClass = null!;
@@ -169,7 +169,7 @@ internal sealed class Compiler
                     out requiredOffset,
                     out requiredOffsetUtf8,
                     out requiredCount,
-                    out requiredLengthMax);
+                    out requiredCountMax);
 
                 // A one-character required literal tells the search
                 // little beyond a small start class.
@@ -184,7 +184,7 @@ internal sealed class Compiler
                     requiredOffset = -1;
                     requiredOffsetUtf8 = -1;
                     requiredCount = -1;
-                    requiredLengthMax = -1;
+                    requiredCountMax = -1;
                 }
 
                 if (required.Length == 0)
@@ -267,7 +267,7 @@ internal sealed class Compiler
             requiredCount,
             afterLoopMax,
             afterLoopAlternation,
-            requiredLengthMax,
+            requiredCountMax,
             afterLoopSets,
             afterLoopMins,
             requiredAlternation,
@@ -342,9 +342,9 @@ internal sealed class Compiler
 
             List<(EcmaRegexNode[], EcmaRegexNode[], int)>? windows = null;
             // Windows come either from a required literal with a bounded variable offset
-            // (requiredLengthMax >= 0), or from a required alternation followed by more required
+            // (requiredCountMax >= 0), or from a required alternation followed by more required
             // input.
-            if (requiredLengthMax >= 0 && required.Length > 0)
+            if (requiredCountMax >= 0 && required.Length > 0)
             {
                 windows = WindowParts(root, unicode, false);
             }
@@ -1346,8 +1346,8 @@ internal sealed class Compiler
             }
 
             string literal = Compiler.RequiredLiteral(
-                branch, unicode, out _, out _, out int length, out int maxLength);
-            if (literal.Length == 0 || length < 0)
+                branch, unicode, out _, out _, out int count, out int countMax);
+            if (literal.Length == 0 || count < 0)
             {
                 return null;
             }
@@ -1368,11 +1368,11 @@ internal sealed class Compiler
             }
 
             branches[index] = expanded.AsSpan(0, j).ToArray();
-            lo = Math.Min(lo, length);
+            lo = Math.Min(lo, count);
             hi = Math.Max(
-                hi, maxLength >= 0
-                    ? maxLength
-                    : length);
+                hi, countMax >= 0
+                    ? countMax
+                    : count);
         }
 
         // An arm whose literal may start more than 64 characters in disables the hint.
