@@ -233,7 +233,7 @@ internal sealed class Compiler
                 first++;
             }
 
-            // Only a greedy or lazy Rep with Max < 0 (unbounded) and a class qualifies; a
+            // Only a greedy Rep with Max < 0 (unbounded) and a class qualifies; a
             // single-character Rep has a null Set.
             if (first < insts.Length && insts[first].Op == Op.Rep && insts[first].Max < 0 && insts[first].Set is not null)
             {
