@@ -1859,7 +1859,7 @@ internal sealed class Compiler
         // part of a literal hint or Lit instruction.
         return r is >= 0 and <= EcmaRegexUnicode.Max &&
             r is < 0xD800 or > 0xDFFF &&
-            r != 0xFFFD;
+            r != Utf8Encoding.RuneError;
     }
 
     /// <summary>
